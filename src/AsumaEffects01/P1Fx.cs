@@ -349,7 +349,7 @@ public static class P1Fx {
     /// The caller fills in the points positions; world selects world-space or local-space
     /// positions. The texture stretches once over the whole length, and the strip faces the camera.
     /// </summary>
-    public static LineRenderer Line(Transform parent,string name,Material mat,int points,bool world){
+    public static LineRenderer Line(Transform parent,string name,Material mat,int points,bool world=false){
         var g=new GameObject(name);g.transform.SetParent(parent,false);var l=g.AddComponent<LineRenderer>();l.sharedMaterial=mat;l.positionCount=points;l.useWorldSpace=world;
         l.textureMode=LineTextureMode.Stretch;l.alignment=LineAlignment.View;l.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;l.receiveShadows=false;l.numCapVertices=2;
         return l;

@@ -203,7 +203,7 @@ namespace DordaLio
             // golemplains stays and SCENE_MISSING is logged.
             if (File.Exists(sceneMarker)) { string s = File.ReadAllText(sceneMarker).Trim(); if (SceneCatalog.FindSceneIndex(s) != SceneIndex.Invalid) scene = s; else LogA("SCENE_MISSING " + s); }
             LogA("SCENE override=" + scene);
-            Run.cvRunSceneOverride.SetString(scene);
+            RoR2.Run.cvRunSceneOverride.SetString(scene);
 
             // Hosts a one-player game, then polls once a second for up to 60 seconds for the lobby
             // controller.
@@ -211,7 +211,7 @@ namespace DordaLio
             for (int i = 0; i < 60 && !PreGameController.instance; i++) yield return new WaitForSeconds(1f);
             if (!PreGameController.instance) { LogA("FAIL lobby"); yield break; }
             foreach (var u in FindObjectsOfType<NetworkUser>())
-                if (u.isLocalPlayer) u.SetBodyPreference(BodyCatalog.FindBodyIndex("HenryAsumaBody"));
+                if (u.isLocalPlayer) u.SetBodyPreference(BodyCatalog.FindBodyIndex("GarvedexAsumaBody"));
             yield return new WaitForSeconds(2f);
             string wantP2 = Path.Combine(Media.Assets, "RUN_ASUMA_SECTIONS");
             // The skin capture runs only when the sections marker contains P2SKIN, and it must run
@@ -221,7 +221,7 @@ namespace DordaLio
             PreGameController.instance.StartRun();
             // Waits up to 60 seconds for the run and scene to exist, then 8 more seconds for the
             // player to spawn.
-            for (int i = 0; i < 60 && (!Run.instance || !SceneInfo.instance); i++) yield return new WaitForSeconds(1f);
+            for (int i = 0; i < 60 && (!RoR2.Run.instance || !SceneInfo.instance); i++) yield return new WaitForSeconds(1f);
             yield return new WaitForSeconds(8f);
 
             var local = FindObjectsOfType<NetworkUser>().FirstOrDefault(x => x.isLocalPlayer);

@@ -110,7 +110,7 @@ namespace DordaLio
             return s.ToString();
         }
 
-        static IEnumerator ShootA(string name, float seconds, int fps, int stride, string[] views, int viewEvery)
+        static IEnumerator ShootA(string name, float seconds, int fps, int stride, string[] views, int viewEvery = 1)
         {
             // Each run writes its own subfolder of evA, named by the run name.
             string dir = Path.Combine(evA, name);
@@ -154,7 +154,7 @@ namespace DordaLio
 
         // Records frame time, main-thread busy time, GC count and heap growth; focus, fullscreen mode and
         // screen size are logged with the summary.
-        static IEnumerator WindowA(string tag, float seconds, Func<bool> active)
+        static IEnumerator WindowA(string tag, float seconds, Func<bool> active = null)
         {
             // With capacity 1, each recorder keeps only the latest sample. Busy time is
             // main-thread time minus the wait for present, in nanoseconds.

@@ -18,7 +18,6 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using EntityStates.AsumaSkills;
 
 namespace DordaLio
 {

@@ -80,7 +80,7 @@ public static partial class Playtest {
         for (int i = 0; i < 60 && !PreGameController.instance; i++) yield return new WaitForSeconds(1f);
         if (!PreGameController.instance) { Log("FAIL lobby did not start"); yield break; }
         foreach (NetworkUser user in UnityEngine.Object.FindObjectsOfType<NetworkUser>())
-            if (user.isLocalPlayer) user.SetBodyPreference(BodyCatalog.FindBodyIndex("HenryAsumaBody"));
+            if (user.isLocalPlayer) user.SetBodyPreference(BodyCatalog.FindBodyIndex("GarvedexAsumaBody"));
         // Revision modes other than revision-visual get a skin index: 0 for revision-rc01-
         // prefixes and for revision-rc02-rear, 1 for all others.
         if (File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim() != "revision-visual" && File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim().StartsWith("revision")) {
@@ -89,7 +89,7 @@ public static partial class Playtest {
                 // Edits a copy of the profile's loadout and writes it back, then makes each local
                 // network user pull it, so the lobby shows the chosen skin.
                 user.userProfile.CopyLoadout(loadout);
-                loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("HenryAsumaBody"), (uint)(File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim().StartsWith("revision-rc01-") || File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim() == "revision-rc02-rear" ? 0 : 1));
+                loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("GarvedexAsumaBody"), (uint)(File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim().StartsWith("revision-rc01-") || File.ReadAllText(Path.Combine(Media.Assets, "RUN_ASUMA_QA")).Trim() == "revision-rc02-rear" ? 0 : 1));
                 user.userProfile.SetLoadout(loadout);
             }
             foreach (NetworkUser user in UnityEngine.Object.FindObjectsOfType<NetworkUser>())

@@ -161,7 +161,7 @@ public static partial class Playtest
             ignoreTeamMemberLimit = true
         }.Perform();
         var body = master.GetBody();
-        foreach (var ai in master.GetComponents<CharacterAI.BaseAI>()) ai.enabled = false;
+        foreach (var ai in master.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false;
         body.baseMaxHealth = health;
         body.baseRegen = 0;
         body.baseArmor = 0;
@@ -371,7 +371,7 @@ public static partial class Playtest
             ignoreTeamMemberLimit = true
         }.Perform();
         var boss = master.GetBody();
-        foreach (var ai in master.GetComponents<CharacterAI.BaseAI>()) ai.enabled = false;
+        foreach (var ai in master.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false;
         yield return new WaitForSeconds(2.5f);
         // The same offset as BossCheck, placing the main hurtbox 8 units up and 23 units ahead of
         // the actor's core.

@@ -17,7 +17,7 @@ public static partial class Playtest{
  /// changes the triangle filter, the acceptance thresholds, the placement distance and the sample
  /// count, and it ends the routine after the curved-wall checks.
  /// </summary>
- static IEnumerator RealWallCheck(){var rough=File.ReadAllText(Path.Combine(Media.Assets,"RUN_PELBEVIO_QA")).Trim()=="revision-rc01-overhang";var cands=new List<WallCandidate>();int checkedN=0;
+ static IEnumerator RealWallCheck(){var rough=File.ReadAllText(Path.Combine(Media.Assets,"RUN_ASUMA_QA")).Trim()=="revision-rc01-overhang";var cands=new List<WallCandidate>();int checkedN=0;
   // Only world-layer colliders named with the "GP" prefix, whose centre lies at least 80 units
   // below home, are scanned. Meshes whose vertices cannot be read are skipped. The stride caps
   // sampling near 180 triangles per mesh: 1800 triangles give a stride of 10.

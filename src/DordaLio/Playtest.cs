@@ -323,12 +323,6 @@ namespace DordaLio
     private static extern System.IntPtr P2GetActiveWindow();
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowRect")]
     private static extern bool P2GetWindowRect(System.IntPtr h, out P2Rect r);
-    /// <summary>
-    /// Field order must match the Win32 layouts for marshaling: POINT is x then y, and RECT is
-    /// left, top, right, bottom.
-    /// </summary>
-    private struct P2Pt { public int x, y; }
-    private struct P2Rect { public int l, t, r, b; }
     private static CharacterBody actor;
     private static TestInput input;
     private static EntityStateMachine weapon;

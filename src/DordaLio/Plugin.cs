@@ -71,6 +71,7 @@ namespace DordaLio
             WindWound.InstallVisualTamer();
             Build();
             VoiceMigration04.Install();
+            AsumaLines.Install();
             // The game calls this callback later during content loading, after Awake has filled
             // every static field the provider copies.
             ContentManager.collectContentPackProviders += add => add(new Provider());

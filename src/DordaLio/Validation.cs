@@ -27,7 +27,7 @@ namespace DordaLio {
    if(Array.IndexOf(done,profile.fileName)>=0) { Plugin.Instance.Log.LogInfo("ASUMA_VOICE_MIGRATION profile="+profile.fileName+" already migrated"); return; }
    // If the body or its Voices slot isn't resolved, nothing is recorded and the profile is retried
    // on the next sign-in.
-   BodyIndex body=BodyCatalog.FindBodyIndex("HenryAsumaBody"); int slot=VoiceLoadout.SlotIndex(body); if(body==BodyIndex.None||slot<0) return;
+   BodyIndex body=BodyCatalog.FindBodyIndex("GarvedexAsumaBody"); int slot=VoiceLoadout.SlotIndex(body); if(body==BodyIndex.None||slot<0) return;
    // Changes a copy of the profile's loadout, which SetLoadout then writes back.
    Loadout old=new Loadout(); profile.CopyLoadout(old); uint oldSkin=old.bodyLoadoutManager.GetSkinIndex(body);
    // Old binary skins: 0 JP/Japanese, 1 EN/English, no matter what a custom skin object at index 1 was named.

@@ -151,7 +151,7 @@ namespace DordaLio {
     orig(slot); var preview=slot.GetComponent<AsumaSelectionPreview>();
     // Any other survivor stops a running preview and skips the skin and voice work.
     if(slot.currentSurvivorDef!=Plugin.Survivor){ if(preview)preview.Clear(); return; }
-    Loadout mannequinLoadout=(Loadout)slotField.GetValue(slot); BodyIndex body=BodyCatalog.FindBodyIndex("HenryAsumaBody");
+    Loadout mannequinLoadout=(Loadout)slotField.GetValue(slot); BodyIndex body=BodyCatalog.FindBodyIndex("GarvedexAsumaBody");
     try { // Show the skin the engine selected.
      // Falls back to skin 0 when the slot has no loadout; every Visual under the slot, inactive
      // ones included, is told to show that index.
