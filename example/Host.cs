@@ -69,7 +69,7 @@ namespace Example
 
         static void EnsureRun()
         {
-            if (Player) return;
+            if (Player || RoR2.Run.instance) return;
             Player = StandIn.Game.StartRun("GarvedexAsumaBody");
             StandIn.Loop.Run(0.1f);
         }
@@ -83,11 +83,11 @@ namespace Example
                 float F(int k) => float.Parse(args[i + k], IC);
                 switch (c)
                 {
-                    case "signin": LocalUserManager.AddUser(UserProfile.CreateProfile(args[++i])); break;
+                    case "signin": LocalUserManager.AddMainUser(UserProfile.CreateProfile(args[++i])); break;
                     case "lobby": Lobby(); break;
                     case "choose": Choose(args[i + 1], args[i + 2]); i += 2; break;
                     case "press": EnsureRun(); Button(args[++i], true); StandIn.Loop.Run(0.05f); Button(args[i], false); break;
-                    case "hold": EnsureRun(); Button(args[i + 1], true); StandIn.Loop.Run(F(2)); Button(args[i + 1], false); i += 2; break;
+                    case "hold": EnsureRun(); Button(args[i + 1], true); StandIn.Loop.Run(F(2)); if (F(2) > 0) Button(args[i + 1], false); i += 2; break; // S = 0: stays down until a later press or hold of B
                     case "move":
                         EnsureRun();
                         Input.moveVector = Vector3.Cross(Vector3.up, aim) * F(1) + aim * F(2);
@@ -131,7 +131,9 @@ namespace Example
 
         static LoadoutPanelController Panel()
         {
+            if (!LocalUserManager.isAnyUserSignedIn) LocalUserManager.AddMainUser(UserProfile.CreateProfile("Player"));
             if (!NetworkServerActive()) StandIn.Game.Host();
+            LocalUserManager.GetFirstLocalUser().currentNetworkUser.SetBodyPreference(BodyCatalog.FindBodyIndex("GarvedexAsumaBody"));
             StandIn.Loop.Step();
             return Object.FindObjectOfType<LoadoutPanelController>();
         }
@@ -152,6 +154,7 @@ namespace Example
                     int k = row.choiceTokens.FindIndex(t => Language.GetString(t) == choice);
                     if (k < 0) { Out.WriteLine("no choice " + choice + " in " + title); return; }
                     row.Choose(k);
+                    StandIn.Loop.Step();
                     Out.WriteLine("chose " + title + " " + choice);
                     return;
                 }
@@ -189,7 +192,7 @@ namespace Example
                     s.AppendLine("  hud " + (icon.buffDef ? icon.buffDef.name : "-") + " " + string.Join(" ", icon.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text)));
             }
             foreach (var e in Enemies)
-                s.AppendLine("enemy " + (e ? "dist=" + Vector3.Distance(e.footPosition, b.footPosition).ToString("F1", IC)
+                s.AppendLine("enemy " + (e ? "dist=" + Vector3.Distance(e.footPosition, b ? b.footPosition : Vector3.zero).ToString("F1", IC)
                     + " health=" + e.healthComponent.health.ToString("F0", IC) + "/" + e.healthComponent.fullHealth.ToString("F0", IC)
                     + " buffs=" + Buffs(e) + " dots=" + Dots(e) : "gone"));
             var spawned = StandIn.Loop.AllObjects.Where(o => !o.transform.parent && o != StandIn.Prefabs.Holder && o != Chainloader.ManagerObject && o.GetComponentsInChildren<Component>(true).Any(c => c && c.GetType().Assembly == typeof(Plugin).Assembly)

@@ -59,7 +59,6 @@ namespace RoR2
             return true;
         }
 
-        public bool HasPendingState() => nextState != null;
         public bool IsInMainState() => state != null && mainStateType.stateType != null && state.GetType() == mainStateType.stateType;
 
         void FixedUpdate()

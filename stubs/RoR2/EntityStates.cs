@@ -147,19 +147,20 @@ namespace EntityStates
             SkillLocator locator = skillLocator;
             InputBankTest bank = inputBank;
             if (!locator || !bank) return;
-            HandleSkill(locator.primary, bank.skill1);
-            HandleSkill(locator.secondary, bank.skill2);
-            HandleSkill(locator.utility, bank.skill3);
-            HandleSkill(locator.special, bank.skill4);
+            HandleSkill(locator.primary, ref bank.skill1);
+            HandleSkill(locator.secondary, ref bank.skill2);
+            HandleSkill(locator.utility, ref bank.skill3);
+            HandleSkill(locator.special, ref bank.skill4);
         }
 
-        static void HandleSkill(GenericSkill slot, InputBankTest.ButtonState button)
+        // A key-press skill fires once per press: the press stays unclaimed while held until the skill executes.
+        static void HandleSkill(GenericSkill slot, ref InputBankTest.ButtonState button)
         {
             if (!slot || !button.down) return;
             var def = slot.skillDef;
             if (!def) return;
-            if (def.mustKeyPress && !button.justPressed) return;
-            slot.ExecuteIfReady();
+            if (def.mustKeyPress && button.hasPressBeenClaimed) return;
+            if (slot.ExecuteIfReady()) button.hasPressBeenClaimed = true;
         }
     }
 

@@ -238,7 +238,7 @@ namespace RoR2.Skills
         public virtual bool CanExecute(GenericSkill skillSlot)
         {
             EntityStateMachine machine = skillSlot.stateMachine;
-            return IsReady(skillSlot) && machine && !machine.HasPendingState() && machine.CanInterruptState(interruptPriority);
+            return IsReady(skillSlot) && machine && machine.CanInterruptState(interruptPriority);
         }
 
         public virtual EntityState InstantiateNextState(GenericSkill skillSlot)

@@ -50,7 +50,7 @@ namespace StandIn
                     var cc = (Component)c.ShallowCopy();
                     cc.go = go;
                     cc.awoken = cc.started = cc.enabledCalled = false;
-                    if (cc is MonoBehaviour mb) mb.coroutines = new List<Coroutine>();
+                    if (cc is MonoBehaviour mb) { mb.coroutines = new List<Coroutine>(); Unshare(mb); }
                     if (cc is Transform tr) { tr.children = new List<Transform>(); tr.parentRef = null; }
                     if (ReferenceEquals(c, src.transformRef)) go.transformRef = (Transform)cc;
                     go.components.Add(cc);
@@ -94,6 +94,26 @@ namespace StandIn
         }
 
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
+
+        // Unity copies a script's serialized fields only. A HashSet, Dictionary, Queue... is never serialized, so
+        // the copy holds what a new instance of the script gets from its own initializers, not the original's collection.
+        static readonly Dictionary<Type, FieldInfo[]> unserialized = new Dictionary<Type, FieldInfo[]>();
+        static void Unshare(MonoBehaviour copy)
+        {
+            Type type = copy.GetType();
+            if (!unserialized.TryGetValue(type, out FieldInfo[] fields))
+            {
+                var list = new List<FieldInfo>();
+                for (Type t = type; t != null && !stopTypes.Contains(t); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (typeof(IEnumerable).IsAssignableFrom(f.FieldType) && !typeof(Object).IsAssignableFrom(f.FieldType) && f.FieldType != typeof(string) && !f.FieldType.IsArray
+                            && !(f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))) list.Add(f);
+                unserialized[type] = fields = list.ToArray();
+            }
+            if (fields.Length == 0) return;
+            object fresh = Activator.CreateInstance(type, true);
+            foreach (FieldInfo f in fields) f.SetValue(copy, f.GetValue(fresh));
+        }
 
         static readonly Type[] stopTypes = { typeof(object), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(ValueType) };
         static readonly Dictionary<Type, FieldInfo[]> plans = new Dictionary<Type, FieldInfo[]>();

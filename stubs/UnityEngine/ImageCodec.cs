@@ -17,12 +17,15 @@ namespace StandIn
         {
             int ch = alpha ? 4 : 3;
             var raw = new byte[(w * ch + 1) * h];
+            Color last = Color.clear;
+            Color32 c = last;
             for (int y = 0; y < h; y++)
             {
                 int o = y * (w * ch + 1) + 1, row = (h - 1 - y) * w;
                 for (int x = 0; x < w; x++)
                 {
-                    Color32 c = px[row + x];
+                    // Runs of one colour are converted once.
+                    if (!px[row + x].Equals(last)) { last = px[row + x]; c = last; }
                     raw[o++] = c.r; raw[o++] = c.g; raw[o++] = c.b;
                     if (alpha) raw[o++] = c.a;
                 }
@@ -245,11 +248,18 @@ namespace StandIn
             var blk = new double[3][] { new double[64], new double[64], new double[64] };
             var tmp = new double[64];
             int[] pred = new int[3];
+            var z = new int[64];
             for (int by = 0; by < h; by += 8)
                 for (int bx = 0; bx < w; bx += 8)
                 {
-                    for (int y = 0; y < 8; y++)
-                        for (int x = 0; x < 8; x++)
+                    // A block of one source colour is converted once (same samples as converting each pixel).
+                    Color first = px[(h - 1 - Math.Min(by, h - 1)) * w + bx];
+                    bool same = true;
+                    for (int y = 0; y < 8 && same; y++)
+                        for (int x = 0; x < 8 && same; x++)
+                            same = px[(h - 1 - Math.Min(by + y, h - 1)) * w + Math.Min(bx + x, w - 1)].Equals(first);
+                    for (int y = 0; y < (same ? 1 : 8); y++)
+                        for (int x = 0; x < (same ? 1 : 8); x++)
                         {
                             // JPEG rows run top to bottom; edge blocks repeat the last row/column.
                             int sx = Math.Min(bx + x, w - 1), sy = h - 1 - Math.Min(by + y, h - 1);
@@ -259,13 +269,16 @@ namespace StandIn
                             blk[1][y * 8 + x] = -0.168736 * r - 0.331264 * g + 0.5 * b;
                             blk[2][y * 8 + x] = 0.5 * r - 0.418688 * g - 0.081312 * b;
                         }
+                    if (same) for (int k = 0; k < 3; k++) Array.Fill(blk[k], blk[k][0]);
                     for (int k = 0; k < 3; k++)
                     {
                         double[] f = blk[k];
                         int[] q = k == 0 ? lq : cq;
-                        var z = new int[64];
+                        Array.Clear(z);
+                        bool flat = true;
+                        for (int i = 1; i < 64 && flat; i++) flat = f[i] == f[0];
                         // A flat block has only its DC term (8 x the sample value); others get the full 2-D DCT.
-                        if (Array.TrueForAll(f, e => e == f[0])) z[0] = (int)Math.Round(8 * f[0] / q[0]);
+                        if (flat) z[0] = (int)Math.Round(8 * f[0] / q[0]);
                         else
                         {
                             for (int v = 0; v < 8; v++)

@@ -43,8 +43,13 @@ namespace StandIn
             return true;
         }
 
+        // Frames stepped to their end, and the wall time the last one took (the "Main Thread" profiler counter).
+        public static int StepsDone { get; private set; }
+        public static long LastStepNanoseconds { get; private set; }
+
         public static void Step()
         {
+            long began = System.Diagnostics.Stopwatch.GetTimestamp();
             float dt = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : 1f / 60f;
             Time.frameCount++;
             Time.frameDelta = dt;
@@ -71,6 +76,8 @@ namespace StandIn
             ResumeRoutines(Coroutine.Wait.EndOfFrame);
             inEndOfFrame = false;
             ProcessDestroys();
+            LastStepNanoseconds = (long)System.Diagnostics.Stopwatch.GetElapsedTime(began).TotalNanoseconds;
+            StepsDone++;
         }
 
         // Destroys every object not marked DontDestroyOnLoad (a scene change, or a fresh world between independent runs).

@@ -39,7 +39,7 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive: " + width + "x" + height);
             w = width; h = height;
             px = new Color[w * h];
-            for (int i = 0; i < px.Length; i++) px[i] = Store(new Color(0, 0, 0, 0));
+            Array.Fill(px, Store(new Color(0, 0, 0, 0)));
             return true;
         }
         internal void Reinitialize(int width, int height, TextureFormat textureFormat) { format = textureFormat; Reinitialize(width, height); }
@@ -107,12 +107,17 @@ namespace UnityEngine
             RenderTexture rt = RenderTexture.active;
             int sw = rt ? rt.width : Screen.width, sh = rt ? rt.height : Screen.height;
             int x0 = (int)source.x, y0 = (int)source.y, rw = (int)source.width, rh = (int)source.height;
+            bool fromRt = rt;
+            Color last = Color.black, stored = Store(last);
             for (int j = 0; j < rh; j++)
                 for (int i = 0; i < rw; i++)
                 {
                     int sx = x0 + i, sy = y0 + j, dx = destX + i, dy = destY + j;
                     if (sx < 0 || sy < 0 || sx >= sw || sy >= sh || dx < 0 || dy < 0 || dx >= w || dy >= h) continue;
-                    px[dy * w + dx] = Store(rt ? rt.Pixel(sx, sy) : Color.black);
+                    Color c = fromRt ? rt.Pixel(sx, sy) : Color.black;
+                    // Runs of one colour are stored once.
+                    if (!c.Equals(last)) { last = c; stored = Store(c); }
+                    px[dy * w + dx] = stored;
                 }
         }
     }
@@ -134,7 +139,7 @@ namespace UnityEngine
         public bool IsCreated() => px != null;
         public void Release() => px = null;
         internal Color Pixel(int x, int y) => px == null ? Color.clear : px[y * w + x];
-        internal void Fill(Color c) { Create(); for (int i = 0; i < px.Length; i++) px[i] = c; }
+        internal void Fill(Color c) { Create(); Array.Fill(px, c); }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp) { temp.Release(); Destroy(temp); } }
@@ -186,7 +191,7 @@ namespace UnityEngine
         public static Texture2D CaptureScreenshotAsTexture()
         {
             var t = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
-            for (int i = 0; i < t.px.Length; i++) t.px[i] = Color.black;
+            Array.Fill(t.px, Color.black);
             return t;
         }
         public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
@@ -194,7 +199,7 @@ namespace UnityEngine
         {
             int s = Math.Max(1, superSize);
             var black = new Color[Screen.width * s * Screen.height * s];
-            for (int i = 0; i < black.Length; i++) black[i] = Color.black;
+            Array.Fill(black, Color.black);
             File.WriteAllBytes(filename, StandIn.ImageCodec.EncodePng(Screen.width * s, Screen.height * s, black, false));
         }
     }

@@ -57,17 +57,19 @@ namespace Unity.Profiling
         public static ProfilerCategory Any => new ProfilerCategory { Name = "Any" };
     }
 
-    // No profiler runs in the stand-in host: a recorder starts valid and never receives a sample.
+    // The stand-in host has one counter, "Main Thread": each frame the loop steps gives a sample, its wall
+    // time in nanoseconds. Nothing renders or presents, so every other counter never receives a sample.
     public partial struct ProfilerRecorder : IDisposable
     {
         bool valid;
+        int from;
         public string StatName { get; private set; }
         public int Capacity { get; private set; }
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1)
-            => new ProfilerRecorder { valid = true, StatName = statName, Capacity = capacity };
+            => new ProfilerRecorder { valid = true, StatName = statName, Capacity = capacity, from = StandIn.Loop.StepsDone };
         public bool Valid => valid;
-        public int Count => 0;
-        public long LastValue => 0;
+        public int Count => valid && StatName == "Main Thread" ? Math.Min(Capacity, StandIn.Loop.StepsDone - from) : 0;
+        public long LastValue => Count > 0 ? StandIn.Loop.LastStepNanoseconds : 0;
         public void Dispose() => valid = false;
     }
 }
