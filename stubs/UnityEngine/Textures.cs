@@ -168,21 +168,18 @@ namespace UnityEngine
 
     public static partial class ImageConversion
     {
-        public static byte[] EncodeToPNG(this Texture2D tex) => StandIn.ImageCodec.EncodePng(tex.width, tex.height, tex.px, HasAlpha(tex.format));
+        public static byte[] EncodeToPNG(this Texture2D tex) => StandIn.ImageCodec.BlankPng(tex.width, tex.height);
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => StandIn.ImageCodec.EncodeJpeg(tex.width, tex.height, tex.px, quality);
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => StandIn.ImageCodec.BlankJpeg(tex.width, tex.height);
 
-        // Decodes a PNG into the texture (which takes the image's size); false when the data is not a PNG this codec reads.
+        // The texture takes the PNG's size, blank; false when the data is not a PNG.
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (!StandIn.ImageCodec.DecodePng(data, out int w, out int h, out Color32[] pixels, out bool alpha)) return false;
-            tex.Reinitialize(w, h, alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24);
-            for (int i = 0; i < pixels.Length; i++) tex.px[i] = tex.Store(pixels[i]);
+            if (!StandIn.ImageCodec.ReadPngSize(data, out int w, out int h)) return false;
+            tex.Reinitialize(w, h, TextureFormat.RGBA32);
             return true;
         }
-
-        static bool HasAlpha(TextureFormat f) => !(f == TextureFormat.RGB24 || f == TextureFormat.RGB565 || f == TextureFormat.DXT1);
     }
 
     public static partial class ScreenCapture
@@ -198,9 +195,7 @@ namespace UnityEngine
         public static void CaptureScreenshot(string filename, int superSize)
         {
             int s = Math.Max(1, superSize);
-            var black = new Color[Screen.width * s * Screen.height * s];
-            Array.Fill(black, Color.black);
-            File.WriteAllBytes(filename, StandIn.ImageCodec.EncodePng(Screen.width * s, Screen.height * s, black, false));
+            File.WriteAllBytes(filename, StandIn.ImageCodec.BlankPng(Screen.width * s, Screen.height * s));
         }
     }
 }
