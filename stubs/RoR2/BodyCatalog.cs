@@ -39,12 +39,6 @@ namespace RoR2
 
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
 
-        public static string GetBodyName(BodyIndex bodyIndex)
-        {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab ? prefab.name : null;
-        }
-
         public static GenericSkill[] GetBodyPrefabSkillSlots(BodyIndex bodyIndex)
         {
             GameObject prefab = GetBodyPrefab(bodyIndex);
@@ -57,13 +51,6 @@ namespace RoR2
         public BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
         public void Copy(Loadout target) => bodyLoadoutManager.Copy(target.bodyLoadoutManager);
-
-        public Loadout Clone()
-        {
-            var copy = new Loadout();
-            Copy(copy);
-            return copy;
-        }
 
         // Per body: the chosen variant of each skill slot and the skin. A slot never chosen reads its family's default variant.
         public partial class BodyLoadoutManager
@@ -117,7 +104,6 @@ namespace RoR2
         public string cachedName, displayNameToken, descriptionToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
@@ -134,26 +120,11 @@ namespace RoR2
             for (int i = 0; i < survivorDefs.Length; i++) if (survivorDefs[i]) survivorDefs[i].survivorIndex = (SurvivorIndex)i;
         }
 
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex)
-            => survivorIndex >= 0 && (int)survivorIndex < survivorDefs.Length ? survivorDefs[(int)survivorIndex] : null;
-
         public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab)
         {
             if (!bodyPrefab) return null;
             foreach (SurvivorDef def in survivorDefs) if (def && def.bodyPrefab == bodyPrefab) return def;
             return null;
-        }
-
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
-        {
-            SurvivorDef def = FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(bodyIndex));
-            return def ? def.survivorIndex : SurvivorIndex.None;
-        }
-
-        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex survivorIndex)
-        {
-            SurvivorDef def = GetSurvivorDef(survivorIndex);
-            return def ? BodyCatalog.FindBodyIndex(def.bodyPrefab) : BodyIndex.None;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace RoR2
     {
         public Color buffColor = Color.white;
         public Sprite iconSprite;
-        public bool canStack, isDebuff, isCooldown, isHidden, isElite;
+        public bool canStack, isDebuff, isHidden, isElite;
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
     }
 
@@ -75,23 +75,12 @@ namespace RoR2
         }
 
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < defs.Length ? defs[(int)buffIndex] : null;
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            for (int i = 0; i < defs.Length; i++) if (defs[i] && defs[i].name == buffName) return (BuffIndex)i;
-            return BuffIndex.None;
-        }
     }
 
     public static partial class ItemCatalog
     {
         public static ItemDef[] itemDefs => RoR2Content.Items.All;
         public static int itemCount => itemDefs.Length;
-        public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemCount ? itemDefs[(int)itemIndex] : null;
-        public static ItemIndex FindItemIndex(string itemName)
-        {
-            foreach (var def in itemDefs) if (def.name == itemName) return def.itemIndex;
-            return ItemIndex.None;
-        }
     }
 
     // Item stacks, kept on the master; a change marks the master's body stats dirty.
@@ -120,7 +109,6 @@ namespace RoR2
             Changed();
         }
 
-        public void RemoveItem(ItemDef itemDef, int count = 1) { if (itemDef) RemoveItem(itemDef.itemIndex, count); }
         public void RemoveItem(ItemIndex itemIndex, int count = 1)
         {
             if (GetItemCount(itemIndex) <= 0 || count <= 0) return;

@@ -185,7 +185,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffIndex buffType) => buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
@@ -202,22 +201,6 @@ namespace RoR2
         {
             int count = GetBuffCount(buffType);
             if (count > 0) SetBuffCount(buffType, count - 1);
-        }
-
-        public void AddTimedBuff(BuffDef buffDef, float duration) { if (buffDef) AddTimedBuff(buffDef.buffIndex, duration); }
-        public void AddTimedBuff(BuffIndex buffType, float duration)
-        {
-            var def = BuffCatalog.GetBuffDef(buffType);
-            if (!def) return;
-            if (!def.canStack)
-                for (int i = 0; i < timedBuffs.Count; i++)
-                    if (timedBuffs[i].buffIndex == buffType)
-                    {
-                        var t = timedBuffs[i]; t.timer = Mathf.Max(t.timer, duration); timedBuffs[i] = t;
-                        return;
-                    }
-            timedBuffs.Add(new TimedBuff { buffIndex = buffType, timer = duration });
-            AddBuff(buffType);
         }
 
         public void SetBuffCount(BuffIndex buffType, int newCount)

@@ -30,7 +30,6 @@ namespace RoR2
         }
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject;
 
         // Instantiates bodyPrefab with its feet at footPosition and links it to this master.
         public CharacterBody SpawnBody(Vector3 footPosition, Quaternion rotation)
@@ -81,7 +80,6 @@ namespace RoR2
     public partial class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool dontDetatchFromParent = true, autoUpdateModelTransform = true, noCorpse;
     }
 
     public partial class ItemDisplayRuleSet : ScriptableObject { }
@@ -94,7 +92,7 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
 
         public CharacterBody body;

@@ -11,7 +11,6 @@ namespace KinematicCharacterController
         public readonly RoR2.CharacterMotor owner;
         public float mustUngroundTimer;
         public KinematicCharacterMotor(RoR2.CharacterMotor owner) { this.owner = owner; }
-        public Vector3 TransientPosition => owner.transform.position;
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) { owner.transform.position = position; }
         public void ForceUnground(float time = 0.1f) { owner.isGrounded = false; mustUngroundTimer = time; }
     }
@@ -200,17 +199,15 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set => aim = value.normalized; }
         CharacterBody characterBody;
         public Vector3 aimOrigin => characterBody ? characterBody.aimOrigin : transform.position;
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
 
         protected void Awake() { characterBody = GetComponent<CharacterBody>(); }
     }

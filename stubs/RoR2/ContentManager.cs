@@ -10,8 +10,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
-        public T this[int index] => assets[index];
         public void Add(T[] newAssets) { assets.AddRange(newAssets); }
         public void Clear() { assets.Clear(); }
         public T[] ToArray() => assets.ToArray();

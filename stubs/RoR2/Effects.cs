@@ -7,10 +7,6 @@ namespace RoR2
 {
     public partial class EffectDef
     {
-        public GameObject prefab;
-        public string prefabName;
-        public EffectDef() { }
-        public EffectDef(GameObject prefab) { this.prefab = prefab; prefabName = prefab ? prefab.name : null; }
     }
 
     public static partial class EffectManager

@@ -59,8 +59,6 @@ namespace RoR2
             return true;
         }
 
-        public bool IsInMainState() => state != null && mainStateType.stateType != null && state.GetType() == mainStateType.stateType;
-
         void FixedUpdate()
         {
             if (nextState != null) SetState(nextState);

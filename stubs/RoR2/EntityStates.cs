@@ -13,7 +13,6 @@ namespace EntityStates
     {
         public SerializableEntityStateType(Type stateType) { this.stateType = stateType; }
         public Type stateType { get; set; }
-        public string typeName => stateType != null ? stateType.AssemblyQualifiedName : "";
     }
 
     public static partial class EntityStateCatalog
@@ -36,10 +35,7 @@ namespace EntityStates
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
-        public Rigidbody rigidbody => GetComponent<Rigidbody>();
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

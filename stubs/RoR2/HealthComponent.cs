@@ -128,14 +128,12 @@ namespace RoR2
         public DamageSource damageSource;
         public DamageTypeCombo(DamageType damageType, DamageTypeExtended damageTypeExtended, DamageSource damageSource)
         { this.damageType = damageType; this.damageTypeExtended = damageTypeExtended; this.damageSource = damageSource; }
-        public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public bool Has(DamageType flag) => (damageType & flag) == flag;
         public override string ToString() => damageType + "|" + damageTypeExtended + "|" + damageSource;
     }
 
     public partial struct ProcChainMask
     {
-        public ulong mask;
     }
 
     public partial class DamageInfo
@@ -146,7 +144,6 @@ namespace RoR2
         public Vector3 position, force;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public bool rejected;
     }

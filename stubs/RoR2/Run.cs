@@ -114,8 +114,6 @@ namespace RoR2
         void Awake() { instance = this; }
         void OnDestroy() { if (instance == this) instance = null; }
 
-        public void StartLaunch() { StartRun(); }
-
         public void StartRun()
         {
             if (!NetworkServer.active || Run.instance) return;

@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
-
     public partial class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary, secondary, utility, special;
@@ -16,39 +14,11 @@ namespace RoR2
         public partial struct PassiveSkill
         {
             public bool enabled;
-            public string skillNameToken, skillDescriptionToken, keywordToken;
+            public string skillNameToken, skillDescriptionToken;
             public Sprite icon;
         }
 
         public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill s in allSkills) if (s.skillName == skillName) return s;
-            return null;
-        }
-
-        public GenericSkill GetSkill(SkillSlot slot)
-        {
-            switch (slot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
-        }
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            if (skill == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
 
         public void ResetSkills()
         {
@@ -110,7 +80,6 @@ namespace RoR2
             }
         }
         public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
-        public bool mustKeyPress { get { SkillDef d = skillDef; return d && d.mustKeyPress; } }
 
         // A copy made by Instantiate starts over: no overrides, its def assigned afresh with full stock.
         void Awake()
@@ -278,7 +247,6 @@ namespace RoR2.Skills
     {
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public int catalogIndex = -1;
 
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
 

@@ -30,7 +30,6 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup;
         public TeamIndex teamIndex = TeamIndex.None;
         public bool isBullseye;
-        public Collider collider => GetComponent<Collider>();
 
         protected void Awake()
         {
@@ -59,12 +58,8 @@ namespace RoR2
         public int intVal;
         public LayerIndex(int intVal) { this.intVal = intVal; }
         public int mask => intVal >= 0 ? 1 << intVal : 0;
-        public static LayerIndex defaultLayer => new LayerIndex(0);
         public static LayerIndex world => new LayerIndex(11);
-        public static LayerIndex ragdoll => new LayerIndex(12);
         public static LayerIndex debris => new LayerIndex(13);
-        public static LayerIndex fakeActor => new LayerIndex(15);
-        public static LayerIndex collideWithCharacterHullOnly => new LayerIndex(19);
         public static LayerIndex entityPrecise => new LayerIndex(22);
     }
 }

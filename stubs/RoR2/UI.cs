@@ -211,14 +211,6 @@ namespace RoR2.UI
                 return row;
             }
 
-            public int CurrentChoice()
-            {
-                UserProfile profile = owner.currentDisplayData.userProfile;
-                if (profile == null) return 0;
-                var manager = profile.loadout.bodyLoadoutManager;
-                return (int)(skillSlotIndex < 0 ? manager.GetSkinIndex(bodyIndex) : manager.GetSkillVariant(bodyIndex, skillSlotIndex));
-            }
-
             public void Choose(int choiceIndex)
             {
                 UserProfile profile = owner.currentDisplayData.userProfile;

@@ -19,11 +19,9 @@ namespace UnityEngine
         public bool legacy { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public Bounds localBounds { get; set; }
 
         // Time of the last key of any curve.
         public float length => curves.Values.Select(c => c.length > 0 ? c[c.length - 1].time : 0f).DefaultIfEmpty(0f).Max();
-        public bool empty => curves.Count == 0;
 
         static readonly string[] Channels = { "localPosition.x", "localPosition.y", "localPosition.z", "localRotation.x", "localRotation.y", "localRotation.z", "localRotation.w", "localScale.x", "localScale.y", "localScale.z" };
         static int Channel(string prop)
@@ -42,7 +40,6 @@ namespace UnityEngine
             if (!tracks.TryGetValue(relativePath, out AnimationCurve[] t)) tracks[relativePath] = t = new AnimationCurve[10];
             t[ch] = curve;
         }
-        public void ClearCurves() { curves.Clear(); tracks.Clear(); }
 
         // Flips the sign of rotation keys that sit on the far side of the previous key, so interpolation takes the short way.
         public void EnsureQuaternionContinuity()
@@ -100,12 +97,8 @@ namespace UnityEngine
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
         public AnimationCullingType cullingType { get; set; }
-        public bool animatePhysics { get; set; }
 
         public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
-        public bool isPlaying => states.Any(s => s.enabled);
-        public bool IsPlaying(string name) => this[name]?.enabled == true;
-        public int GetClipCount() => states.Count;
         public IEnumerator GetEnumerator() => states.ToArray().GetEnumerator();
 
         // Each copy gets states of its own (a shallow copy would share them with the original).
@@ -126,15 +119,7 @@ namespace UnityEngine
             s.clip = clip;
             s.wrapMode = clip.wrapMode != WrapMode.Default ? clip.wrapMode : wrapMode;
         }
-        public void RemoveClip(string clipName)
-        {
-            AnimationState s = this[clipName];
-            if (s == null) return;
-            states.Remove(s);
-            s.tracked = false;
-        }
 
-        public bool Play() => clip ? Play(clip.name) : false;
         public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
         public bool Play(string animation, PlayMode mode)
         {
@@ -147,7 +132,6 @@ namespace UnityEngine
         }
 
         // Fades the state in to weight 1 and the others on its layer out to 0 over fadeLength seconds.
-        public void CrossFade(string animation) => CrossFade(animation, 0.3f);
         public void CrossFade(string animation, float fadeLength)
         {
             AnimationState s = this[animation];
@@ -163,7 +147,6 @@ namespace UnityEngine
         }
 
         public void Stop() { foreach (AnimationState s in states) StopState(s); }
-        public void Stop(string name) { AnimationState s = this[name]; if (s != null) StopState(s); }
         static void StopState(AnimationState s) { s.enabled = false; s.time = 0f; s.fadeTarget = -1f; }
 
         void Update()
@@ -267,6 +250,5 @@ namespace UnityEngine
             Debug.LogWarning("AssetBundle " + this.name + ": asset " + name + " could not be loaded (bundle contents are not read by the stand-in)");
             return null;
         }
-        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 }

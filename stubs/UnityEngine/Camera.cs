@@ -8,8 +8,6 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.192157f, 0.301961f, 0.47451f, 0f);
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderTexture targetTexture { get; set; }
@@ -20,8 +18,6 @@ namespace UnityEngine
         public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
         public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
-        // Enabled cameras on active objects, highest depth last like Unity's draw order.
-        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
 
         // Nothing is drawn: the target (if any) is cleared to the background colour.
@@ -44,19 +40,6 @@ namespace UnityEngine
             float z = local.z;
             if (Math.Abs(z) < 1e-6f) z = 1e-6f;
             return new Vector3(0.5f + local.x / (z * t * aspect) * 0.5f, 0.5f + local.y / (z * t) * 0.5f, local.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((position.x * 2f - 1f) * t * aspect * position.z, (position.y * 2f - 1f) * t * position.z, position.z);
-            return transform.position + transform.rotation * local;
-        }
-        // A ray from the camera through the screen point, starting on the near plane.
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            Vector3 near = ScreenToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            return new Ray(near, near - transform.position);
         }
     }
 }

@@ -73,7 +73,6 @@ namespace UnityEngine
             get => m_Set ? m_Mesh : GetComponent<MeshFilter>()?.sharedMesh;
             set { m_Mesh = value; m_Set = true; }
         }
-        public bool convex { get; set; }
         internal override bool GetShape(out Shape s)
         {
             Mesh m = sharedMesh;

@@ -33,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformRef;
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transformRef.parentRef == null || transformRef.parentRef.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
@@ -70,9 +69,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -92,7 +89,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -102,26 +98,6 @@ namespace UnityEngine
                 foreach (Component c in t.gameObject.components) if (!c.destroyed && c is T x) list.Add(x);
             }
             return list.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in StandIn.Loop.AllObjects)
-            {
-                if (go.destroyed || !go.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    string path = name.TrimStart('/');
-                    int slash = path.IndexOf('/');
-                    if (go.transformRef.parentRef == null && go.objectName == path.Substring(0, slash))
-                    {
-                        Transform t = go.transformRef.Find(path.Substring(slash + 1));
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                }
-                else if (go.objectName == name) return go;
-            }
-            return null;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -148,22 +124,14 @@ namespace UnityEngine
 
         public GameObject gameObject => go;
         public Transform transform => go?.transformRef;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -194,7 +162,6 @@ namespace UnityEngine
             StandIn.Loop.StartRoutine(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines) c.done = true;

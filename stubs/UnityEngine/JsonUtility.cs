@@ -23,20 +23,6 @@ namespace UnityEngine
                 return target;
             }
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using (JsonDocument doc = JsonDocument.Parse(json))
-                Fill(objectToOverwrite, objectToOverwrite.GetType(), doc.RootElement);
-        }
-
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            var sb = new StringBuilder();
-            WriteObject(sb, obj, obj.GetType(), prettyPrint, 0);
-            return sb.ToString();
-        }
 
         static IEnumerable<FieldInfo> Fields(Type type)
         {
@@ -89,53 +75,6 @@ namespace UnityEngine
             object o = current ?? Activator.CreateInstance(t, true);
             Fill(o, t, v);
             return o;
-        }
-
-        static void WriteObject(StringBuilder sb, object obj, Type type, bool pretty, int depth)
-        {
-            sb.Append('{');
-            bool first = true;
-            foreach (FieldInfo f in Fields(type))
-            {
-                if (!first) sb.Append(',');
-                first = false;
-                if (pretty) sb.Append('\n').Append(' ', 4 * (depth + 1));
-                sb.Append('"').Append(f.Name).Append(pretty ? "\": " : "\":");
-                WriteValue(sb, f.GetValue(obj), f.FieldType, pretty, depth + 1);
-            }
-            if (pretty && !first) sb.Append('\n').Append(' ', 4 * depth);
-            sb.Append('}');
-        }
-
-        static void WriteValue(StringBuilder sb, object v, Type t, bool pretty, int depth)
-        {
-            if (t == typeof(string)) { sb.Append(JsonSerializer.Serialize((string)v ?? "")); return; }
-            if (t == typeof(bool)) { sb.Append((bool)v ? "true" : "false"); return; }
-            if (t.IsEnum) { sb.Append(Convert.ToInt64(v, CultureInfo.InvariantCulture)); return; }
-            if (t == typeof(float)) { sb.Append(((float)v).ToString("R", CultureInfo.InvariantCulture)); return; }
-            if (t == typeof(double)) { sb.Append(((double)v).ToString("R", CultureInfo.InvariantCulture)); return; }
-            if (t.IsPrimitive || t == typeof(decimal)) { sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture)); return; }
-            if (typeof(Object).IsAssignableFrom(t))
-            {
-                sb.Append("{\"instanceID\":").Append(v is Object o && o ? o.GetInstanceID() : 0).Append('}');
-                return;
-            }
-            Type et = t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
-            if (et != null)
-            {
-                sb.Append('[');
-                int i = 0;
-                if (v != null)
-                    foreach (object x in (IEnumerable)v)
-                    {
-                        if (i++ > 0) sb.Append(',');
-                        WriteValue(sb, x, et, pretty, depth);
-                    }
-                sb.Append(']');
-                return;
-            }
-            if (depth > 10) { sb.Append("{}"); return; }
-            WriteObject(sb, v ?? Activator.CreateInstance(t, true), t, pretty, depth);
         }
     }
 }

@@ -327,22 +327,5 @@ namespace StandIn
                 return holder;
             }
         }
-
-        // A new prefab object under the holder, with the given components added (no lifecycle runs).
-        public static GameObject Create(string name, params Type[] components)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(Holder.transform, false);
-            foreach (Type t in components) go.AddComponent(t);
-            return go;
-        }
-
-        // A copy of original kept as a prefab under the holder (no lifecycle runs).
-        public static GameObject Clone(GameObject original, string name)
-        {
-            var go = (GameObject)Cloner.Clone(original, Holder.transform, false, false, default, default);
-            go.name = name;
-            return go;
-        }
     }
 }

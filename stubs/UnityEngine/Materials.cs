@@ -19,7 +19,6 @@ namespace UnityEngine
             ["UI/Default"] = (3000, new[] { "_MainTex", "_Color" }),
         };
         static readonly Dictionary<string, Shader> loaded = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 
         internal string[] properties = new string[0];
         public int renderQueue { get; internal set; } = 2000;
@@ -30,12 +29,6 @@ namespace UnityEngine
             if (!loaded.TryGetValue(name, out Shader s) || !s)
                 loaded[name] = s = new Shader { name = name, renderQueue = def.queue, properties = def.props };
             return s;
-        }
-
-        public static int PropertyToID(string name)
-        {
-            if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-            return id;
         }
     }
 
@@ -70,15 +63,11 @@ namespace UnityEngine
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public bool HasProperty(string name) => shader && shader.properties.Contains(name);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new HashSet<string>(value ?? new string[0]); }
 
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetInt(string name, int value) => values[name] = (float)value;
@@ -86,30 +75,17 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); values[name + "_ST"] = new Vector4(value.x, value.y, st.z, st.w); }
-        public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); values[name + "_ST"] = new Vector4(st.x, st.y, value.x, value.y); }
 
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => values.TryGetValue(name, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
         public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
-        public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
-        public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
         Vector4 ST(string name) => values.TryGetValue(name + "_ST", out object v) && v is Vector4 st ? st : new Vector4(1, 1, 0, 0);
     }
 
     public partial class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
-        public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetVector(string name, Vector4 value) => values[name] = value;
-        public void SetTexture(string name, Texture value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public Color GetColor(string name) => values.TryGetValue(name, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
         internal bool dynamic;
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public int vertexCount => verts.Length;
         public Bounds bounds { get => box; set => box = value; }
         public void MarkDynamic() => dynamic = true;
 
@@ -33,18 +32,11 @@ namespace UnityEngine
         public Vector3[] vertices { get => Copy(verts); set => verts = Copy(value); }
         public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
         public Vector2[] uv { get => Copy(uvs[0]); set => uvs = With(uvs, 0, Copy(value)); }
-        public Vector2[] uv2 { get => Copy(uvs[1]); set => uvs = With(uvs, 1, Copy(value)); }
         public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
         public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
 
         static Vector2[][] With(Vector2[][] channels, int i, Vector2[] v) { var c = (Vector2[][])channels.Clone(); c[i] = v; return c; }
-
-        public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
-        public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
-        public void SetUVs(int channel, List<Vector2> inUVs) => uvs = With(uvs, channel, inUVs.ToArray());
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(verts); }
 
         // Setting triangles makes a single submesh and recomputes the bounds, as Unity does.
         public int[] triangles
@@ -62,9 +54,7 @@ namespace UnityEngine
                 subs = s;
             }
         }
-        public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh, true);
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
             if (submesh < 0 || submesh >= subs.Length) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
@@ -74,7 +64,6 @@ namespace UnityEngine
             subs = s;
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
 
         // Unity logs bad index data and leaves the mesh unchanged.
         bool Valid(int[] t)

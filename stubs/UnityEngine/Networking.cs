@@ -9,22 +9,17 @@ namespace UnityEngine.Networking
         readonly uint value;
         public NetworkInstanceId(uint value) { this.value = value; }
         public uint Value => value;
-        public static NetworkInstanceId Invalid = new NetworkInstanceId(uint.MaxValue);
         public static NetworkInstanceId Zero = new NetworkInstanceId(0);
         public bool IsEmpty() => value == 0;
         public bool Equals(NetworkInstanceId other) => value == other.value;
         public override bool Equals(object obj) => obj is NetworkInstanceId o && o.value == value;
         public override int GetHashCode() => (int)value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.value == b.value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
         public override string ToString() => value.ToString();
     }
 
     public partial class NetworkIdentity : MonoBehaviour
     {
         public NetworkInstanceId netId { get; internal set; }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
         public bool hasAuthority => NetworkServer.active;
         public bool isLocalPlayer { get; set; }
         // A copy made by Instantiate carries the source's id; only the spawned original keeps it.
@@ -41,14 +36,10 @@ namespace UnityEngine.Networking
     public partial class NetworkBehaviour : MonoBehaviour
     {
         NetworkIdentity Identity => GetComponent<NetworkIdentity>();
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => NetworkServer.active;
         public bool isLocalPlayer { get { var id = Identity; return id != null && id.isLocalPlayer; } }
         public NetworkInstanceId netId { get { var id = Identity; return id != null ? id.netId : NetworkInstanceId.Zero; } }
         public uint syncVarDirtyBits { get; private set; }
         public void SetDirtyBit(uint dirtyBit) { syncVarDirtyBits |= dirtyBit; }
-        public void ClearAllDirtyBits() { syncVarDirtyBits = 0; }
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
     }
@@ -82,7 +73,6 @@ namespace UnityEngine.Networking
 
     public partial class ClientScene
     {
-        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId)
         {
             return NetworkServer.objects.TryGetValue(netId, out var id) && id != null ? id.gameObject : null;
@@ -96,7 +86,7 @@ namespace UnityEngine.Networking
         public NetworkManager() { if (instance == null) instance = this; }
     }
 
-    [AttributeUsage(AttributeTargets.Method)] public partial class ClientRpcAttribute : Attribute { public int channel; }
+    [AttributeUsage(AttributeTargets.Method)] public partial class ClientRpcAttribute : Attribute { }
 }
 
 namespace UnityEngine.Networking.NetworkSystem

@@ -82,9 +82,6 @@ namespace UnityEngine
             => (T)StandIn.Cloner.Clone(original, null, true, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)StandIn.Cloner.Clone(original, parent, true, true, position, rotation);
-        public static Object Instantiate(Object original) => Instantiate<Object>(original);
-        public static Object Instantiate(Object original, Transform parent) => Instantiate<Object>(original, parent);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate<Object>(original, position, rotation);
     }
 
     public partial class ScriptableObject : Object

@@ -18,10 +18,7 @@ namespace UnityEngine
             public float constantMin, constantMax, curveMultiplier;
             public AnimationCurve curveMin, curveMax;
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
             // lerp picks between min and max (0..1) for the two-value modes
@@ -51,23 +48,11 @@ namespace UnityEngine
         {
             public ParticleSystemGradientMode mode;
             public Color colorMin, colorMax;
-            public Gradient gradientMin, gradientMax;
+            public Gradient gradientMax;
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public Color Evaluate(float time, float lerp = 1f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.Color: return colorMax;
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(colorMin, colorMax, lerp);
-                    case ParticleSystemGradientMode.Gradient: return gradientMax?.Evaluate(time) ?? Color.white;
-                    default: return Color.Lerp(gradientMin?.Evaluate(time) ?? Color.white, gradientMax?.Evaluate(time) ?? Color.white, lerp);
-                }
-            }
         }
 
         // The settings the modules read and write.
@@ -75,7 +60,7 @@ namespace UnityEngine
         internal bool loop = true, playOnAwake = true;
         internal int maxParticles = 1000;
         internal ParticleSystemSimulationSpace simulationSpace;
-        internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, rateOverTime = 10f, sizeCurve = 1f, velocityX = 0f, velocityY = 0f, velocityZ = 0f;
+        internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, rateOverTime = 10f, sizeCurve = 1f, velocityX = 0f, velocityY = 0f;
         internal MinMaxGradient startColor = Color.white, colorGradient = Color.white;
         internal bool emissionEnabled = true, shapeEnabled = true, sizeEnabled, colorEnabled, velocityEnabled;
         internal ParticleSystemSimulationSpace velocitySpace;
@@ -89,22 +74,17 @@ namespace UnityEngine
                 set { if (ps.playing) Debug.LogError("Setting the duration while system is still playing is not supported."); else ps.duration = Math.Max(0.05f, value); }
             }
             public bool loop { get => ps.loop; set => ps.loop = value; }
-            public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = Math.Max(0, value); }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpace; set => ps.simulationSpace = value; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
             public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
             public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
             public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
             public float startSizeMultiplier { get => ps.startSize.Multiplier; set => ps.startSize = ps.startSize.WithMultiplier(value); }
-            public float startLifetimeMultiplier { get => ps.startLifetime.Multiplier; set => ps.startLifetime = ps.startLifetime.WithMultiplier(value); }
-            public float startSpeedMultiplier { get => ps.startSpeed.Multiplier; set => ps.startSpeed = ps.startSpeed.WithMultiplier(value); }
         }
         public partial struct EmissionModule
         {
             internal ParticleSystem ps;
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => ps.rateOverTime.Multiplier; set => ps.rateOverTime = ps.rateOverTime.WithMultiplier(value); }
         }
@@ -132,7 +112,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace space { get => ps.velocitySpace; set => ps.velocitySpace = value; }
             public MinMaxCurve x { get => ps.velocityX; set => ps.velocityX = value; }
             public MinMaxCurve y { get => ps.velocityY; set => ps.velocityY = value; }
-            public MinMaxCurve z { get => ps.velocityZ; set => ps.velocityZ = value; }
         }
 
         public MainModule main => new MainModule { ps = this };
@@ -146,10 +125,6 @@ namespace UnityEngine
         internal bool playing, emitting, awakePlayed;
         float clock, emitCarry;
         List<(float age, float life)> particles = new List<(float, float)>();
-
-        public bool isPlaying => playing;
-        public bool isEmitting => emitting;
-        public int particleCount => particles.Count;
 
         void Awake()
         {
@@ -172,8 +147,6 @@ namespace UnityEngine
                 p.awakePlayed = true;
             }
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem p in Family(withChildren))
@@ -183,8 +156,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.particles = new List<(float, float)>();
             }
         }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (ParticleSystem p in Family(withChildren)) p.particles = new List<(float, float)>(); }
         public void Emit(int count)
         {
             for (int i = 0; i < count && particles.Count < maxParticles; i++) particles.Add((0f, startLifetime.Evaluate(clock / duration, (float)Random.value)));

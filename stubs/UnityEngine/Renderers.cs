@@ -33,8 +33,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -61,33 +59,10 @@ namespace UnityEngine
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties == null ? null : new Dictionary<string, object>(properties.values);
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.values.Clear();
-            if (block != null) foreach (var kv in block) dest.values[kv.Key] = kv.Value;
-        }
-        public bool HasPropertyBlock() => block != null && block.Count > 0;
-
-        // World-space box of the local bounds (mesh or line points) under the object's transform.
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds local = LocalBounds(out bool world);
-                return world ? local : StandIn.RenderMath.TransformBounds(transform.localToWorldMatrix, local);
-            }
-        }
-        internal virtual Bounds LocalBounds(out bool world) { world = false; return new Bounds(Vector3.zero, Vector3.zero); }
     }
 
     public partial class MeshRenderer : Renderer
     {
-        internal override Bounds LocalBounds(out bool world)
-        {
-            world = false;
-            Mesh m = GetComponent<MeshFilter>()?.sharedMesh;
-            return m ? m.bounds : new Bounds(Vector3.zero, Vector3.zero);
-        }
     }
 
     public partial class SkinnedMeshRenderer : Renderer
@@ -98,48 +73,6 @@ namespace UnityEngine
         public Transform[] bones { get => (Transform[])boneArray.Clone(); set => boneArray = (Transform[])(value ?? new Transform[0]).Clone(); }
         public Bounds localBounds { get; set; }
         public bool updateWhenOffscreen { get; set; }
-
-        internal override Bounds LocalBounds(out bool world)
-        {
-            world = false;
-            return localBounds.size != Vector3.zero || !sharedMesh ? localBounds : sharedMesh.bounds;
-        }
-
-        // The mesh as the bones pose it now (linear blend skinning), in this renderer's local space.
-        public void BakeMesh(Mesh mesh)
-        {
-            Mesh src = sharedMesh;
-            if (!src) return;
-            Vector3[] v = src.vertices, n = src.normals;
-            BoneWeight[] w = src.boneWeights;
-            Matrix4x4[] bind = src.bindposes;
-            if (w.Length == v.Length && bind.Length > 0 && boneArray.Length >= bind.Length)
-            {
-                Matrix4x4 toLocal = transform.worldToLocalMatrix;
-                var skin = new Matrix4x4[bind.Length];
-                for (int i = 0; i < bind.Length; i++) skin[i] = boneArray[i] ? toLocal * boneArray[i].localToWorldMatrix * bind[i] : Matrix4x4.identity;
-                for (int i = 0; i < v.Length; i++)
-                {
-                    BoneWeight bw = w[i];
-                    Vector3 p = Vector3.zero, q = Vector3.zero;
-                    void Add(int b, float weight)
-                    {
-                        if (weight == 0 || b < 0 || b >= skin.Length) return;
-                        p += skin[b].MultiplyPoint3x4(v[i]) * weight;
-                        if (i < n.Length) q += skin[b].MultiplyVector(n[i]) * weight;
-                    }
-                    Add(bw.boneIndex0, bw.weight0); Add(bw.boneIndex1, bw.weight1); Add(bw.boneIndex2, bw.weight2); Add(bw.boneIndex3, bw.weight3);
-                    v[i] = p;
-                    if (i < n.Length) n[i] = q.normalized;
-                }
-            }
-            mesh.vertices = v;
-            mesh.normals = n;
-            mesh.uv = src.uv;
-            mesh.colors = src.colors;
-            mesh.subMeshCount = src.subMeshCount;
-            for (int s = 0; s < src.subMeshCount; s++) mesh.SetTriangles(src.GetTriangles(s), s);
-        }
     }
 
     public partial class MeshFilter : Component
@@ -214,22 +147,12 @@ namespace UnityEngine
             g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) });
             colorGradient = g;
         }
-
-        internal override Bounds LocalBounds(out bool world)
-        {
-            world = useWorldSpace;
-            if (points.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
-            var b = new Bounds(points[0], Vector3.zero);
-            foreach (Vector3 p in points) b.Encapsulate(p);
-            return b;
-        }
     }
 
     public partial class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
     }
 
     public partial class Graphics
@@ -245,23 +168,10 @@ namespace UnityEngine
             if (drawnFrame != Time.frameCount) { Drawn.Clear(); drawnFrame = Time.frameCount; }
             Drawn.Add((mesh, matrix, material, layer, camera));
         }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) => DrawMesh(mesh, matrix, material, layer, null);
     }
 }
 
 namespace StandIn
 {
     using UnityEngine;
-
-    public static class RenderMath
-    {
-        // Axis-aligned box around a box transformed by m.
-        public static Bounds TransformBounds(Matrix4x4 m, Bounds b)
-        {
-            Vector3 c = m.MultiplyPoint3x4(b.center), e = b.extents;
-            Vector3 x = m.MultiplyVector(new Vector3(e.x, 0, 0)), y = m.MultiplyVector(new Vector3(0, e.y, 0)), z = m.MultiplyVector(new Vector3(0, 0, e.z));
-            var ext = new Vector3(Math.Abs(x.x) + Math.Abs(y.x) + Math.Abs(z.x), Math.Abs(x.y) + Math.Abs(y.y) + Math.Abs(z.y), Math.Abs(x.z) + Math.Abs(y.z) + Math.Abs(z.z));
-            return new Bounds(c, ext * 2f);
-        }
-    }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         // Forces wait for the next physics step, as in Unity.
         internal Vector3 pendingDv, pendingAccel;
@@ -45,8 +44,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: pendingDv += force; break;
             }
         }
-        public void MovePosition(Vector3 position) { movePos = position; hasMovePos = true; }
-        public void MoveRotation(Quaternion rot) { moveRot = rot; hasMoveRot = true; }
     }
 
     public partial struct SoftJointLimit

@@ -24,7 +24,6 @@ namespace UnityEngine
         internal Color[] px;
         bool mips;
         public TextureFormat format { get; private set; }
-        public int mipmapCount => mips ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) + 1 : 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -68,21 +67,7 @@ namespace UnityEngine
             }
         }
 
-        int Wrap(int v, int size)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) return ((v % size) + size) % size;
-            return Math.Clamp(v, 0, size - 1);
-        }
-        public Color GetPixel(int x, int y) => px[Wrap(y, h) * w + Wrap(x, w)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = Store(color); }
         public Color[] GetPixels() => (Color[])px.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = px[(y + j) * w + x + i];
-            return r;
-        }
         public void SetPixels(Color[] colors)
         {
             if (colors.Length < px.Length) throw new ArgumentException("SetPixels: array size " + colors.Length + " is smaller than the texture (" + w + "x" + h + ")");
@@ -97,8 +82,6 @@ namespace UnityEngine
         }
         // Uploading has nothing to do without a GPU: the pixel array is the texture.
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Copies from RenderTexture.active (or the screen, which nothing draws to and so stays black) into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
@@ -136,13 +119,8 @@ namespace UnityEngine
         }
 
         public bool Create() { if (px == null) px = new Color[w * h]; return true; }
-        public bool IsCreated() => px != null;
-        public void Release() => px = null;
         internal Color Pixel(int x, int y) => px == null ? Color.clear : px[y * w + x];
         internal void Fill(Color c) { Create(); Array.Fill(px, c); }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp) { temp.Release(); Destroy(temp); } }
     }
 
     public partial class Sprite : Object
@@ -169,7 +147,6 @@ namespace UnityEngine
     public static partial class ImageConversion
     {
         public static byte[] EncodeToPNG(this Texture2D tex) => StandIn.ImageCodec.BlankPng(tex.width, tex.height);
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => StandIn.ImageCodec.BlankJpeg(tex.width, tex.height);
 
         // The texture takes the PNG's size, blank; false when the data is not a PNG.

@@ -23,7 +23,6 @@ namespace UnityEngine
     public partial class Application
     {
         public static bool isFocused => true;
-        public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
         public static void Quit() => StandIn.Loop.QuitRequested = true;
     }
@@ -56,7 +55,6 @@ namespace UnityEngine.SceneManagement
     public partial struct Scene
     {
         public string name { get; internal set; }
-        public bool IsValid() => name != null;
     }
 
     public partial class SceneManager

@@ -11,9 +11,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent : UnityEventBase
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 }
@@ -39,7 +36,6 @@ namespace UnityEngine.UI
 {
     public partial class Selectable : MonoBehaviour
     {
-        public bool interactable { get; set; } = true;
     }
 
     public partial class Button : Selectable

@@ -9,7 +9,7 @@ public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_Pa
 
 public partial class AkGameObj : MonoBehaviour { }
 
-public partial class AkEvent : MonoBehaviour { public string eventName; }
+public partial class AkEvent : MonoBehaviour { }
 
 public static partial class AkSoundEngine
 {
@@ -46,12 +46,6 @@ public static partial class AkSoundEngine
         return Post(in_pszEventName, in_gameObjectID);
     }
 
-    public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID)
-    {
-        if (in_eventID == 0) return 0;
-        return Post(names.TryGetValue(in_eventID, out var name) ? name : in_eventID.ToString(), in_gameObjectID);
-    }
-
     static uint Post(string eventName, GameObject go)
     {
         uint id = ++lastPlayingId;
@@ -69,8 +63,6 @@ public static partial class AkSoundEngine
     {
         Stopped.Add(new StoppedEvent { time = Time.time, playingId = in_playingID, transitionDurationMs = in_uTransitionDuration });
     }
-
-    public static void StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0);
 
     public static AKRESULT StartOutputCapture(string in_CaptureFileName)
     {
