@@ -132,13 +132,11 @@ namespace Example
         static LoadoutPanelController Panel()
         {
             if (!LocalUserManager.isAnyUserSignedIn) LocalUserManager.AddMainUser(UserProfile.CreateProfile("Player"));
-            if (!NetworkServerActive()) StandIn.Game.Host();
+            if (!UnityEngine.Networking.NetworkServer.active) StandIn.Game.Host();
             LocalUserManager.GetFirstLocalUser().currentNetworkUser.SetBodyPreference(BodyCatalog.FindBodyIndex("GarvedexAsumaBody"));
             StandIn.Loop.Step();
             return Object.FindObjectOfType<LoadoutPanelController>();
         }
-
-        static bool NetworkServerActive() => UnityEngine.Networking.NetworkServer.active;
 
         static void Lobby()
         {

@@ -27,15 +27,7 @@ namespace StandIn
             }
 
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            var srcObjects = new List<GameObject>();
-            var stack = new Stack<Transform>();
-            stack.Push(srcRoot.transform);
-            while (stack.Count > 0)
-            {
-                Transform t = stack.Pop();
-                srcObjects.Add(t.gameObject);
-                for (int i = t.children.Count - 1; i >= 0; i--) if (!t.children[i].destroyed) stack.Push(t.children[i]);
-            }
+            List<GameObject> srcObjects = Loop.Subtree(srcRoot);
 
             var newComps = new List<Component>();
             foreach (GameObject src in srcObjects)
@@ -83,7 +75,7 @@ namespace StandIn
             {
                 rt.position = wp;
                 rt.rotation = wr;
-                if (!setPose) rt.localScl = parent == null ? ws : new Vector3(Div(ws.x, parent.lossyScale.x), Div(ws.y, parent.lossyScale.y), Div(ws.z, parent.lossyScale.z));
+                if (!setPose) rt.localScl = parent == null ? ws : Transform.Unscale(ws, parent.lossyScale);
             }
 
             foreach (GameObject src in srcObjects) Loop.Register((GameObject)map[src]);
@@ -92,8 +84,6 @@ namespace StandIn
             Loop.RefreshHierarchy(root);
             return (Object)map[original];
         }
-
-        static float Div(float a, float b) => b == 0 ? 0 : a / b;
 
         // Unity copies a script's serialized fields only. A HashSet, Dictionary, Queue... is never serialized, so
         // the copy holds what a new instance of the script gets from its own initializers, not the original's collection.

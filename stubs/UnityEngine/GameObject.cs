@@ -83,8 +83,12 @@ namespace UnityEngine
         static void Collect<T>(Transform t, bool includeInactive, List<T> list)
         {
             if (!includeInactive && !t.gameObject.activeInHierarchy) return;
-            foreach (Component c in t.gameObject.components) if (!c.destroyed && c is T x) list.Add(x);
+            AddLive(t.gameObject, list);
             foreach (Transform child in t.children.ToArray()) Collect(child, includeInactive, list);
+        }
+        static void AddLive<T>(GameObject g, List<T> list)
+        {
+            foreach (Component c in g.components) if (!c.destroyed && c is T x) list.Add(x);
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -95,7 +99,7 @@ namespace UnityEngine
             for (Transform t = transformRef; t != null; t = t.parentRef)
             {
                 if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                foreach (Component c in t.gameObject.components) if (!c.destroyed && c is T x) list.Add(x);
+                AddLive(t.gameObject, list);
             }
             return list.ToArray();
         }

@@ -152,7 +152,8 @@ namespace StandIn
                 foreach (Component c in g.components.ToArray()) Refresh(c);
         }
 
-        static List<GameObject> Subtree(GameObject go)
+        // go and its live descendants, depth first in sibling order.
+        internal static List<GameObject> Subtree(GameObject go)
         {
             var list = new List<GameObject>();
             var stack = new Stack<Transform>();
@@ -161,7 +162,7 @@ namespace StandIn
             {
                 Transform t = stack.Pop();
                 list.Add(t.gameObject);
-                for (int i = t.children.Count - 1; i >= 0; i--) stack.Push(t.children[i]);
+                for (int i = t.children.Count - 1; i >= 0; i--) if (!t.children[i].destroyed) stack.Push(t.children[i]);
             }
             return list;
         }

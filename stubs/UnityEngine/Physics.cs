@@ -44,8 +44,8 @@ namespace UnityEngine
             }
         }
 
-        // Enabled colliders on active objects, the ground included.
-        internal static List<Collider> SceneColliders()
+        // Enabled colliders on active objects, the ground included; given a list, the same pass also collects their live rigidbodies.
+        internal static List<Collider> SceneColliders(List<Rigidbody> rigidbodies = null)
         {
             Collider g = Ground;
             var list = new List<Collider>();
@@ -54,6 +54,7 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) continue;
                 foreach (Component c in go.components)
                     if (c is Collider col && !col.destroyed && col.enabled) list.Add(col);
+                    else if (rigidbodies != null && c is Rigidbody rb && !rb.destroyed) rigidbodies.Add(rb);
             }
             return list;
         }

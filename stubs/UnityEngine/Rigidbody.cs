@@ -143,23 +143,19 @@ namespace UnityEngine
             if (dt <= 0f) return;
             var bodies = new List<Body>();
             var byRb = new Dictionary<Rigidbody, Body>();
-            foreach (GameObject go in StandIn.Loop.AllObjects)
+            var rigidbodies = new List<Rigidbody>();
+            var colliders = Physics.SceneColliders(rigidbodies);
+            foreach (Rigidbody rb in rigidbodies)
             {
-                if (!go.activeInHierarchy) continue;
-                foreach (Component c in go.components)
-                {
-                    if (!(c is Rigidbody rb) || rb.destroyed) continue;
-                    if (rb.hasMovePos) { rb.transform.position = rb.movePos; rb.hasMovePos = false; }
-                    if (rb.hasMoveRot) { rb.transform.rotation = rb.moveRot; rb.hasMoveRot = false; }
-                    if (rb.isKinematic) { rb.pendingDv = rb.pendingAccel = Vector3.zero; continue; }
-                    int depth = 0;
-                    for (Transform t = rb.transform.parentRef; t != null; t = t.parentRef) depth++;
-                    var body = new Body { rb = rb, depth = depth };
-                    bodies.Add(body); byRb[rb] = body;
-                }
+                if (rb.hasMovePos) { rb.transform.position = rb.movePos; rb.hasMovePos = false; }
+                if (rb.hasMoveRot) { rb.transform.rotation = rb.moveRot; rb.hasMoveRot = false; }
+                if (rb.isKinematic) { rb.pendingDv = rb.pendingAccel = Vector3.zero; continue; }
+                int depth = 0;
+                for (Transform t = rb.transform.parentRef; t != null; t = t.parentRef) depth++;
+                var body = new Body { rb = rb, depth = depth };
+                bodies.Add(body); byRb[rb] = body;
             }
             if (bodies.Count == 0) return;
-            var colliders = Physics.SceneColliders();
 
             var statics = new List<Shape>();
             var staticCols = new List<Collider>();

@@ -47,7 +47,7 @@ namespace UnityEngine
             return Unscale(Quaternion.Inverse(localRot) * (q - localPos), localScl);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        static Vector3 Unscale(Vector3 v, Vector3 s)
+        internal static Vector3 Unscale(Vector3 v, Vector3 s)
             => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
         public Matrix4x4 localToWorldMatrix
