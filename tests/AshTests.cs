@@ -21,7 +21,7 @@ namespace Tests
         public void BurningAshIgnitesNearEnemiesThenDespawnsAndWaitsOutItsCooldown()
         {
             World.Play("enemy", "5", "enemy", "10", "enemy", "30");
-            foreach (var e in Host.Enemies) { e.baseMaxHealth = 1000f; e.RecalculateStats(); }
+            foreach (var e in Host.Enemies) World.Sturdy(e);
             CharacterBody[] near = Host.Enemies.Take(2).ToArray();
             CharacterBody far = Host.Enemies[2];
             var utility = Host.Player.skillLocator.utility;

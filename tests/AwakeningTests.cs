@@ -11,14 +11,6 @@ namespace Tests
 {
     public class AwakeningTests
     {
-        // A stand-in Lemurian that survives a wave: its max health raised to 1000 (the raise heals it).
-        static CharacterBody Sturdy(CharacterBody e)
-        {
-            e.baseMaxHealth = 1000f;
-            e.RecalculateStats();
-            return e;
-        }
-
         static Awakening Form => Host.Player.GetComponent<Awakening>();
 
         // Plays more commands in the same run; returns what they printed.
@@ -33,7 +25,7 @@ namespace Tests
         public void FlyingSwallowAwakensSlashesAWindWaveAndReverts()
         {
             World.Play("enemy", "15", "press", "special", "wait", "1");
-            CharacterBody player = Host.Player, enemy = Sturdy(Host.Enemies[0]);
+            CharacterBody player = Host.Player, enemy = World.Sturdy(Host.Enemies[0]);
             SkillLocator skills = player.skillLocator;
             string shown = More("press", "secondary", "wait", "1", "status");
             Assert.True(player.HasBuff(Plugin.AwakenedBuff));
@@ -151,7 +143,7 @@ namespace Tests
             World.Play("enemy", "8", "enemy", "14", "press", "special", "wait", "0.3");
             Host.Player.baseCrit = 0f;
             Host.Player.RecalculateStats();
-            CharacterBody near = Sturdy(Host.Enemies[0]), far = Sturdy(Host.Enemies[1]);
+            CharacterBody near = World.Sturdy(Host.Enemies[0]), far = World.Sturdy(Host.Enemies[1]);
             Host.Run("hold", "secondary", "1.3");
             Assert.Equal(5, Host.Player.skillLocator.secondary.stock);
             float hit = Host.Player.damage * Tuning.WaveDamage.Value;
@@ -165,7 +157,7 @@ namespace Tests
             Assert.Equal(0, Form.NextWaveVariant);
 
             World.Play("wall", "5", "enemy", "12", "press", "special", "wait", "1");
-            CharacterBody behind = Sturdy(Host.Enemies[0]);
+            CharacterBody behind = World.Sturdy(Host.Enemies[0]);
             Host.Run("press", "secondary", "wait", "0.5");
             Assert.Empty(Object.FindObjectsOfType<WindWave>());
             Host.Run("wait", "0.5");

@@ -14,9 +14,7 @@ namespace Tests
         public void HeldPrimaryChainsStagesThatCutTheNearEnemyOnly()
         {
             World.Play("enemy", "2", "enemy", "8");
-            CharacterBody near = Host.Enemies[0], far = Host.Enemies[1];
-            near.baseMaxHealth = 1000f;
-            near.RecalculateStats();
+            CharacterBody near = World.Sturdy(Host.Enemies[0]), far = Host.Enemies[1];
             var weapon = Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
             var stages = new List<int>();
             var health = new List<float>();

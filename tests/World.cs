@@ -27,6 +27,14 @@ namespace Tests
             Host.Start();
         }
 
+        // A stand-in Lemurian that survives several hits: its max health raised to 1000 (the raise heals it).
+        public static RoR2.CharacterBody Sturdy(RoR2.CharacterBody e)
+        {
+            e.baseMaxHealth = 1000f;
+            e.RecalculateStats();
+            return e;
+        }
+
         // A fresh run with the given commands; returns what they printed.
         public static string Play(params string[] commands)
         {

@@ -9,14 +9,6 @@ namespace Tests
 {
     public class WoundTests
     {
-        // A stand-in Lemurian that survives a hit: its max health raised to 1000 (the raise heals it).
-        static CharacterBody Sturdy(CharacterBody e)
-        {
-            e.baseMaxHealth = 1000f;
-            e.RecalculateStats();
-            return e;
-        }
-
         static bool Bleeds(CharacterBody e)
         {
             var dot = DotController.FindDotController(e.gameObject);
@@ -27,7 +19,7 @@ namespace Tests
         public void StraightLineCutsNearEnemyWoundsItAndWaitsOutItsCooldown()
         {
             World.Play("enemy", "3", "enemy", "12");
-            CharacterBody near = Sturdy(Host.Enemies[0]), far = Sturdy(Host.Enemies[1]);
+            CharacterBody near = World.Sturdy(Host.Enemies[0]), far = World.Sturdy(Host.Enemies[1]);
             var secondary = Host.Player.skillLocator.secondary;
             var frozen = near.modelLocator.modelTransform.GetComponent<Animator>();
             Host.Run("press", "secondary");
@@ -51,7 +43,7 @@ namespace Tests
         public void WoundGoesOnlyOnALivingEnemyAndANeutralVictimIsWoundedUntilItChangesTeam()
         {
             World.Play("enemy", "3", "enemy", "5", "enemy", "7");
-            CharacterBody player = Host.Player, lemurian = Sturdy(Host.Enemies[0]), neutral = Sturdy(Host.Enemies[2]);
+            CharacterBody player = Host.Player, lemurian = World.Sturdy(Host.Enemies[0]), neutral = World.Sturdy(Host.Enemies[2]);
             var dying = Host.Enemies[1];
             neutral.teamComponent.teamIndex = TeamIndex.Neutral;
             neutral.healthComponent.health = 500f;
@@ -77,7 +69,7 @@ namespace Tests
         public void WoundBlocksHealsUntilItExpiresAndARepeatHitRenewsIt()
         {
             World.Play("enemy", "3");
-            CharacterBody player = Host.Player, victim = Sturdy(Host.Enemies[0]);
+            CharacterBody player = Host.Player, victim = World.Sturdy(Host.Enemies[0]);
             victim.healthComponent.health = 500f;
             WindWound.Apply(player, victim.mainHurtBox, 1f);
             Assert.True(victim.GetComponent<BleedTamer>());
