@@ -25,6 +25,7 @@ namespace Example
         static PlayerCharacterMasterController.StandInInput Input => PlayerCharacterMasterController.input;
         static Vector3 aim = Vector3.forward;
         static int heard;
+        static readonly Dictionary<string, UserProfile> profiles = new Dictionary<string, UserProfile>();
         static bool started;
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
 
@@ -62,7 +63,7 @@ namespace Example
         public static void Reset()
         {
             StandIn.Game.Disconnect();
-            Player = null; Enemies.Clear(); aim = Vector3.forward;
+            Player = null; Enemies.Clear(); profiles.Clear(); aim = Vector3.forward;
             Input.moveVector = Vector3.zero; Input.aimDirection = aim;
             Input.primary = Input.secondary = Input.utility = Input.special = Input.jump = Input.sprint = false;
         }
@@ -83,7 +84,9 @@ namespace Example
                 float F(int k) => float.Parse(args[i + k], IC);
                 switch (c)
                 {
-                    case "signin": LocalUserManager.AddMainUser(UserProfile.CreateProfile(args[++i])); break;
+                    case "signin": // a name already signed in this run signs its own profile in again
+                        i++; if (!profiles.TryGetValue(args[i], out var profile)) profiles[args[i]] = profile = UserProfile.CreateProfile(args[i]);
+                        LocalUserManager.AddMainUser(profile); break;
                     case "lobby": Lobby(); break;
                     case "choose": Choose(args[i + 1], args[i + 2]); i += 2; break;
                     case "press": EnsureRun(); Button(args[++i], true); StandIn.Loop.Run(0.05f); Button(args[i], false); break;

@@ -39,7 +39,7 @@ namespace Tests
                 Assert.True(Vector3.Distance(new Vector3(b.rest.p[0], b.rest.p[1], b.rest.p[2]), t.localPosition) < 1e-4f);
             }
             // only the rig's mesh is left, skinned to the copy's own bones so that at rest it sits where it was modelled
-            var smr = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single();
+            var smr = model.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == pack.meshes[0].name);
             Assert.Equal(pack.meshes[0].tri, smr.sharedMesh.triangles);
             Assert.All(smr.bones, t => Assert.True(t.IsChildOf(rig)));
             Vector3[] verts = smr.sharedMesh.vertices; BoneWeight[] w = smr.sharedMesh.boneWeights;
@@ -47,7 +47,16 @@ namespace Tests
                 Assert.True(Vector3.Distance(rig.TransformPoint(verts[i]),
                     (smr.bones[w[i].boneIndex0].localToWorldMatrix * smr.sharedMesh.bindposes[w[i].boneIndex0]).MultiplyPoint3x4(verts[i])) < 1e-4f);
             Assert.Same(smr, model.GetComponent<CharacterModel>().baseRendererInfos.Single().renderer);
-            Assert.Equal(new[] { "AsumaDefault" }, model.GetComponent<ModelSkinController>().skins.Select(s => s.name));
+            // the Reanimated outfit from Skins/AsumaSkins.bin is a second SkinDef on a hidden Skin1 that ShowSkin switches to
+            SkinDef[] defs = model.GetComponent<ModelSkinController>().skins;
+            Assert.Equal(new[] { "AsumaDefault", "AsumaReanimated" }, defs.Select(s => s.name));
+            Assert.Equal("Skin1", defs[1].rendererInfos.Single().renderer.transform.parent.name);
+            Transform skin0 = rig.Find("Skin0"), skin1 = rig.Find("Skin1");
+            Assert.False(skin1.gameObject.activeSelf);
+            Rig.ShowSkin(1);
+            Assert.Equal((1, false, true), (Rig.ShownSkin, skin0.gameObject.activeSelf, skin1.gameObject.activeSelf));
+            Rig.ShowSkin(0);
+            Assert.Equal((0, true, false), (Rig.ShownSkin, skin0.gameObject.activeSelf, skin1.gameObject.activeSelf));
             Assert.False(model.GetComponent<Animator>().enabled);
             // blades on both blade bones, the cigarette in the mouth
             Assert.All(new[] { "Asuma_Blade_L", "Asuma_Blade_R" }, n => Assert.NotNull(bones.Single(x => x.name == n).GetComponentInChildren<AsumaEffects01.BladeAttachment>()));
@@ -59,41 +68,13 @@ namespace Tests
             Visual display = UnityEngine.Object.FindObjectOfType<RoR2.SurvivorMannequins.SurvivorMannequinSlotController>().mannequinInstanceTransform.GetComponentInChildren<Visual>();
             Assert.Equal("Selection_Idle", display.Current);
             Assert.Equal(pack.bones.Length, display.transform.Find("Normal").GetComponentsInChildren<Transform>(true).Count(t => pack.bones.Any(b => b.name == t.name)));
-
-            // a second outfit in Skins/AsumaSkins.bin makes a second SkinDef and a hidden Skin1 that ShowSkin switches to
-            string skins = Path.Combine(Media.Assets, "Skins", "AsumaSkins.bin");
-            FieldInfo outfits = typeof(Visual).GetField("outfitPack", BindingFlags.NonPublic | BindingFlags.Static);
-            var test = new GameObject("mdlOutfitTest");
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(skins));
-                File.WriteAllBytes(skins, Pack(w => { w.Write(1); Model(w, "Reanimated", false); }));
-                outfits.SetValue(null, null);
-                test.AddComponent<CharacterModel>();
-                Visual v = Visual.Build(test);
-                SkinDef[] defs = test.GetComponent<ModelSkinController>().skins;
-                Assert.Equal(new[] { "AsumaDefault", "AsumaReanimated" }, defs.Select(s => s.name));
-                Assert.Equal("Skin1", defs[1].rendererInfos.Single().renderer.transform.parent.name);
-                Transform skin0 = v.transform.Find("Normal/Skin0"), skin1 = v.transform.Find("Normal/Skin1");
-                Assert.False(skin1.gameObject.activeSelf);
-                v.ShowSkin(1);
-                Assert.Equal((1, false, true), (v.ShownSkin, skin0.gameObject.activeSelf, skin1.gameObject.activeSelf));
-                v.ShowSkin(0);
-                Assert.Equal((0, true, false), (v.ShownSkin, skin0.gameObject.activeSelf, skin1.gameObject.activeSelf));
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(test);
-                Directory.Delete(Path.GetDirectoryName(skins), true);
-                outfits.SetValue(null, null);
-            }
         }
 
         [Fact]
         public void PackReadsItsFormatExactlyAndRejectsBadFiles()
         {
             string file = Path.Combine(Path.GetTempPath(), "asuma-pack-" + Guid.NewGuid().ToString("N") + ".bin");
-            Action<BinaryWriter> two = w => { w.Write(2); Model(w, "Other", true); Model(w, "Asuma", true); };
+            Action<BinaryWriter> two = w => { w.Write(2); Model(w, "Other"); Model(w, "Asuma"); };
             try
             {
                 File.WriteAllBytes(file, Pack(two));
@@ -220,8 +201,8 @@ namespace Tests
             return s.ToArray();
         }
 
-        // Two bones, one mesh on all the pool arrays, and with a clip, a texture name and a clip whose tip bone y follows the track.
-        static void Model(BinaryWriter w, string name, bool clip)
+        // Two bones, one textured mesh on all the pool arrays, and a clip whose tip bone y follows the track.
+        static void Model(BinaryWriter w, string name)
         {
             w.Write(name); w.Write(2);
             foreach (var (bone, parent, y) in new[] { ("root", -1, 1f), ("tip", 0, .5f) })
@@ -230,11 +211,10 @@ namespace Tests
                 foreach (float f in new[] { 0, y, 0, 0, 0, 0, 1, 1, 1, 1 }) w.Write(f);
             }
             w.Write(1); w.Write("Body");
-            if (clip) { w.Write((byte)1); w.Write("tex.png"); } else w.Write((byte)0);   // an outfit's texture would be read from Assets
+            w.Write((byte)1); w.Write("tex.png");
             w.Write(3); w.Write(1f); w.Write(.5f); w.Write(0f);
             foreach (int k in new[] { 0, 1, 2, 3, 0, 1 }) w.Write(k);
-            w.Write(clip ? 1 : 0);
-            if (!clip) return;
+            w.Write(1);
             w.Write("Walk"); w.Write(.5f); w.Write((byte)1); w.Write(2); w.Write(2);
             for (int b = 0; b < 2; b++)
                 for (int c = 0; c < 10; c++)

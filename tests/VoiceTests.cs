@@ -39,7 +39,7 @@ namespace Tests
             int from = Mark();
             string output = Play("signin Ann lobby choose Voices English press special wait 2");
             var rows = output.Split('\n').Where(l => l.StartsWith("row ")).Take(3).Select(l => l.Trim()).ToArray();
-            Assert.Equal(new[] { "row Skin: Default", "row Voices: Japanese, English", "row Primary: Chakra Blade" }, rows);
+            Assert.Equal(new[] { "row Skin: Default, Reanimated (Edo Tensei)", "row Voices: Japanese, English", "row Primary: Chakra Blade" }, rows);
             Assert.Equal(VoiceLoadout.Lang.English, VoiceLoadout.Get(Host.Player));
             var heard = Heard(from);
             Assert.Equal(new[] { "Play_Asuma_JP_SelectionVoice", "Play_Asuma_EN_SelectionVoice" }, heard.Where(e => e.Contains("Selection")));
@@ -114,18 +114,18 @@ namespace Tests
         [Fact]
         public void MigrationMovesSkinToVoicesOncePerProfile()
         {
-            World.Load();
+            Play("signin Twice");
             int slot = VoiceLoadout.SlotIndex(Asuma);
-            var profile = UserProfile.CreateProfile("Twice");
+            var profile = LocalUserManager.GetFirstLocalUser().userProfile;
             var loadout = profile.loadout.bodyLoadoutManager;
-            loadout.SetSkinIndex(Asuma, 1);
-            LocalUserManager.AddMainUser(profile);
-            Assert.Equal((0u, 1u), (loadout.GetSkinIndex(Asuma), loadout.GetSkillVariant(Asuma, slot)));
-            Assert.Contains(profile.fileName, File.ReadAllLines(Path.Combine(Paths.ConfigPath, "Tellanix.Asuma.VoiceRowMigrated.txt")));
+            string list = Path.Combine(Paths.ConfigPath, "Tellanix.Asuma.VoiceRowMigrated.txt");
+            Assert.Contains(profile.fileName, File.ReadAllLines(list));
 
             loadout.SetSkinIndex(Asuma, 1); loadout.SetSkillVariant(Asuma, slot, 0);
-            LocalUserManager.AddMainUser(profile);
+            Run("signin Other signin Twice");
+            Assert.Same(profile, LocalUserManager.GetFirstLocalUser().userProfile);
             Assert.Equal((1u, 0u), (loadout.GetSkinIndex(Asuma), loadout.GetSkillVariant(Asuma, slot)));
+            Assert.Single(File.ReadAllLines(list), profile.fileName);
         }
     }
 }
