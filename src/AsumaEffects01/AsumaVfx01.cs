@@ -266,9 +266,9 @@ public sealed class BladeAttachment : MonoBehaviour {
         core.widthMultiplier=Mathf.Lerp(.012f,.03f,visualAwakening);
     }
     /// <summary>
-    /// Turning the window on also extends heavy visuals 0.16 s past the moment it is turned off.
+    /// Turning the window off extends heavy visuals 0.16 s past that moment.
     /// </summary>
-    public void SetStrikeWindow(bool active){ striking=active; if(active)strikeUntil=Time.time+.16f; }
+    public void SetStrikeWindow(bool active){ if(striking&&!active)strikeUntil=Time.time+.16f; striking=active; }
     public void SetSwingUntil(float time, bool finisher) {
         // Max keeps an overlapping, earlier-ending swing from cutting short the one already
         // running.
@@ -356,7 +356,7 @@ public sealed class BladeAttachment : MonoBehaviour {
         spawnDebt+=rate*dt;
         // Each frame spawns one wisp per whole unit of debt. Spawns that find no free slot are
         // still paid off and dropped.
-        while (spawnDebt>=1f) { spawnDebt-=1f; SpawnWisp(drawnSpeed>3?tip-lastTip:Vector3.zero); }
+        while (spawnDebt>=1f) { spawnDebt-=1f; SpawnWisp(drawnSpeed>3?tip-lastTip2:Vector3.zero); }
         // Per-frame animation of the small active population.
         for (int i=0;i<wisps.Length;i++) {
             if (wispAge[i]>=wispLife[i]) { if (wisps[i].enabled) wisps[i].enabled=false; continue; }

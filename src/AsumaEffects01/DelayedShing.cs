@@ -67,16 +67,19 @@ namespace AsumaEffects01
     {
         private Animator[] anims;
         private float until;
+        private bool ending;
 
         /// <summary>
         /// A second call reuses the component already on the body, refreshes its animator list and
-        /// replaces the end time. The freeze therefore ends relative to the latest hit. Bodies
+        /// replaces the end time. The freeze therefore ends relative to the latest hit. A component
+        /// that has already removed itself this frame is not reused; a new one is added. Bodies
         /// without a model transform are ignored.
         /// </summary>
         public static void Apply(RoR2.CharacterBody body, float seconds)
         {
             if (!body || !body.modelLocator || !body.modelLocator.modelTransform) return;
-            var v = body.GetComponent<HitStopVictim>() ?? body.gameObject.AddComponent<HitStopVictim>();
+            var v = body.GetComponent<HitStopVictim>();
+            if (!v || v.ending) v = body.gameObject.AddComponent<HitStopVictim>();
             v.anims = body.modelLocator.modelTransform.GetComponentsInChildren<Animator>();
             foreach (var a in v.anims) if (a) a.speed = 0f;
             v.until = Time.time + seconds;
@@ -88,6 +91,7 @@ namespace AsumaEffects01
             // removes itself.
             if (Time.time < until) return;
             if (anims != null) foreach (var a in anims) if (a) a.speed = 1f;
+            ending = true;
             Destroy(this);
         }
     }

@@ -107,11 +107,11 @@ public static class StraightLineFx
   var hurt=new List<HurtBox>();var hs=new HashSet<HealthComponent>();
   float cos=Mathf.Cos(1.3089969f);
   foreach(var c in Physics.OverlapSphere(body.corePosition,reach,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide))
-  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==body.teamComponent.teamIndex||!hs.Add(h.healthComponent))continue;
+  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==body.teamComponent.teamIndex||hs.Contains(h.healthComponent))continue;
    // Uses the collider point nearest the core, so a large enemy partly inside the window counts;
    // targets within about .32 skip the angle test.
-   Vector3 d=c.ClosestPoint(body.corePosition)-body.corePosition;if(d.sqrMagnitude>.1f&&Vector3.Dot(d.normalized,aim)<cos)continue;
-   hurt.Add(h);} // victims must sit inside the front 150° window
+   Vector3 d=c.ClosestPoint(body.corePosition)-body.corePosition;if(d.sqrMagnitude>.1f&&Vector3.Dot(d.normalized,aimDir)<cos)continue;
+   hs.Add(h.healthComponent);hurt.Add(h);} // victims must sit inside the front 150° window
   var vis=DordaLio.Visual.Find(body);if(vis)vis.HitStop(hurt.Count>0?.075f:.04f);
   foreach(var h in hurt){HitStopVictim.Apply(h.healthComponent.body,.075f);
    // The flash sits under the victim but at the cut's origin height, and uses the victim's radius,

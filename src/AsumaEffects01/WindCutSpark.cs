@@ -15,9 +15,9 @@ namespace AsumaEffects01
  {if(!P1Fx.Ready||!attacker)return 0;int n=0;float cos=Mathf.Cos(degrees*.5f*Mathf.Deg2Rad);
   // seen keeps one spark per health component even when an enemy has several hurtboxes.
   var seen=new HashSet<HealthComponent>();foreach(var c in Physics.OverlapSphere(attacker.corePosition,reach,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide))
-  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==attacker.teamComponent.teamIndex||!seen.Add(h.healthComponent))continue;
+  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==attacker.teamComponent.teamIndex||seen.Contains(h.healthComponent))continue;
    // Targets within about .32 of the core skip the angle test.
    Vector3 d=h.transform.position-attacker.corePosition;if(d.sqrMagnitude>.1f&&Vector3.Dot(d.normalized,aim)<cos)continue;
    // Stops after max sparks and returns how many were spawned.
-   Spawn(c.ClosestPoint(attacker.corePosition+aim*.5f),aim,size);if(++n>=max)break;}return n;}}
+   seen.Add(h.healthComponent);Spawn(c.ClosestPoint(attacker.corePosition+aim*.5f),aim,size);if(++n>=max)break;}return n;}}
 }
