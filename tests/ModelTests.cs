@@ -158,6 +158,8 @@ namespace Tests
             Assert.False(rig.gameObject.activeInHierarchy);
             AsumaRagdoll doll = UnityEngine.Object.FindObjectsOfType<AsumaRagdoll>().Single();
             Assert.Equal(15, doll.pieces.Length);
+            Collider[] parts = doll.GetComponentsInChildren<Collider>();
+            Assert.True(Physics.GetIgnoreCollision(parts[0], parts[1]));   // the doll's own pieces pass through each other
             Assert.All(doll.pieces, p => Assert.True(p.velocity.z > 5f));   // thrown on at the run's speed
             Assert.Equal("Body", doll.GetComponentsInChildren<SkinnedMeshRenderer>().Single().name);
             Host.Run("wait", "11.5");

@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 namespace DordaLio {
  [DataContract] public class RoleBinding { [DataMember] public string role,clip; [DataMember] public int state; [DataMember] public float duration; [DataMember] public float[] contacts; }
  [DataContract] public class EventBinding { [DataMember] public string role,eventName; [DataMember] public float duration; [DataMember] public float speechDuration; }
- [DataContract] public class VoiceBinding { [DataMember] public string role,eventName; [DataMember] public bool dialogue; [DataMember] public string[] tags; [DataMember] public float duration; [DataMember] public float speechDuration; [DataMember] public float weight = 1f; [DataMember] public bool replace = true; [DataMember] public string clip; public EventBinding ActorEvent() { return new EventBinding { role = role, eventName = eventName, duration = duration, speechDuration = speechDuration }; } }
+ [DataContract] public class VoiceBinding { [DataMember] public string role,eventName; [DataMember] public bool dialogue; [DataMember] public string[] tags; [DataMember] public float duration; [DataMember] public float speechDuration; [DataMember] public float weight = 1f; [DataMember] public bool replace = true; [DataMember] public string clip; [OnDeserializing] void Defaults(StreamingContext context) { weight = 1f; replace = true; } public EventBinding ActorEvent() { return new EventBinding { role = role, eventName = eventName, duration = duration, speechDuration = speechDuration }; } }
  [DataContract] public class SocketBinding {
  [DataMember] public string role,@object,bone;
  [DataMember] public float[] position,rotation;

@@ -230,9 +230,9 @@ namespace DordaLio
         protected override float Speed => 1f;
         public override void OnEnter()
         {
-            // The aim is captured once on entry, so the breath goes where the player aimed at the
-            // start. The value is synced.
-            base.OnEnter(); aim = GetAimRay().direction.normalized; StartMotion("AshCast", "AshCast_Air", .42f);
+            // The authority captures the aim once on entry, so the breath goes where the player
+            // aimed at the start. Other peers keep the synced value.
+            base.OnEnter(); if (isAuthority) aim = GetAimRay().direction.normalized; StartMotion("AshCast", "AshCast_Air", .42f);
             visual?.SetCastAim(aim, .45f); Media.Event(characterBody, "AshVoice"); Media.Event(characterBody, "AshCast");
         }
         public override void FixedUpdate()

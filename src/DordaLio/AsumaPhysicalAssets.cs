@@ -244,7 +244,13 @@ namespace DordaLio
                     joint.swing1Limit = new SoftJointLimit { limit = pair.Key.EndsWith("calf") ? 70 : 45 };
                     joint.swing2Limit = new SoftJointLimit { limit = pair.Key.EndsWith("calf") ? 8 : 30 };
                 }
-                // Ignore contacts within the doll and with every character body.
+                var created = clone.AddComponent<AsumaRagdoll>();
+                created.pieces = bodies.Values.ToArray(); created.born = Time.time; created.expires = Time.time + 12f;
+                // Activation happens only after the rigidbodies, joints and the AsumaRagdoll
+                // component are all in place.
+                clone.SetActive(true);
+                // Ignore contacts within the doll and with every character body, once its
+                // colliders are active, as ignoring needs.
                 var localColliders = clone.GetComponentsInChildren<Collider>(true).Where(c => c.enabled).ToArray();
                 // Each pair is ignored twice, once in each order; with 15 colliders that is 210
                 // calls.
@@ -256,11 +262,6 @@ namespace DordaLio
                     if (b) foreach (var c in b.GetComponentsInChildren<Collider>())
                         foreach (var a in localColliders) Physics.IgnoreCollision(a, c);
 
-                var created = clone.AddComponent<AsumaRagdoll>();
-                created.pieces = bodies.Values.ToArray(); created.born = Time.time; created.expires = Time.time + 12f;
-                // Activation happens only after the rigidbodies, joints and the AsumaRagdoll
-                // component are all in place.
-                clone.SetActive(true);
                 // Continue at the character's clamped velocity; the doll replaces
                 // the original character.
                 foreach (var r in created.pieces) r.velocity = shove;

@@ -865,7 +865,7 @@ namespace DordaLio
         static IEnumerator ReleaseCandidateTwoRear()
         {
             // Override the camera state after the native rig's own LateUpdate has run.
-            On.RoR2.CameraRigController.LateUpdate += (orig, rig) =>
+            On.RoR2.CameraRigController.hook_LateUpdate rearHook = (orig, rig) =>
             {
                 orig(rig);
                 if (!rearCamera || !actor || rig.target != actor.gameObject) return;
@@ -875,6 +875,7 @@ namespace DordaLio
                     actor.corePosition + Vector3.forward * 12.0f - state.position, Vector3.up);
                 rig.SetCameraState(state);
             };
+            On.RoR2.CameraRigController.LateUpdate += rearHook;
             Reset();
             Visual.Find(actor);
             actor.GetComponent<Awakening>().Begin();
@@ -898,6 +899,7 @@ namespace DordaLio
                 yield return new WaitForSeconds(.35f);
             }
             rearCamera = false;
+            On.RoR2.CameraRigController.LateUpdate -= rearHook;
             Log("RC02_REAR_NATIVE_CAMERA captured game camera and HUD with automated behind-body framing; no manual-feel claim");
         }
 

@@ -95,7 +95,7 @@ namespace DordaLio
                 s.Append(F(legSpine)).Append(',').Append(F(arms)).Append(',').Append(F(vA.transform.eulerAngles.y));
             }
             else
-                s.Append(",,,,,,,,,,,");
+                s.Append(",,,,,,,,,,");
             WallRun w = bA.GetComponent<WallRun>();
             Awakening au = bA.GetComponent<Awakening>();
             // The leading comma ends the modelYaw field before six more columns. A missing WallRun

@@ -419,13 +419,13 @@ public static partial class Playtest
     }
 
     /// <summary>
-    /// Hooks the camera rig's LateUpdate. Then it records a close guard view and takes two
+    /// Hooks the camera rig's LateUpdate until it is done. Then it records a close guard view and takes two
     /// secondary shots, one flat and one pitched up along (0,.3,1), capturing eight screenshots
     /// 0.08s apart after each shot.
     /// </summary>
     static System.Collections.IEnumerator ReleaseCandidateTwoRear()
     {
-        On.RoR2.CameraRigController.LateUpdate += (orig, rig) =>
+        On.RoR2.CameraRigController.hook_LateUpdate rearHook = (orig, rig) =>
         {
             // orig runs first so this override replaces whatever the rig set this frame. It
             // applies only while rearCamera is set and the rig follows the actor, placing the view
@@ -439,6 +439,7 @@ public static partial class Playtest
                 rig.SetCameraState(state);
             }
         };
+        On.RoR2.CameraRigController.LateUpdate += rearHook;
         Reset();
         Visual.Find(actor);
         actor.GetComponent<Awakening>().Begin();
@@ -464,6 +465,7 @@ public static partial class Playtest
             yield return new WaitForSeconds(.35f);
         }
         rearCamera = false;
+        On.RoR2.CameraRigController.LateUpdate -= rearHook;
         Log("RC02_REAR_NATIVE_CAMERA captured game camera and HUD with automated behind-body framing; no manual-feel claim");
     }
 }

@@ -238,6 +238,7 @@ namespace DordaLio
         // Chooses targets for attacks 0–4 from indices 0,1,2,1,4 wrapped by the target count. With
         // two sconces that gives targets 0,1,0,1,0.
         var target = sconces[(k == 3 ? 1 : k) % sconces.Count];
+        if (!target) continue;
         // SwordCombo and WindSlash need the awakened form, so special is tapped first if it is not
         // already active.
         if (k >= 3 && !Awakening.Active(bA)) { ResetA(homeA); inA.special = true; yield return new WaitForSeconds(0.1f); inA.special = false; yield return new WaitForSeconds(1.4f); }
@@ -263,7 +264,7 @@ namespace DordaLio
         yield return new WaitForSeconds(0.5f);
         // The target may have been destroyed, so every read after the attack is guarded by the
         // Unity bool test.
-        LogA("P2SCONCE attack=" + attacks[k] + " target=" + target.body.name + " hp " + hp0.ToString("F0") + "->" + (target ? target.health.ToString("F0") : "gone") + " alive=" + (target && target.alive) + " states " + st0 + " -> " + (target ? States(target.gameObject) : "-"));
+        LogA("P2SCONCE attack=" + attacks[k] + " target=" + (target ? target.body.name : "gone") + " hp " + hp0.ToString("F0") + "->" + (target ? target.health.ToString("F0") : "gone") + " alive=" + (target && target.alive) + " states " + st0 + " -> " + (target ? States(target.gameObject) : "-"));
         yield return ShootA("P2_SconceAfter_" + attacks[k], 0.1f, 30, 1, new[] { "Witness" });
       }
       EndAwakeA(); yield return new WaitForSeconds(4f);

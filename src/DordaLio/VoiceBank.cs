@@ -46,7 +46,7 @@ namespace DordaLio {
     /// </summary>
     private static readonly string[][] legacy = {
       new[]{"Atk","PrimaryVoiceA"},
-      new[]{"Flurry","PrimaryVoiceA"},
+      new[]{"Flurry","FlurryVoice"},
       new[]{"Atk2","PrimaryVoiceB"},
       new[]{"Finisher","FinisherVoice"},
       new[]{"StraightLine","StraightLineVoice"},

@@ -99,7 +99,7 @@ namespace DordaLio
                 Vector3[] probes = {
                     // Casting in the desired track direction lets a bent path curve instead of
                     // facing a wall head-on and sliding back onto its normal.
-                    vRun ? (-vNormal) : (horizontal.sqrMagnitude > 0.04f
+                    vRun ? vTravel : (horizontal.sqrMagnitude > 0.04f
                         ? horizontal.normalized : visualForward),
                     visualForward, -vNormal };
                 float best = float.MaxValue;

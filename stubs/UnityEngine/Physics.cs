@@ -131,6 +131,7 @@ namespace UnityEngine
         static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
+            if (!collider1.gameObject.activeInHierarchy || !collider2.gameObject.activeInHierarchy) { Debug.LogError("Ignore collision failed. Both colliders need to be activated when calling this IgnoreCollision"); return; }
             if (ignore) ignored.Add(Pair(collider1, collider2)); else ignored.Remove(Pair(collider1, collider2));
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains(Pair(collider1, collider2));
