@@ -130,7 +130,7 @@ namespace DordaLio
             if (!body.characterMotor.isGrounded)
             {
                 if (!falling && body.characterMotor.velocity.y > 0f) { Play(prefix + "Air_Rise", 1, 0, false); return; }
-                string fall = prefix + "Air_Fall"; if (!falling || Current != fall) { Play(fall, 1, 0, true, .22f); falling = true; FallEntries++; if (Player[Media.Clip(fall)] != null) Player[Media.Clip(fall)].wrapMode = WrapMode.ClampForever; } return;
+                string fall = prefix + "Air_Fall"; if (!falling || Current != fall) { Play(fall, 1, 0, true, .22f); falling = true; FallEntries++; var fallState = Player[Media.Clip(fall)]; if (fallState != null) fallState.wrapMode = WrapMode.ClampForever; } return;
             }
             falling = false;
             float speed = Vector3.ProjectOnPlane(body.characterMotor.velocity, Vector3.up).magnitude; Play(prefix + (speed < 0.2f ? "Combat_Idle" : body.isSprinting ? "Sprint" : "Walk"), speed < 0.2f ? 1 : Mathf.Clamp(speed / (body.isSprinting ? 10.15f : 7f), .35f, 2.5f), 0, false);
