@@ -14,7 +14,7 @@ namespace Tests
         public void StraightLineSpawnsItsCutWhichRemovesItself()
         {
             World.Play("press", "secondary", "wait", "0.3");
-            Assert.True(AsumaVfx.Ready && P1Fx.Ready);
+            Assert.True(AsumaVfx.Ready && FxKit.Ready);
             Assert.True(Live("Asuma normal Straight Line sweep"));
             Host.Run("wait", "2");
             Assert.False(Live("Asuma normal Straight Line sweep"));

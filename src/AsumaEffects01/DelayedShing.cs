@@ -11,7 +11,7 @@ namespace AsumaEffects01
     /// <summary>
     /// Sweep afterglow: the vacuum opens behind the blade an instant AFTER it passes.
     /// </summary>
-    public sealed class DelayedShing : P1Timed
+    public sealed class DelayedShing : TimedFx
     {
         private LineRenderer line, glow;
         private float size;
@@ -25,8 +25,8 @@ namespace AsumaEffects01
             // and any radius of 2.5 or more gives 6 m.
             size = Mathf.Clamp(radius * 2.4f, 1f, 6f);
             right = r;
-            glow = P1Fx.Line(transform, "shing glow", P1Fx.SoftAdd, 2, true);
-            line = P1Fx.Line(transform, "shing core", P1Fx.CutCore, 2, true);
+            glow = FxKit.Line(transform, "shing glow", FxKit.SoftAdd, 2, true);
+            line = FxKit.Line(transform, "shing core", FxKit.CutCore, 2, true);
             foreach (var l in new[] { glow, line })
             {
                 l.SetPosition(0, transform.position - right * size * 0.5f);
@@ -100,7 +100,7 @@ namespace AsumaEffects01
     /// Sidestep afterimage: two fading billboard cards left beside the body,
     /// offset to the side and slightly behind.
     /// </summary>
-    public sealed class Afterimage : P1Timed
+    public sealed class Afterimage : TimedFx
     {
         private MeshRenderer[] cards;
         private float[] delay;
@@ -115,7 +115,7 @@ namespace AsumaEffects01
             g.delay = new float[2];
             for (int i = 0; i < 2; i++)
             {
-                var card = P1Fx.R(go.transform, "afterimage card", P1Fx.Quad, P1Fx.AfterMat);
+                var card = FxKit.MeshPart(go.transform, "afterimage card", FxKit.Quad, FxKit.AfterMat);
                 // Card i sits 1 m up, 0.75 + i m to the side and 0.15 + 0.25i m back. Card 0 is at
                 // 0.75 and 0.15, card 1 at 1.75 and 0.4.
                 card.transform.position = body.footPosition + Vector3.up * 1f
@@ -138,7 +138,7 @@ namespace AsumaEffects01
                 // that clock and falls linearly, scaled by 0.75 for card 0 and 0.45 for card 1, so
                 // the farther card is fainter.
                 float pop = age < delay[i] ? 0f : Mathf.Clamp01(local / 0.15f) * (1f - local) * (0.75f - i * 0.3f);
-                P1Fx.Paint(cards[i], new Color(0.35f, 0.7f, 1f, pop), new Vector4(0.5f, 1f, 0f, 0f));
+                FxKit.Paint(cards[i], new Color(0.35f, 0.7f, 1f, pop), new Vector4(0.5f, 1f, 0f, 0f));
             }
         }
     }

@@ -11,7 +11,7 @@ namespace AsumaEffects01
     /// Raycasts down along a line ahead of the sweep and leaves one fading dust
     /// puff wherever the ground is hit.
     /// </summary>
-    public sealed class DustLine : P1Timed
+    public sealed class DustLine : TimedFx
     {
         /// <summary>
         /// The three lists are filled together and share indices.
@@ -32,7 +32,7 @@ namespace AsumaEffects01
                 if (!Physics.Raycast(origin + f * depth + r * x + Vector3.up * 0.5f,
                                      Vector3.down, out var hit, 3.2f, mask,
                                      QueryTriggerInteraction.Ignore)) continue;
-                var p = P1Fx.R(go.transform, "dust", P1Fx.Quad, P1Fx.DustMat);
+                var p = FxKit.MeshPart(go.transform, "dust", FxKit.Quad, FxKit.DustMat);
                 p.transform.position = hit.point + Vector3.up * 0.25f;
                 d.puffs.Add(p);
                 d.basePos.Add(hit.point);
@@ -54,7 +54,7 @@ namespace AsumaEffects01
                 if (cam) puffs[i].transform.rotation = cam.transform.rotation;
                 // Alpha fades in over the first 8% of rise and out with (1 - rise)^1.4, peaking
                 // near 0.55.
-                P1Fx.Paint(puffs[i], new Color(0.66f, 0.6f, 0.52f,
+                FxKit.Paint(puffs[i], new Color(0.66f, 0.6f, 0.52f,
                     Mathf.Clamp01(rise / 0.08f) * Mathf.Pow(1f - rise, 1.4f) * 0.55f),
                     new Vector4(1f, 1f, 0f, 0f));
             }

@@ -22,7 +22,7 @@ public sealed class StraightLineVisual:MonoBehaviour
  /// Must run before the first Update, which indexes streaks, so that Update has streaks to read.
  /// </summary>
  public void Configure(float radius,int worldMask,Vector3 fwd,Vector3 rgt)
- {P1Fx.Prepare(AsumaVfx.RuntimeDirectory);
+ {FxKit.Prepare(AsumaVfx.RuntimeDirectory);
   // With radius 10, depth = 10·cos 75° ≈ 2.59 and half = 10·sin 75° ≈ 9.66.
   forward=fwd; right=rgt;radius=Mathf.Clamp(radius,1f,15f);depth=radius*Mathf.Cos(1.3089969f);
   half=radius*Mathf.Sin(1.3089969f);
@@ -32,19 +32,19 @@ public sealed class StraightLineVisual:MonoBehaviour
    // show gaps.
    if(Physics.Linecast(transform.position,a,worldMask,QueryTriggerInteraction.Ignore)||Physics.Linecast(transform.position,b,worldMask,QueryTriggerInteraction.Ignore))continue; // never draw through world
    var s=new Seg{a=a,b=b,x0=x0,x1=x1};
-   s.band=Make("soft cyan band",P1Fx.CutBandMat,a,b,.55f);
-   s.glow=Make("cyan glow",P1Fx.CutGlow,a,b,.32f);
-   s.upper=Make("split upper",P1Fx.CutBandMat,a,b,.16f);s.lower=Make("split lower",P1Fx.CutBandMat,a,b,.16f);
-   s.upperCore=Make("split upper edge",P1Fx.CutCore,a,b,.03f);s.lowerCore=Make("split lower edge",P1Fx.CutCore,a,b,.03f);
-   s.core=Make("razor core",P1Fx.CutCore,a,b,.05f);segs.Add(s);}
+   s.band=Make("soft cyan band",FxKit.CutBandMat,a,b,.55f);
+   s.glow=Make("cyan glow",FxKit.CutGlow,a,b,.32f);
+   s.upper=Make("split upper",FxKit.CutBandMat,a,b,.16f);s.lower=Make("split lower",FxKit.CutBandMat,a,b,.16f);
+   s.upperCore=Make("split upper edge",FxKit.CutCore,a,b,.03f);s.lowerCore=Make("split lower edge",FxKit.CutCore,a,b,.03f);
+   s.core=Make("razor core",FxKit.CutCore,a,b,.05f);segs.Add(s);}
   // Speed streaks slide along the cut
   streaks=new LineRenderer[16];sx=new float[16];sLen=new float[16];sSpeed=new float[16];sY=new float[16];sW=new float[16];sDelay=new float[16];var taper=new AnimationCurve(new Keyframe(0,.25f),new Keyframe(.12f,1),new Keyframe(1,0));
-  for(int i=0;i<16;i++){var l=P1Fx.Line(transform,"speed streak",P1Fx.StreakMat,2,true);l.widthCurve=taper;l.numCapVertices=0;l.alignment=LineAlignment.View;l.enabled=segs.Count>0;streaks[i]=l;
+  for(int i=0;i<16;i++){var l=FxKit.Line(transform,"speed streak",FxKit.StreakMat,2,true);l.widthCurve=taper;l.numCapVertices=0;l.alignment=LineAlignment.View;l.enabled=segs.Count>0;streaks[i]=l;
    // Starts reach up to 1.3·half, so some streaks enter from beyond the right end.
    sx[i]=Random.Range(-half,half*1.3f);sLen[i]=Random.Range(.9f,4.2f);sSpeed[i]=Random.Range(22f,60f);sY[i]=Random.Range(-.2f,.2f);sW[i]=Random.Range(.035f,.09f);sDelay[i]=Random.Range(0f,.05f);}
-  for(int i=0;i<18;i++){var m=P1Fx.Line(transform,"cut wisp",P1Fx.WispMat,3,true);m.enabled=false;wisps.Add(m);wispVel.Add(Vector3.zero);}}
+  for(int i=0;i<18;i++){var m=FxKit.Line(transform,"cut wisp",FxKit.WispMat,3,true);m.enabled=false;wisps.Add(m);wispVel.Add(Vector3.zero);}}
  LineRenderer Make(string name,Material m,Vector3 a,Vector3 b,float width)
- {var l=P1Fx.Line(transform,name,m,2,true);l.SetPosition(0,a);l.SetPosition(1,b);l.widthMultiplier=width;l.numCapVertices=0;l.alignment=LineAlignment.View;return l;}
+ {var l=FxKit.Line(transform,name,m,2,true);l.SetPosition(0,a);l.SetPosition(1,b);l.widthMultiplier=width;l.numCapVertices=0;l.alignment=LineAlignment.View;return l;}
  void Update()
  {age+=Time.deltaTime;
   // s is the split progress: 0 until .14 s, reaching 1 at .44 s.
@@ -95,9 +95,9 @@ public sealed class StraightLineVisual:MonoBehaviour
 }
 /// Charge-up and release effects for the straight wind cut.
 public static class StraightLineFx
-{public static void Gather(Transform hand,float duration){if(!P1Fx.Ready||!hand)return;var o=new GameObject("Asuma wind gather");o.transform.SetParent(hand,false);o.AddComponent<WindGather>().Configure(duration);}
+{public static void Gather(Transform hand,float duration){if(!FxKit.Ready||!hand)return;var o=new GameObject("Asuma wind gather");o.transform.SetParent(hand,false);o.AddComponent<WindGather>().Configure(duration);}
  public static void Release(CharacterBody body,Vector3 origin,Vector3 aim,Vector3 right,float reach,int mask)
- {if(!P1Fx.Ready||!body)return;
+ {if(!FxKit.Ready||!body)return;
   // A near-vertical aim has too little horizontal part, so the body's facing is used instead.
   var aimDir=Vector3.ProjectOnPlane(aim,Vector3.up).sqrMagnitude>.01f?Vector3.ProjectOnPlane(aim,Vector3.up).normalized:body.characterDirection.forward;
   var rightDir=Vector3.Cross(Vector3.up,aimDir).normalized;

@@ -12,7 +12,7 @@ namespace AsumaEffects01
     /// Straight Line charging window narrative: cold light gathers in (glow + long
     /// additive wisps pulled INTO the swordsman's body).
     /// </summary>
-    public sealed class WindGather : P1Timed
+    public sealed class WindGather : TimedFx
     {
         private LineRenderer[] streaks;
         private MeshRenderer glow;
@@ -30,10 +30,10 @@ namespace AsumaEffects01
             life = duration;
             streaks = new LineRenderer[7];
             dirs = new Vector3[7];
-            glow = P1Fx.R(transform, "gather glow", P1Fx.Quad, P1Fx.SoftAdd);
+            glow = FxKit.MeshPart(transform, "gather glow", FxKit.Quad, FxKit.SoftAdd);
             for (int i = 0; i < streaks.Length; i++)
             {
-                streaks[i] = P1Fx.Line(transform, "inward streak", P1Fx.WispMat, 2, true);
+                streaks[i] = FxKit.Line(transform, "inward streak", FxKit.WispMat, 2, true);
                 // Each direction is picked once here, so a wisp keeps one radial path for the
                 // whole effect.
                 dirs[i] = Random.onUnitSphere;
@@ -47,7 +47,7 @@ namespace AsumaEffects01
             var cam = Camera.main;
             if (cam) glow.transform.rotation = cam.transform.rotation;
             glow.transform.localScale = Vector3.one * Mathf.Lerp(0.15f, 0.55f, t);
-            P1Fx.Paint(glow, new Color(0.6f, 0.9f, 1f, Env(t, 0.3f, 0.25f) * 0.9f));
+            FxKit.Paint(glow, new Color(0.6f, 0.9f, 1f, Env(t, 0.3f, 0.25f) * 0.9f));
             for (int i = 0; i < streaks.Length; i++)
             {
                 // Each streak travels from 0.9 m away in to the center.

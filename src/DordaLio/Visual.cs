@@ -442,7 +442,7 @@ namespace DordaLio
             // Prewarming runs only for a live body.
             if (body)
             {
-                Plugin.Instance.StartCoroutine(P1Fx.PrewarmLater());
+                Plugin.Instance.StartCoroutine(FxKit.PrewarmLater());
                 StartCoroutine(PrewarmClips());
             }
         }

@@ -1,6 +1,6 @@
 /*
  * Three self-running visual effects. ClinkSpark is a short spark burst: its static Spawn builds
- * the renderers and randomizes spark velocities, and the P1Timed base then drives Tick each frame.
+ * the renderers and randomizes spark velocities, and the TimedFx base then drives Tick each frame.
  * WaveVisual builds a crescent mesh and animates a rolled crescent with trailing streaks; it must
  * have Configure called before its first Update. While it lives, each frame it sparks every enemy
  * it overlaps, at most once per HealthComponent, and at a fixed interval spawns a WakePuff on
@@ -18,27 +18,27 @@ namespace AsumaEffects01 {
     /// Its renderers and the spark arrays are filled only by Spawn, so the component works only
     /// when created through Spawn.
     /// </summary>
-    public sealed class ClinkSpark : P1Timed {
+    public sealed class ClinkSpark : TimedFx {
     MeshRenderer flash; MeshRenderer halo; MeshRenderer ring;
     LineRenderer[] star; LineRenderer[] sparks; Vector3[] sv; Vector3[] sp;
 
     public static void Spawn(Vector3 at) {
-        // When P1Fx is not Ready nothing is created and no error is raised.
-        if (!P1Fx.Ready) return;
+        // When FxKit is not Ready nothing is created and no error is raised.
+        if (!FxKit.Ready) return;
         var root = new GameObject("Asuma blade clink"); root.transform.position = at;
         var t = root.AddComponent<ClinkSpark>(); t.life = 0.42f;
-        t.halo  = P1Fx.R(root.transform, "halo",  P1Fx.Quad, P1Fx.SoftAdd);
-        t.flash = P1Fx.R(root.transform, "flash", P1Fx.Quad, P1Fx.SoftAdd);
-        t.ring  = P1Fx.R(root.transform, "ring",  P1Fx.RingMesh, P1Fx.RingMat);
+        t.halo  = FxKit.MeshPart(root.transform, "halo",  FxKit.Quad, FxKit.SoftAdd);
+        t.flash = FxKit.MeshPart(root.transform, "flash", FxKit.Quad, FxKit.SoftAdd);
+        t.ring  = FxKit.MeshPart(root.transform, "ring",  FxKit.RingMesh, FxKit.RingMat);
         t.star = new LineRenderer[4];
         for (int i = 0; i < 4; i++) {
-            t.star[i] = P1Fx.Line(root.transform, "glint", P1Fx.CrackleMat, 2, true);
+            t.star[i] = FxKit.Line(root.transform, "glint", FxKit.CrackleMat, 2, true);
             t.star[i].widthCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1), new Keyframe(1, 0));
             }
         // sv and sp hold each spark's velocity and position, indexed in step with sparks.
         t.sparks = new LineRenderer[16]; t.sv = new Vector3[16]; t.sp = new Vector3[16];
         for (int i = 0; i < 16; i++) {
-            t.sparks[i] = P1Fx.Line(root.transform, "spark", P1Fx.CrackleMat, 2, true);
+            t.sparks[i] = FxKit.Line(root.transform, "spark", FxKit.CrackleMat, 2, true);
             // A random direction is pushed upward by 0.6 and renormalized, so most sparks fly up;
             // speed is 3.5 to 7.5 units per second.
             t.sv[i] = (UnityEngine.Random.onUnitSphere + Vector3.up * 0.6f).normalized * UnityEngine.Random.Range(3.5f, 7.5f);
@@ -59,15 +59,15 @@ namespace AsumaEffects01 {
         // the 0.42 lifetime ends.
         float flash01 = Mathf.Clamp01(1f - age / 0.12f);
         flash.transform.localScale = Vector3.one * Mathf.Lerp(0.5f, 1.4f, Mathf.Clamp01(age / 0.05f));
-        P1Fx.Paint(flash, new Color(1f, 0.97f, 0.88f, flash01));
+        FxKit.Paint(flash, new Color(1f, 0.97f, 0.88f, flash01));
         halo.transform.localScale = Vector3.one * Mathf.Lerp(1.2f, 3.2f, t);
-        P1Fx.Paint(halo, new Color(1f, 0.78f, 0.45f, (1 - t) * 0.55f));
+        FxKit.Paint(halo, new Color(1f, 0.78f, 0.45f, (1 - t) * 0.55f));
         ring.transform.rotation = q * Quaternion.Euler(90, 0, 0);
         // Ease-out cubic over the first half of t: at t 0.25 the input is 0.5, giving 1 - 0.125 =
         // 0.875 and a scale of about 1.41. The ring is full size at t 0.5, and its alpha reaches
         // zero at the same point.
         ring.transform.localScale = Vector3.one * Mathf.Lerp(0.15f, 1.6f, 1 - Mathf.Pow(1 - Mathf.Clamp01(t * 2f), 3));
-        P1Fx.Paint(ring, new Color(1f, 0.95f, 0.85f, Mathf.Clamp01(1 - t * 2f)));
+        FxKit.Paint(ring, new Color(1f, 0.95f, 0.85f, Mathf.Clamp01(1 - t * 2f)));
         Vector3 right = cam ? cam.transform.right : Vector3.right, up = cam ? cam.transform.up : Vector3.up;
         for (int i = 0; i < 4; i++) {
             // Angles in the camera plane are 0, 67.5, 90 and 157.5 degrees for i = 0 to 3, so the
@@ -207,18 +207,18 @@ namespace AsumaEffects01 {
     public float Roll;
 
     public void Configure(float duration) {
-        P1Fx.Prepare(AsumaVfx.RuntimeDirectory);
+        FxKit.Prepare(AsumaVfx.RuntimeDirectory);
         // The duration is clamped to 0.1 to 10 seconds, so zero or a huge value still ends the
         // effect.
         life = Mathf.Clamp(duration, 0.1f, 10f);
         pivot = new GameObject("rolled crescent").transform;
         pivot.SetParent(transform, false);
         pivot.localScale = Vector3.one * 2.8f;
-        body = P1Fx.R(pivot, "slash00 crescent body", P1Fx.Slash00, P1Fx.WaveBody);
+        body = FxKit.MeshPart(pivot, "slash00 crescent body", FxKit.Slash00, FxKit.WaveBody);
         body.transform.localScale = new Vector3(1f, 6f, 1f);
-        chakra = P1Fx.R(pivot, "slash02_01 chakra noise", P1Fx.SlashChakra, P1Fx.WaveChakra);
+        chakra = FxKit.MeshPart(pivot, "slash02_01 chakra noise", FxKit.SlashChakra, FxKit.WaveChakra);
         chakra.transform.localScale = new Vector3(1f, 4f, 1f);
-        edge = P1Fx.R(pivot, "slash01 bright leading edge", P1Fx.Slash01, P1Fx.WaveEdge);
+        edge = FxKit.MeshPart(pivot, "slash01 bright leading edge", FxKit.Slash01, FxKit.WaveEdge);
         edge.transform.localPosition = new Vector3(0, 0, 0.03f);
         streakPivot = new GameObject("trailing streaks").transform;
         streakPivot.SetParent(transform, false);
@@ -230,8 +230,8 @@ namespace AsumaEffects01 {
             // The first nine streaks are thin wind lines and the last five are wider, fainter
             // smoke.
             smoke[i] = i >= 9;
-            var l = P1Fx.Line(streakPivot, smoke[i] ? "smoke streak" : "wind streak",
-                              smoke[i] ? P1Fx.SmokeStreakMat : P1Fx.StreakMat, 10, false);
+            var l = FxKit.Line(streakPivot, smoke[i] ? "smoke streak" : "wind streak",
+                              smoke[i] ? FxKit.SmokeStreakMat : FxKit.StreakMat, 10, false);
             l.widthCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.35f, 1), new Keyframe(1, 0));
             l.numCapVertices = 0;
             streaks[i] = l;
@@ -264,10 +264,10 @@ namespace AsumaEffects01 {
         float appear = Mathf.Lerp(0.75f, 1f, Mathf.Clamp01(age / 0.1f));
         pivot.localScale = Vector3.one * 2.8f * appear;
         streakPivot.localScale = Vector3.one * appear;
-        P1Fx.Paint(body, new Color(0.20f, 0.55f, 1f, 0.90f * alpha), new Vector4(1, 1, -age * 1.4f, 0));
-        P1Fx.Paint(edge, new Color(0.80f, 0.95f, 1f, alpha * (0.85f + 0.15f * Mathf.Sin(age * 40f))),
+        FxKit.Paint(body, new Color(0.20f, 0.55f, 1f, 0.90f * alpha), new Vector4(1, 1, -age * 1.4f, 0));
+        FxKit.Paint(edge, new Color(0.80f, 0.95f, 1f, alpha * (0.85f + 0.15f * Mathf.Sin(age * 40f))),
                    new Vector4(1, 1, -age * 2.1f, 0));
-        P1Fx.Paint(chakra, new Color(0.35f, 0.75f, 1f, 0.65f * alpha), new Vector4(1, 1, 0, -age * 2f));
+        FxKit.Paint(chakra, new Color(0.35f, 0.75f, 1f, 0.65f * alpha), new Vector4(1, 1, 0, -age * 2f));
         for (int i = 0; i < streaks.Length; i++) {
             // The head angle moves at sSpeed degrees per second once sDelay has passed. For
             // example, sA 10, speed 60 and delay 0.05 give 40 degrees at age 0.55.
@@ -323,7 +323,7 @@ namespace AsumaEffects01 {
     }
 
     // small soft puff that grows and fades; spawned along a wave's path
-    public sealed class WakePuff : P1Timed {
+    public sealed class WakePuff : TimedFx {
     MeshRenderer q; Vector3 drift;
     /// <summary>
     /// Spawns 0.2 units above the given point with a 0.8-second life. fwd sets only the axis of the
@@ -332,7 +332,7 @@ namespace AsumaEffects01 {
     public static void Spawn(Vector3 at, Vector3 fwd) {
         var root = new GameObject("Asuma wave dust wake"); root.transform.position = at + Vector3.up * 0.2f;
         var t = root.AddComponent<WakePuff>(); t.life = 0.8f;
-        t.q = P1Fx.R(root.transform, "puff", P1Fx.Quad, P1Fx.DustMat);
+        t.q = FxKit.MeshPart(root.transform, "puff", FxKit.Quad, FxKit.DustMat);
         // Cross(up, fwd) is horizontal and perpendicular to fwd, so puffs drift up and to a random
         // side of the slash's path.
         t.drift = Vector3.up * 0.9f + Vector3.Cross(Vector3.up, fwd) * UnityEngine.Random.Range(-1.2f, 1.2f);
@@ -342,7 +342,7 @@ namespace AsumaEffects01 {
         // The drift is scaled by 1 - t, so the puff slows as t rises.
         transform.position += drift * Time.deltaTime * (1 - t);
         q.transform.localScale = Vector3.one * Mathf.Lerp(0.7f, 2f, t);
-        P1Fx.Paint(q, new Color(0.64f, 0.58f, 0.5f, Env(t, 0.1f, 0.8f) * 0.5f));
+        FxKit.Paint(q, new Color(0.64f, 0.58f, 0.5f, Env(t, 0.1f, 0.8f) * 0.5f));
         }
     }
 }

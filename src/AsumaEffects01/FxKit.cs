@@ -6,7 +6,8 @@
  * depend on textures built earlier: every Clouds material needs NoiseGray, and the chain materials
  * need ChakraStreak. Every material created is also appended to All. Prewarm walks All to draw
  * each material against several meshes in front of the camera, then spawns each effect once far
- * below it. R, Line and Paint are small helpers that create renderers and tint them per instance.
+ * below it. MeshPart, Line and Paint are small helpers that create renderers and tint them per
+ * instance.
  */
 using System;
 using System.Collections;
@@ -19,7 +20,7 @@ namespace AsumaEffects01 {
 /// All fields are static and are filled by Prepare, so reading them before Ready is true gives
 /// null.
 /// </summary>
-public static class P1Fx {
+public static class FxKit {
     /// <summary>
     /// Every material made by Mat, in creation order; Prewarm iterates it, and nothing ever removes
     /// from it.
@@ -341,7 +342,7 @@ public static class P1Fx {
     /// shared assets, and turns shadows and probes off. It returns the renderer so callers can pass
     /// it to Paint.
     /// </summary>
-    public static MeshRenderer R(Transform parent,string name,Mesh mesh,Material mat){
+    public static MeshRenderer MeshPart(Transform parent,string name,Mesh mesh,Material mat){
         var g=new GameObject(name);g.transform.SetParent(parent,false);g.AddComponent<MeshFilter>().sharedMesh=mesh;
         var r=g.AddComponent<MeshRenderer>();r.sharedMaterial=mat;r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;r.receiveShadows=false;r.lightProbeUsage=UnityEngine.Rendering.LightProbeUsage.Off;r.reflectionProbeUsage=UnityEngine.Rendering.ReflectionProbeUsage.Off;return r;
     }

@@ -42,7 +42,7 @@ namespace AsumaEffects01
 
         public void Init(Material m)
         {
-            line = P1Fx.Line(transform, "swoosh ribbon", m, 0, true);
+            line = FxKit.Line(transform, "swoosh ribbon", m, 0, true);
             line.textureMode = LineTextureMode.Stretch;
             line.alignment = LineAlignment.View;
             line.numCornerVertices = 3;

@@ -4,7 +4,7 @@
  */
 using UnityEngine;
 namespace AsumaEffects01
-{ public abstract class P1Timed:MonoBehaviour
+{ public abstract class TimedFx:MonoBehaviour
 {protected float age;protected float life=.3f;
  protected virtual void Tick(float t){}
  void Update(){age+=Time.deltaTime;Tick(Mathf.Clamp01(age/life));if(age>=life)Destroy(gameObject);}
