@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using RoR2;
 using UnityEngine;
-#pragma warning restore 1591
 
 namespace AsumaEffects01 {
 public static class AsumaVfx {
@@ -31,7 +30,7 @@ public static class AsumaVfx {
     static readonly List<UnityEngine.Object> owned = new List<UnityEngine.Object>();
     static readonly MaterialPropertyBlock paint = new MaterialPropertyBlock();
     public const float AshIgnition = .8f, AshRadius = 15f, WaveWidth = 6.5f, WaveHeight = 1f, WaveThickness = 3.2f;
-    public static readonly Vector3 WaveHalfExtents = new Vector3(3.25f, .5f, 1.6f);
+    public static readonly Vector3 WaveHalfExtents = new Vector3(WaveWidth / 2, WaveHeight / 2, WaveThickness / 2);
     public static bool Ready { get; private set; } public static string RuntimeDirectory { get; private set; }
     /// <summary>
     /// A repeat call returns at once. If a read throws partway through, Ready stays false, and the
@@ -117,7 +116,7 @@ public static class AsumaVfx {
             float best=float.MaxValue; Vector3 p=Vector3.zero;
             // The wave score adds a penalty for x distance and subtracts z, so vertices further
             // forward in z win. The other score adds x, so vertices with smaller x win.
-            foreach (var w in v) { float d = wave ? Mathf.Abs(w.x-wanted)*12 - w.z : Mathf.Abs(w.z-wanted)*AshRadius + w.x; if (d<best){best=d;p=w;} }
+            foreach (var w in v) { float d = wave ? Mathf.Abs(w.x-wanted)*12 - w.z : Mathf.Abs(w.z-wanted)*15 + w.x; if (d<best){best=d;p=w;} }
             l.SetPosition(i,p);
         }
         l.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; l.receiveShadows=false; return l;
@@ -194,7 +193,7 @@ public static class AsumaVfx {
         var o = new GameObject("Asuma heavy source wind crescent"); o.transform.SetParent(projectileTransform,false); var visual=o.AddComponent<WaveVisual>(); visual.Configure(maxVisualLife); return visual;
     }
     public static AshVisual BurningAsh(Vector3 capturedMouth, Vector3 capturedAim,
-        Vector3 cloudCenter, int worldMask, float radius = 15f, float elapsedSeconds = 0f) {
+        Vector3 cloudCenter, int worldMask, float radius = AshRadius, float elapsedSeconds = 0f) {
         Require();
         var o=new GameObject("Asuma placed Burning Ash"){transform={position=cloudCenter}};
         var visual=o.AddComponent<AshVisual>();
@@ -324,7 +323,7 @@ public sealed class BladeAttachment : MonoBehaviour {
         // Speed is measured on the drawn tip, so it includes lift and animation, and it is zero on
         // the first frame.
         float drawnSpeed=hasTip && dt>0 ? (tip-lastTip).magnitude/dt : 0;
-        var lastTip2=lastTip; var lastRoot2=lastRoot; bool hadPair=hasTip;
+        var previousTip=lastTip; var previousRoot=lastRoot; bool hadPair=hasTip;
         lastTip=tip; lastRoot=rootNow; hasTip=true;
         bool visualSwing=Time.time<swingUntil || heavy;
         bool emit=visualSwing && drawnSpeed>4f;
@@ -335,14 +334,14 @@ public sealed class BladeAttachment : MonoBehaviour {
         // Automatic emission is always off; the ribbon only gets the points added by hand below.
         trail.emitting=false;
         if (emit && hadPair) {
-            if (!lastTrailEmitting) trail.AddPosition(lastTip2);
-            var arcA=lastTip2-lastRoot2; var arcB=tip-rootNow;
+            if (!lastTrailEmitting) trail.AddPosition(previousTip);
+            var arcA=previousTip-previousRoot; var arcB=tip-rootNow;
             // Preserve the hip-to-blade ray through the swing. A root-to-tip lerp lets a
             // downward slash pass below the capsule without constructing an overlong blade.
             int steps=Mathf.Clamp(Mathf.CeilToInt(Vector3.Angle(arcA,arcB)/3f),1,24);
             // Example: a 40° sweep between frames gives ceil(13.3) = 14 steps, and the count is
             // capped at 24.
-            for (int i=1;i<=steps;i++) { float u=i/(float)steps; trail.AddPosition(Vector3.Lerp(lastRoot2,rootNow,u)+Vector3.Slerp(arcA,arcB,u)); }
+            for (int i=1;i<=steps;i++) { float u=i/(float)steps; trail.AddPosition(Vector3.Lerp(previousRoot,rootNow,u)+Vector3.Slerp(arcA,arcB,u)); }
         }
         // This is true only when points were actually added, so the next emitting frame knows
         // whether to seed the previous tip first.
@@ -356,7 +355,7 @@ public sealed class BladeAttachment : MonoBehaviour {
         spawnDebt+=rate*dt;
         // Each frame spawns one wisp per whole unit of debt. Spawns that find no free slot are
         // still paid off and dropped.
-        while (spawnDebt>=1f) { spawnDebt-=1f; SpawnWisp(drawnSpeed>3?tip-lastTip2:Vector3.zero); }
+        while (spawnDebt>=1f) { spawnDebt-=1f; SpawnWisp(drawnSpeed>3?tip-previousTip:Vector3.zero); }
         // Per-frame animation of the small active population.
         for (int i=0;i<wisps.Length;i++) {
             if (wispAge[i]>=wispLife[i]) { if (wisps[i].enabled) wisps[i].enabled=false; continue; }

@@ -21,7 +21,7 @@ namespace AsumaEffects01
         private readonly List<MeshRenderer> dust = new List<MeshRenderer>();
         private readonly List<Vector3> dustDir = new List<Vector3>();
 
-        public static void Spawn(RoR2.CharacterBody body)
+        public static void Spawn(CharacterBody body)
         {
             if (!FxKit.Ready || !body) return;
             var go = new GameObject("Asuma Flying Swallow burst");
@@ -30,7 +30,7 @@ namespace AsumaEffects01
             // The ground is the first world-layer hit within 4 m below the core. When nothing is
             // hit, for example high in the air, footPosition is used instead.
             aw.ground = Physics.Raycast(body.corePosition, Vector3.down, out var h, 4f,
-                RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+                LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 ? h.point : body.footPosition;
             go.transform.position = aw.ground + Vector3.up * 0.15f;
             aw.ring = FxKit.MeshPart(go.transform, "shock ring", FxKit.RingMesh, FxKit.RingMat);
@@ -188,7 +188,7 @@ namespace AsumaEffects01
         private LineRenderer cutLine, cutGlow;
         private Vector3 normal, along;
         private readonly List<MeshRenderer> dust = new List<MeshRenderer>();
-        private readonly List<Vector3> dv = new List<Vector3>();
+        private readonly List<Vector3> sprayVelocity = new List<Vector3>();
 
         public static void Spawn(Vector3 point, Vector3 normal, Vector3 aim)
         {
@@ -236,7 +236,7 @@ namespace AsumaEffects01
                 t.dust.Add(p);
                 // Spray velocity combines 0.8 to 2 along the normal, a random offset up to 2.4,
                 // and 0.5 to 3.4 along the cut.
-                t.dv.Add(normal * Random.Range(0.8f, 2f)
+                t.sprayVelocity.Add(normal * Random.Range(0.8f, 2f)
                     + Random.insideUnitSphere * 2.4f + along * Random.Range(0.5f, 3.4f));
             }
         }
@@ -254,15 +254,15 @@ namespace AsumaEffects01
             cutGlow.startColor = cutGlow.endColor = new Color(0.45f, 0.82f, 1f, cut * 0.8f);
             cutGlow.widthMultiplier = Mathf.Lerp(0.2f, 0.6f, cut);
             // The impact ring finishes expanding and fading within the first quarter of t.
-            float re = Mathf.Clamp01(t / 0.25f);
-            ring.transform.localScale = Vector3.one * Mathf.Lerp(0.4f, 3.2f, 1f - Mathf.Pow(1f - re, 3f));
-            FxKit.Paint(ring, new Color(0.7f, 0.92f, 1f, Mathf.Clamp01(1f - re)));
+            float ringT = Mathf.Clamp01(t / 0.25f);
+            ring.transform.localScale = Vector3.one * Mathf.Lerp(0.4f, 3.2f, 1f - Mathf.Pow(1f - ringT, 3f));
+            FxKit.Paint(ring, new Color(0.7f, 0.92f, 1f, Mathf.Clamp01(1f - ringT)));
             for (int i = 0; i < dust.Count; i++)
             {
                 float f = Mathf.Clamp01(t * 1.3f);
-                // Spray eases out along dv by 1 - e^(-3f), scaled by 0.9. f reaches 1 at t ≈ 0.77,
-                // after which each puff rests at about 0.86 of dv.
-                dust[i].transform.position = transform.position + dv[i] * (1f - Mathf.Exp(-f * 3f)) * 0.9f;
+                // Spray eases out along sprayVelocity by 1 - e^(-3f), scaled by 0.9. f reaches 1 at
+                // t ≈ 0.77, after which each puff rests at about 0.86 of sprayVelocity.
+                dust[i].transform.position = transform.position + sprayVelocity[i] * (1f - Mathf.Exp(-f * 3f)) * 0.9f;
                 if (cam) dust[i].transform.rotation = cam.transform.rotation;
                 dust[i].transform.localScale = Vector3.one * Mathf.Lerp(0.7f, 2.6f, f);
                 FxKit.Paint(dust[i], new Color(0.62f, 0.56f, 0.48f, Env(t, 0.04f, 0.8f) * 0.7f));

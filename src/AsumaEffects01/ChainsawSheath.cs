@@ -178,27 +178,27 @@ namespace AsumaEffects01
 
             // The centreline bends by integrating a slope that eases from -2°
             // at the base to the tip angle.
-            float slopeStart = Mathf.Lerp(-12f, -7f, awakening) * Mathf.Deg2Rad;
-            float slopeLaunch = -2f * Mathf.Deg2Rad;
-            // slope is the accumulated x offset: each step adds tan(angle) times the z step. Up to
+            float tipAngle = Mathf.Lerp(-12f, -7f, awakening) * Mathf.Deg2Rad;
+            float baseAngle = -2f * Mathf.Deg2Rad;
+            // offset is the accumulated x shift: each step adds tan(angle) times the z step. Up to
             // z = 0.02 the angle holds at -2°; the tip angle is -12° at awakening 0 and -7° at
             // awakening 1.
-            float slope = 0f;
+            float offset = 0f;
             for (int i = 0; i < N; i++)
             {
                 float u = i / (float)(N - 1);
                 float zz = Mathf.Lerp(Z0, newLength, u);
                 z[i] = zz;
                 if (i > 0)
-                    slope += Mathf.Tan(Mathf.Lerp(slopeLaunch, slopeStart,
+                    offset += Mathf.Tan(Mathf.Lerp(baseAngle, tipAngle,
                         Mathf.Clamp01((zz - 0.020f) / (newLength - 0.020f)))) * (zz - z[i - 1]);
 
                 Knife(zz, out float kc, out float kh);
                 // Near the base the centre follows the knife profile; between z -0.01 and 0.06 it
                 // blends smoothly into the bent line, which sits 0.002 off the axis.
                 float fade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-0.01f, 0.06f, zz));
-                float boss = 0.002f + slope;
-                cx[i] = Mathf.Lerp(kc, boss, fade);
+                float bent = 0.002f + offset;
+                cx[i] = Mathf.Lerp(kc, bent, fade);
                 // Half-width grows from 1 to 1.12 times width over the first 30% of the length,
                 // then narrows to zero at the tip; at 65% it is 1.12 × 0.5^0.75, about 0.67.
                 float mix = Mathf.Clamp01(zz / Mathf.Max(0.01f, newLength));
@@ -233,11 +233,11 @@ namespace AsumaEffects01
             if (mesh == null || length < 0f) return;
             // A missing setting counts as level 1; levels 0 and 2 scale glow, band speed and tip
             // boost down or up.
-            int q = DordaLio.Tuning.BladeEdgeIntensity != null
+            int level = DordaLio.Tuning.BladeEdgeIntensity != null
                 ? Mathf.Clamp(DordaLio.Tuning.BladeEdgeIntensity.Value, 0, 2) : 1;
-            float glowMul = q == 2 ? 1.5f : (q == 0 ? 0.5f : 1f);
-            float bandMul = q == 2 ? 1.3f : (q == 0 ? 0.7f : 1f);
-            float tipBoost = q == 2 ? 1.35f : (q == 0 ? 0.5f : 1f);
+            float glowMul = level == 2 ? 1.5f : (level == 0 ? 0.5f : 1f);
+            float bandMul = level == 2 ? 1.3f : (level == 0 ? 0.7f : 1f);
+            float tipBoost = level == 2 ? 1.35f : (level == 0 ? 0.5f : 1f);
             float dt = Time.deltaTime;
             // Dividing by streakLen, which fx divides by too, keeps the texture moving at Speed ×
             // 0.55 units of blade length per second at any awakening.
@@ -249,25 +249,25 @@ namespace AsumaEffects01
 
             // Chord across the camera in local x.
             Vector3 dim = Vector3.right;
-            var camera = UnityEngine.Camera.main;
+            var camera = Camera.main;
             if (camera) {
                 // The camera position, taken into blade-local space relative to the sheath's
                 // midpoint and crossed with the blade axis, gives a width direction perpendicular
                 // to both, so the strip faces the camera; with the camera on the axis the cross is
                 // near zero and local x is kept.
-                Vector3 rel = base.transform.InverseTransformPoint(camera.transform.position) -
+                Vector3 rel = transform.InverseTransformPoint(camera.transform.position) -
                               new Vector3(0f, 0f, length * 0.5f);
                 Vector3 cross = Vector3.Cross(Vector3.forward, rel);
                 if (cross.sqrMagnitude > 1e-6f) dim = cross.normalized;
             }
             // The second strip is turned 35° about the blade axis, 0.8 as wide, at half opacity
             // and with shifted noise seeds.
-            Vector3 headA = Quaternion.AngleAxis(35f, Vector3.forward) * dim;
+            Vector3 tiltedAxis = Quaternion.AngleAxis(35f, Vector3.forward) * dim;
             float ghostBase = Mathf.Lerp(1.55f, 1.40f, awake);
 
             for (int k = 0; k < 2; k++)
             {
-                Vector3 ax = k == 0 ? dim : headA;
+                Vector3 ax = k == 0 ? dim : tiltedAxis;
                 float headMul = k == 0 ? 1f : 0.8f;
                 float breadth = k == 0 ? 1f : 0.5f;
                 float off = k * 7.3f;
@@ -344,8 +344,8 @@ namespace AsumaEffects01
         {
             // Rounds to the nearest station, so u = 0.5 picks station 60 of 0–119; before Shape
             // runs the arrays read zero.
-            int sk = Mathf.Clamp(Mathf.RoundToInt(u * (N - 1)), 0, N - 1);
-            return new Vector3(cx[sk] + side * hw[sk] * 1.30f, 0f, z[sk]);
+            int station = Mathf.Clamp(Mathf.RoundToInt(u * (N - 1)), 0, N - 1);
+            return new Vector3(cx[station] + side * hw[station] * 1.30f, 0f, z[station]);
         }
 
         // Blade-local point offset from the centreline by bias half-widths.
@@ -353,8 +353,8 @@ namespace AsumaEffects01
         {
             // Bias 0 is the centreline and ±1 the stored half-width, inside the 1.3 factor Outline
             // uses.
-            int sk = Mathf.Clamp(Mathf.RoundToInt(u * (N - 1)), 0, N - 1);
-            return new Vector3(cx[sk] + bias * hw[sk], 0f, z[sk]);
+            int station = Mathf.Clamp(Mathf.RoundToInt(u * (N - 1)), 0, N - 1);
+            return new Vector3(cx[station] + bias * hw[station], 0f, z[station]);
         }
     }
 }

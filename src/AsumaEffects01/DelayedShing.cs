@@ -105,7 +105,7 @@ namespace AsumaEffects01
         private MeshRenderer[] cards;
         private float[] delay;
 
-        public static void Spawn(RoR2.CharacterBody body, Vector3 f, Vector3 r)
+        public static void Spawn(RoR2.CharacterBody body, Vector3 forward, Vector3 right)
         {
             var go = new GameObject("Asuma Straight Line afterimage");
             go.transform.position = body.footPosition;
@@ -119,7 +119,7 @@ namespace AsumaEffects01
                 // Card i sits 1 m up, 0.75 + i m to the side and 0.15 + 0.25i m back. Card 0 is at
                 // 0.75 and 0.15, card 1 at 1.75 and 0.4.
                 card.transform.position = body.footPosition + Vector3.up * 1f
-                    + r * (0.75f + i * 1f) - f * (0.15f + i * 0.25f);
+                    + right * (0.75f + i * 1f) - forward * (0.15f + i * 0.25f);
                 card.transform.localScale = new Vector3(1.25f, 2.1f, 1f);
                 g.cards[i] = card;
                 g.delay[i] = i * 0.045f;

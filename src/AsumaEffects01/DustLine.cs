@@ -20,7 +20,7 @@ namespace AsumaEffects01
         private readonly List<Vector3> basePos = new List<Vector3>();
         private readonly List<float> seeds = new List<float>();
 
-        public static void Spawn(Vector3 origin, Vector3 f, Vector3 r, float depth, float half, int mask)
+        public static void Spawn(Vector3 origin, Vector3 forward, Vector3 right, float depth, float half, int mask)
         {
             var go = new GameObject("Asuma cut dust line");
             var d = go.AddComponent<DustLine>();
@@ -29,7 +29,7 @@ namespace AsumaEffects01
             // ray starts 0.5 m above the line and reaches 3.2 m down, and a miss adds no puff.
             for (float x = -half; x <= half; x += 1.5f)
             {
-                if (!Physics.Raycast(origin + f * depth + r * x + Vector3.up * 0.5f,
+                if (!Physics.Raycast(origin + forward * depth + right * x + Vector3.up * 0.5f,
                                      Vector3.down, out var hit, 3.2f, mask,
                                      QueryTriggerInteraction.Ignore)) continue;
                 var p = FxKit.MeshPart(go.transform, "dust", FxKit.Quad, FxKit.DustMat);

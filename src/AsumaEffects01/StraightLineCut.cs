@@ -56,10 +56,10 @@ public sealed class StraightLineVisual:MonoBehaviour
   // wipe + afterimage
   float wipe=Mathf.Lerp(half,-half-1,Mathf.Clamp01(age/Wipe));
   foreach(var g in segs)
-  {float reveal=Mathf.Clamp01((g.x1-wipe)/.9f),afterimage=Mathf.Clamp01(1-(age-Wipe)/.12f);float swordRemoval=reveal*(1-fade);
-   SetC(g.core,new Color(1,1,1,reveal*(1-fade)),Mathf.Lerp(.05f,.085f,afterimage));
-   SetC(g.glow,new Color(.55f,.88f,1,reveal*(.55f+.45f*afterimage)*(1-fade)),Mathf.Lerp(.32f,.5f,afterimage));
-   SetC(g.band,new Color(.35f,.72f,1,swordRemoval*.9f),.55f*(1-fade*.7f));
+  {float reveal=Mathf.Clamp01((g.x1-wipe)/.9f),afterimage=Mathf.Clamp01(1-(age-Wipe)/.12f);float bandAlpha=reveal*(1-fade);
+   SetColorWidth(g.core,new Color(1,1,1,reveal*(1-fade)),Mathf.Lerp(.05f,.085f,afterimage));
+   SetColorWidth(g.glow,new Color(.55f,.88f,1,reveal*(.55f+.45f*afterimage)*(1-fade)),Mathf.Lerp(.32f,.5f,afterimage));
+   SetColorWidth(g.band,new Color(.35f,.72f,1,bandAlpha*.9f),.55f*(1-fade*.7f));
    // The split pair moves apart by lift along world up. Their bright edges sit .45·split nearer
    // the middle, and splitGlow decays with (1−s)^.8.
    float splitGlow=s>0?reveal*Mathf.Pow(1-s,.8f):0;float split=Mathf.Lerp(.16f,.06f,s);Vector3 detach=Vector3.up*lift;Vector3 edgeStart=Vector3.up*(lift-split*.45f);
@@ -89,8 +89,8 @@ public sealed class StraightLineVisual:MonoBehaviour
   {if(!wisps[i].enabled)continue;Vector3 p=wisps[i].GetPosition(2)+wispVel[i]*Time.deltaTime;Vector3 d=wispVel[i].normalized;
    wisps[i].SetPosition(0,p-d*.45f);wisps[i].SetPosition(1,p-d*.2f+Vector3.up*.03f);wisps[i].SetPosition(2,p);wisps[i].widthMultiplier=.03f;float wA=(1-s)*.8f;wisps[i].startColor=new Color(.6f,.88f,1,0);wisps[i].endColor=new Color(.85f,.97f,1,wA);}
   if(age>=.49f)Destroy(gameObject);}
- static void SetC(LineRenderer l,Color c,float w){l.startColor=l.endColor=c;l.widthMultiplier=w;}
- static void Place(LineRenderer l,Vector3 a,Vector3 b,Color c,float w){l.SetPosition(0,a);l.SetPosition(1,b);SetC(l,c,w);}
+ static void SetColorWidth(LineRenderer l,Color c,float w){l.startColor=l.endColor=c;l.widthMultiplier=w;}
+ static void Place(LineRenderer l,Vector3 a,Vector3 b,Color c,float w){l.SetPosition(0,a);l.SetPosition(1,b);SetColorWidth(l,c,w);}
  sealed class Seg{public Vector3 a,b;public float x0,x1;public LineRenderer core,band,glow,upper,lower,upperCore,lowerCore;}
 }
 /// Charge-up and release effects for the straight wind cut.
@@ -104,14 +104,14 @@ public static class StraightLineFx
   float depth=reach*Mathf.Cos(1.3089969f),half=reach*Mathf.Sin(1.3089969f);
 
   // collect live enemies inside the cut's front arc, then add hit-stop and a delayed cut flash on each
-  var hurt=new List<HurtBox>();var hs=new HashSet<HealthComponent>();
+  var hurt=new List<HurtBox>();var seen=new HashSet<HealthComponent>();
   float cos=Mathf.Cos(1.3089969f);
   foreach(var c in Physics.OverlapSphere(body.corePosition,reach,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide))
-  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==body.teamComponent.teamIndex||hs.Contains(h.healthComponent))continue;
+  {var h=c.GetComponent<HurtBox>();if(!h||!h.healthComponent||!h.healthComponent.alive||h.teamIndex==body.teamComponent.teamIndex||seen.Contains(h.healthComponent))continue;
    // Uses the collider point nearest the core, so a large enemy partly inside the window counts;
    // targets within about .32 skip the angle test.
    Vector3 d=c.ClosestPoint(body.corePosition)-body.corePosition;if(d.sqrMagnitude>.1f&&Vector3.Dot(d.normalized,aimDir)<cos)continue;
-   hs.Add(h.healthComponent);hurt.Add(h);} // victims must sit inside the front 150° window
+   seen.Add(h.healthComponent);hurt.Add(h);} // victims must sit inside the front 150° window
   var vis=DordaLio.Visual.Find(body);if(vis)vis.HitStop(hurt.Count>0?.075f:.04f);
   foreach(var h in hurt){HitStopVictim.Apply(h.healthComponent.body,.075f);
    // The flash sits under the victim but at the cut's origin height, and uses the victim's radius,
@@ -119,7 +119,7 @@ public static class StraightLineFx
    var d=new GameObject("Asuma delayed cut flash"){transform={position=new Vector3(h.transform.position.x,origin.y,h.transform.position.z)}}.AddComponent<DelayedShing>();
    d.Configure(h.healthComponent.body?h.healthComponent.body.radius:.8f,rightDir);}
 
-  if(body.hasEffectiveAuthority)RoR2.ShakeEmitter.CreateSimpleShakeEmitter(body.corePosition,new RoR2.Wave{amplitude=.55f,frequency=22,cycleOffset=0},.2f,25,true);
+  if(body.hasEffectiveAuthority)ShakeEmitter.CreateSimpleShakeEmitter(body.corePosition,new Wave{amplitude=.55f,frequency=22,cycleOffset=0},.2f,25,true);
   Afterimage.Spawn(body,aimDir,rightDir);
   DustLine.Spawn(origin,aimDir,rightDir,depth,half,mask);}
 }

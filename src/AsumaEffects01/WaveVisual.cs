@@ -20,30 +20,30 @@ namespace AsumaEffects01 {
     /// </summary>
     public sealed class ClinkSpark : TimedFx {
     MeshRenderer flash; MeshRenderer halo; MeshRenderer ring;
-    LineRenderer[] star; LineRenderer[] sparks; Vector3[] sv; Vector3[] sp;
+    LineRenderer[] star; LineRenderer[] sparks; Vector3[] sparkVelocity; Vector3[] sparkPosition;
 
     public static void Spawn(Vector3 at) {
         // When FxKit is not Ready nothing is created and no error is raised.
         if (!FxKit.Ready) return;
         var root = new GameObject("Asuma blade clink"); root.transform.position = at;
-        var t = root.AddComponent<ClinkSpark>(); t.life = 0.42f;
-        t.halo  = FxKit.MeshPart(root.transform, "halo",  FxKit.Quad, FxKit.SoftAdd);
-        t.flash = FxKit.MeshPart(root.transform, "flash", FxKit.Quad, FxKit.SoftAdd);
-        t.ring  = FxKit.MeshPart(root.transform, "ring",  FxKit.RingMesh, FxKit.RingMat);
-        t.star = new LineRenderer[4];
+        var clink = root.AddComponent<ClinkSpark>(); clink.life = 0.42f;
+        clink.halo  = FxKit.MeshPart(root.transform, "halo",  FxKit.Quad, FxKit.SoftAdd);
+        clink.flash = FxKit.MeshPart(root.transform, "flash", FxKit.Quad, FxKit.SoftAdd);
+        clink.ring  = FxKit.MeshPart(root.transform, "ring",  FxKit.RingMesh, FxKit.RingMat);
+        clink.star = new LineRenderer[4];
         for (int i = 0; i < 4; i++) {
-            t.star[i] = FxKit.Line(root.transform, "glint", FxKit.CrackleMat, 2, true);
-            t.star[i].widthCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1), new Keyframe(1, 0));
+            clink.star[i] = FxKit.Line(root.transform, "glint", FxKit.CrackleMat, 2, true);
+            clink.star[i].widthCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1), new Keyframe(1, 0));
             }
-        // sv and sp hold each spark's velocity and position, indexed in step with sparks.
-        t.sparks = new LineRenderer[16]; t.sv = new Vector3[16]; t.sp = new Vector3[16];
+        // sparkVelocity and sparkPosition hold each spark's velocity and position, in step with sparks.
+        clink.sparks = new LineRenderer[16]; clink.sparkVelocity = new Vector3[16]; clink.sparkPosition = new Vector3[16];
         for (int i = 0; i < 16; i++) {
-            t.sparks[i] = FxKit.Line(root.transform, "spark", FxKit.CrackleMat, 2, true);
+            clink.sparks[i] = FxKit.Line(root.transform, "spark", FxKit.CrackleMat, 2, true);
             // A random direction is pushed upward by 0.6 and renormalized, so most sparks fly up;
             // speed is 3.5 to 7.5 units per second.
-            t.sv[i] = (UnityEngine.Random.onUnitSphere + Vector3.up * 0.6f).normalized * UnityEngine.Random.Range(3.5f, 7.5f);
-            t.sp[i] = at;
-            t.sparks[i].widthMultiplier = 0.03f;
+            clink.sparkVelocity[i] = (UnityEngine.Random.onUnitSphere + Vector3.up * 0.6f).normalized * UnityEngine.Random.Range(3.5f, 7.5f);
+            clink.sparkPosition[i] = at;
+            clink.sparks[i].widthMultiplier = 0.03f;
             }
         }
 
@@ -57,9 +57,9 @@ namespace AsumaEffects01 {
         flash.transform.rotation = halo.transform.rotation = q;
         // Reaches zero once age hits 0.12, so the flash and the star glints are gone well before
         // the 0.42 lifetime ends.
-        float flash01 = Mathf.Clamp01(1f - age / 0.12f);
+        float flashAlpha = Mathf.Clamp01(1f - age / 0.12f);
         flash.transform.localScale = Vector3.one * Mathf.Lerp(0.5f, 1.4f, Mathf.Clamp01(age / 0.05f));
-        FxKit.Paint(flash, new Color(1f, 0.97f, 0.88f, flash01));
+        FxKit.Paint(flash, new Color(1f, 0.97f, 0.88f, flashAlpha));
         halo.transform.localScale = Vector3.one * Mathf.Lerp(1.2f, 3.2f, t);
         FxKit.Paint(halo, new Color(1f, 0.78f, 0.45f, (1 - t) * 0.55f));
         ring.transform.rotation = q * Quaternion.Euler(90, 0, 0);
@@ -78,15 +78,15 @@ namespace AsumaEffects01 {
             float len = (i % 2 == 0 ? 1.3f : 0.7f) * Mathf.Lerp(0.4f, 1f, Mathf.Clamp01(age / 0.05f));
             star[i].SetPosition(0, c - dir * len); star[i].SetPosition(1, c + dir * len);
             star[i].widthMultiplier = 0.07f;
-            star[i].startColor = star[i].endColor = new Color(1f, 0.98f, 0.92f, flash01);
+            star[i].startColor = star[i].endColor = new Color(1f, 0.98f, 0.92f, flashAlpha);
             }
         for (int i = 0; i < sparks.Length; i++) {
             // The velocity update comes before the position update, with gravity scaled to 0.8, so
             // sparks arc downward.
-            sv[i] += Physics.gravity * dt * 0.8f; sp[i] += sv[i] * dt;
+            sparkVelocity[i] += Physics.gravity * dt * 0.8f; sparkPosition[i] += sparkVelocity[i] * dt;
             // The tail sits 0.03 seconds behind along the velocity, so a spark at 5 units per
             // second draws a 0.15-unit streak that stretches and turns as it falls.
-            sparks[i].SetPosition(0, sp[i] - sv[i] * 0.03f); sparks[i].SetPosition(1, sp[i]);
+            sparks[i].SetPosition(0, sparkPosition[i] - sparkVelocity[i] * 0.03f); sparks[i].SetPosition(1, sparkPosition[i]);
             // The tail is fully transparent, so each spark fades toward its trailing end.
             sparks[i].startColor = new Color(1f, 0.75f, 0.4f, 0);
             sparks[i].endColor = new Color(1, 0.95f, 0.8f, Mathf.Clamp01(1 - t * 1.2f));
@@ -139,9 +139,9 @@ namespace AsumaEffects01 {
             new Color(0.12f, 0.50f, 1.00f), new Color(0.08f, 0.40f, 1.00f) };
         // The rib is a narrower band through the middle, brightest at k = 2, where rib is 0.
         float[] rib = { 0.3f, 0.08f, 0f, -0.08f, -0.3f };
-        float[] ribA = { 0f, 0.45f, 1f, 0.45f, 0f };
-        float[] once = { 0f, 0.4f };
-        float[] onceA = { 0.55f, 0f };
+        float[] ribAlpha = { 0f, 0.45f, 1f, 0.45f, 0f };
+        float[] strip = { 0f, 0.4f };
+        float[] stripAlpha = { 0.55f, 0f };
         // Changing D changes the vertex count, 16 × (D + 1), but the index math below still holds
         // because it also uses the stride of 16.
         const int D = 56;
@@ -163,12 +163,12 @@ namespace AsumaEffects01 {
                 }
             for (int k = 0; k < 5; k++) {
                 v.Add(Arc(deg, (0.02f + 0.30f * rib[k] * rib[k]) * taper, rib[k] * taper));
-                c.Add(new Color(0.9f, 0.98f, 1f, ribA[k]));
+                c.Add(new Color(0.9f, 0.98f, 1f, ribAlpha[k]));
                 uv.Add(new Vector2(s, k / 4f));
                 }
             for (int k = 0; k < 2; k++) {
-                v.Add(Arc(deg, once[k] * taper, 0f));
-                c.Add(new Color(0.45f, 0.84f, 1f, onceA[k]));
+                v.Add(Arc(deg, strip[k] * taper, 0f));
+                c.Add(new Color(0.45f, 0.84f, 1f, stripAlpha[k]));
                 uv.Add(new Vector2(s, k));
                 }
             }
@@ -324,25 +324,25 @@ namespace AsumaEffects01 {
 
     // small soft puff that grows and fades; spawned along a wave's path
     public sealed class WakePuff : TimedFx {
-    MeshRenderer q; Vector3 drift;
+    MeshRenderer puff; Vector3 drift;
     /// <summary>
     /// Spawns 0.2 units above the given point with a 0.8-second life. fwd sets only the axis of the
     /// sideways drift.
     /// </summary>
     public static void Spawn(Vector3 at, Vector3 fwd) {
         var root = new GameObject("Asuma wave dust wake"); root.transform.position = at + Vector3.up * 0.2f;
-        var t = root.AddComponent<WakePuff>(); t.life = 0.8f;
-        t.q = FxKit.MeshPart(root.transform, "puff", FxKit.Quad, FxKit.DustMat);
+        var wake = root.AddComponent<WakePuff>(); wake.life = 0.8f;
+        wake.puff = FxKit.MeshPart(root.transform, "puff", FxKit.Quad, FxKit.DustMat);
         // Cross(up, fwd) is horizontal and perpendicular to fwd, so puffs drift up and to a random
         // side of the slash's path.
-        t.drift = Vector3.up * 0.9f + Vector3.Cross(Vector3.up, fwd) * UnityEngine.Random.Range(-1.2f, 1.2f);
+        wake.drift = Vector3.up * 0.9f + Vector3.Cross(Vector3.up, fwd) * UnityEngine.Random.Range(-1.2f, 1.2f);
         }
     protected override void Tick(float t) {
-        Camera cam = Camera.main; if (cam) q.transform.rotation = cam.transform.rotation;
+        Camera cam = Camera.main; if (cam) puff.transform.rotation = cam.transform.rotation;
         // The drift is scaled by 1 - t, so the puff slows as t rises.
         transform.position += drift * Time.deltaTime * (1 - t);
-        q.transform.localScale = Vector3.one * Mathf.Lerp(0.7f, 2f, t);
-        FxKit.Paint(q, new Color(0.64f, 0.58f, 0.5f, Env(t, 0.1f, 0.8f) * 0.5f));
+        puff.transform.localScale = Vector3.one * Mathf.Lerp(0.7f, 2f, t);
+        FxKit.Paint(puff, new Color(0.64f, 0.58f, 0.5f, Env(t, 0.1f, 0.8f) * 0.5f));
         }
     }
 }
