@@ -60,10 +60,10 @@ namespace DordaLio
             var skin = tips.Where(t => title(t).Contains("ASUMA_SKIN") || title(t).Contains("Voice")).ToList();
             LogA("P2SKIN skin tooltips=" + skin.Count + " " + string.Join(",", skin.Select(t => t.titleToken + "@" + t.name)));
             int n = 0;
-            P2Pt saved;
-            P2GetCursorPos(out saved);
-            P2Rect wr;
-            P2GetWindowRect(P2GetActiveWindow(), out wr);
+            POINT saved;
+            GetCursorPos(out saved);
+            RECT window;
+            GetWindowRect(GetActiveWindow(), out window);
             foreach (var t in skin.Take(2))
             {
                 try
@@ -75,12 +75,12 @@ namespace DordaLio
                     var cam = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
                     var screen = RectTransformUtility.WorldToScreenPoint(cam, rt.TransformPoint(rt.rect.center));
                     // Map canvas coords to the game window on the display.
-                    int wx = wr.L + Mathf.RoundToInt(screen.x * (wr.R - wr.L) / Screen.width);
+                    int wx = window.Left + Mathf.RoundToInt(screen.x * (window.Right - window.Left) / Screen.width);
                     // Unity screen y grows upward while window y grows downward, so y is flipped
                     // before scaling; e.g. screen.y 900 on a 1080-high screen, with a window
                     // spanning 0..1080, gives wy = 0 + round(180 * 1080 / 1080) = 180.
-                    int wy = wr.T + Mathf.RoundToInt((Screen.height - screen.y) * (wr.B - wr.T) / Screen.height);
-                    P2SetCursorPos(wx, wy);
+                    int wy = window.Top + Mathf.RoundToInt((Screen.height - screen.y) * (window.Bottom - window.Top) / Screen.height);
+                    SetCursorPos(wx, wy);
                     LogA("P2SKIN hover " + title(t) + " screen=" + screen + " cursor=" + wx + "," + wy);
                 }
                 catch (Exception x) { LogA("P2SKIN hover failed " + x.Message); }
@@ -103,7 +103,7 @@ namespace DordaLio
                 File.WriteAllBytes(Path.Combine(dir, "Lobby_notip.jpg"), shot.EncodeToJPG(90));
                 Destroy(shot);
             }
-            P2SetCursorPos(saved.X, saved.Y);
+            SetCursorPos(saved.X, saved.Y);
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace DordaLio
         /// <summary>
         /// May return null where a pose name was not found by CachePoseA.
         /// </summary>
-        static Transform PB(int i) { return poseA[i]; }
+        static Transform PoseBone(int i) { return poseA[i]; }
 
         /// <summary>
         /// Looks up each entry of poseNamesA among active descendants of the visual by its full

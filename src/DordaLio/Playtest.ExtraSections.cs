@@ -316,14 +316,14 @@ namespace DordaLio
     /// <summary>
     /// Win32 calls for moving and reading the cursor and for reading a window's rectangle.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetCursorPos")]
-    private static extern bool P2SetCursorPos(int x, int y);
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetCursorPos")]
-    private static extern bool P2GetCursorPos(out P2Pt p);
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetActiveWindow")]
-    private static extern System.IntPtr P2GetActiveWindow();
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-    private static extern bool P2GetWindowRect(System.IntPtr h, out P2Rect r);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool SetCursorPos(int x, int y);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool GetCursorPos(out POINT p);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern System.IntPtr GetActiveWindow();
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool GetWindowRect(System.IntPtr h, out RECT r);
     private static CharacterBody actor;
     private static TestInput input;
     private static EntityStateMachine weapon;

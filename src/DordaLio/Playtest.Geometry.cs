@@ -11,7 +11,7 @@ using System;using System.Collections;using System.Collections.Generic;using Sys
 // Debug-only routes for QA evidence.
 namespace DordaLio{
 public static partial class Playtest{
- [StructLayout(LayoutKind.Sequential)] private struct P2Pt{public int X;public int Y;} [StructLayout(LayoutKind.Sequential)] private struct P2Rect{public int L,T,R,B;}
+ [StructLayout(LayoutKind.Sequential)] private struct POINT{public int X;public int Y;} [StructLayout(LayoutKind.Sequential)] private struct RECT{public int Left,Top,Right,Bottom;}
  /// <summary>
  /// Rough mode is on only when the trimmed text of the marker file equals the given string. It
  /// changes the triangle filter, the acceptance thresholds, the placement distance and the sample

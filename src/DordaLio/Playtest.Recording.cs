@@ -62,9 +62,9 @@ namespace DordaLio
                 Vector3 up = vA.transform.up, fw = vA.transform.forward;
                 // The spine runs from bone 0 to bone 3; the left leg segments run 4→5 and 5→6, and
                 // the right leg segments run 7→8 and 8→9.
-                Vector3 spine = (PB(3).position - PB(0).position).normalized;
-                Vector3 kneeL = PB(5).position - PB(4).position, ankleL = PB(6).position - PB(5).position;
-                Vector3 kneeR = PB(8).position - PB(7).position, ankleR = PB(9).position - PB(8).position;
+                Vector3 spine = (PoseBone(3).position - PoseBone(0).position).normalized;
+                Vector3 kneeL = PoseBone(5).position - PoseBone(4).position, ankleL = PoseBone(6).position - PoseBone(5).position;
+                Vector3 kneeR = PoseBone(8).position - PoseBone(7).position, ankleR = PoseBone(9).position - PoseBone(8).position;
                 // The knee angle is the angle between consecutive leg segments, so a straight leg
                 // reads 0.
                 float ll = Vector3.Angle(kneeL, ankleL), lr = Vector3.Angle(kneeR, ankleR);
@@ -75,7 +75,7 @@ namespace DordaLio
                 Vector3 p = vA.transform.position;
                 // The pelvis and foot heights are projected on the model's up axis relative to its
                 // root position, not on world Y.
-                s.Append(F(ll)).Append(',').Append(F(lr)).Append(',').Append(F(hl)).Append(',').Append(F(hr)).Append(',').Append(F(pitch)).Append(',').Append(F(Vector3.Dot(PB(0).position - p, up))).Append(',').Append(F(Vector3.Dot(PB(6).position - p, up))).Append(',').Append(F(Vector3.Dot(PB(9).position - p, up))).Append(',');
+                s.Append(F(ll)).Append(',').Append(F(lr)).Append(',').Append(F(hl)).Append(',').Append(F(hr)).Append(',').Append(F(pitch)).Append(',').Append(F(Vector3.Dot(PoseBone(0).position - p, up))).Append(',').Append(F(Vector3.Dot(PoseBone(6).position - p, up))).Append(',').Append(F(Vector3.Dot(PoseBone(9).position - p, up))).Append(',');
                 // Missing bones become identity so that each index still lines up with the same
                 // index in prevA.
                 Quaternion[] cur = poseA.Select(t => t ? t.localRotation : Quaternion.identity).ToArray();
