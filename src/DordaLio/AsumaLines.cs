@@ -79,9 +79,9 @@ namespace DordaLio {
     /// chatter at 30 s blocks further optional lines until 42 s.
     /// </summary>
     private static readonly Dictionary<int,float> chatterAt = new Dictionary<int,float>();
-    private static AsumaLines.Runner runner;
-    private static readonly List<AsumaLines.Queued> queued = new List<AsumaLines.Queued>();
-    private static readonly List<AsumaLines.Pending> pending = new List<AsumaLines.Pending>();
+    private static Runner runner;
+    private static readonly List<Queued> queued = new List<Queued>();
+    private static readonly List<Pending> pending = new List<Pending>();
 
     // Route a role to its pool. Primary roles may be skipped by M1Chance.
     public static bool Route(CharacterBody b, string role) {
@@ -92,14 +92,14 @@ namespace DordaLio {
       // Only WaveVoice passes a gap, so it repeats at most once per 2.5 seconds per body; unknown
       // roles fall through to false.
       switch (role) {
-        case "PrimaryVoiceA": Say(b,"Atk",0); return true;
-        case "PrimaryVoiceB": Say(b,"Atk2",0); return true;
-        case "FlurryVoice": Say(b,"Flurry",0); return true;
-        case "FinisherVoice": Say(b,"Finisher",1); return true;
-        case "StraightLineVoice": Say(b,"StraightLine",2); return true;
-        case "AshVoice": Say(b,"Ash",2); return true;
-        case "AwakeningVoice": Say(b,"Awaken",2); return true;
-        case "WaveVoice": Say(b,"Wave",1,2.5f); return true;
+        case "PrimaryVoiceA": Say(b,"Atk",Grunt); return true;
+        case "PrimaryVoiceB": Say(b,"Atk2",Grunt); return true;
+        case "FlurryVoice": Say(b,"Flurry",Grunt); return true;
+        case "FinisherVoice": Say(b,"Finisher",Move); return true;
+        case "StraightLineVoice": Say(b,"StraightLine",Big); return true;
+        case "AshVoice": Say(b,"Ash",Big); return true;
+        case "AwakeningVoice": Say(b,"Awaken",Big); return true;
+        case "WaveVoice": Say(b,"Wave",Move,2.5f); return true;
       }
       return false;
     }
@@ -171,7 +171,7 @@ namespace DordaLio {
     private static void Info(string s) { Plugin.Instance.Log.LogInfo(s); }
 
     // Post a moment line at prio and say it. chance<1 may stay silent and counts as chatter.
-    public static uint Say(CharacterBody b, string key, int prio=1, float gap=0f, float chance=1f, GameObject emitter=null) {
+    public static uint Say(CharacterBody b, string key, int prio=Move, float gap=0f, float chance=1f, GameObject emitter=null) {
       // The chance roll happens before any other check, and any line rolled with chance below 1 is
       // posted as optional, so ChatterGap then applies to it.
       if (chance<1f && UnityEngine.Random.value>chance) return 0;
@@ -183,9 +183,8 @@ namespace DordaLio {
       lastBusy=false;
       if (!b || !NetworkClient.active) return 0;
       Load();
-      string bank = key;
       // An unknown key returns 0 with lastBusy false, so KillLine will not queue it.
-      if (!Has(bank)) return 0;
+      if (!Has(key)) return 0;
       int id=b.GetInstanceID();
       string orderKey = key+id;
       float now=Time.time, t;
@@ -196,17 +195,17 @@ namespace DordaLio {
       // A body's record is created on its first post and is compared only while now is before its
       // until.
       Speaking s; if (!speaking.TryGetValue(id,out s)) speaking[id]=s=new Speaking();
-      // Never cut a higher-priority line; equal priorities below 2 don't cut each other.
-      if (now < s.until && (prio<s.prio || (prio==s.prio && prio<2))) {
+      // Never cut a higher-priority line; equal priorities below Big don't cut each other.
+      if (now < s.until && (prio<s.prio || (prio==s.prio && prio<Big))) {
         // Example: a prio 1 line plays until 5.0; at 4.0 a prio 2 line cuts it, another prio 1
         // line is skipped, and two prio 2 lines may replace each other.
         Skipped++; lastBusy=true;
         Info("ASUMA_LINE skip "+key+" busy="+s.key+" prio="+s.prio+" t="+now.ToString("0.00")); return 0;
       }
-      List<Variant> pool = pools[bank];
+      List<Variant> pool = pools[key];
       int lastPick;
       // Keyed per pool and per body, so each body avoids its own last variant.
-      if (!lastIndex.TryGetValue(bank+id, out lastPick)) lastPick=-1;
+      if (!lastIndex.TryGetValue(key+id, out lastPick)) lastPick=-1;
       // Never repeat the previous variant when the pool has more than one.
       int pick = (pool.Count==1 || lastPick<0) ? UnityEngine.Random.Range(0,pool.Count)
                                                : UnityEngine.Random.Range(0,pool.Count-1);
@@ -216,24 +215,24 @@ namespace DordaLio {
       Variant v = pool[pick];
       // The body's voiceset picks the language; a variant lacking it falls back to the other.
       bool english = VoiceLoadout.Get(b)==VoiceLoadout.Lang.English;
-      string id_ = english ? v.en : v.jp; float len = english ? v.lenEn : v.lenJp;
-      if (id_==null) { id_ = english ? v.jp : v.en; len = english ? v.lenJp : v.lenEn; }  // a one-language pressing still says its moments
+      string eventName = english ? v.en : v.jp; float len = english ? v.lenEn : v.lenJp;
+      if (eventName==null) { eventName = english ? v.jp : v.en; len = english ? v.lenJp : v.lenEn; }  // a one-language pressing still says its moments
       // Emit from the given emitter or the body itself, making sure it has an AkGameObj.
-      GameObject em = emitter ? emitter : b.gameObject;
+      GameObject speaker = emitter ? emitter : b.gameObject;
       // Wwise needs an AkGameObj on the object an event is posted to.
-      if (!em.GetComponent<AkGameObj>()) em.AddComponent<AkGameObj>();
-      uint pid = AkSoundEngine.PostEvent(id_, em);
+      if (!speaker.GetComponent<AkGameObj>()) speaker.AddComponent<AkGameObj>();
+      uint playingId = AkSoundEngine.PostEvent(eventName, speaker);
       // Returns before any state changes, so a failed post neither blocks the body nor counts as
       // posted.
-      if (pid==0) { Info("ASUMA_LINE not in a loaded bank: "+id_); return 0; }
+      if (playingId==0) { Info("ASUMA_LINE not in a loaded bank: "+eventName); return 0; }
       // Reached only when the new line passed the priority check, so a line still playing is
       // stopped with an 80 ms fade.
       if (now<s.until && s.id!=0) AkSoundEngine.StopPlayingID(s.id, 80);  // drop the lower line
-      // The new line's length sets how long it blocks lower or equal lines below 2.
-      s.until = now + len; s.prio = prio; s.id=pid; s.key=key;
-      last[orderKey]=now; lastIndex[bank+id]=pick; if (optional) chatterAt[id]=now; Posted++;
-      Info("ASUMA_LINE post key="+key+" v="+pick+"/"+pool.Count+" ev="+id_+" prio="+prio+" len="+len.ToString("0.00")+" body="+id+" local="+Local(b)+" t="+now.ToString("0.00"));
-      return pid;
+      // The new line's length sets how long it blocks lower or equal lines below Big.
+      s.until = now + len; s.prio = prio; s.id=playingId; s.key=key;
+      last[orderKey]=now; lastIndex[key+id]=pick; if (optional) chatterAt[id]=now; Posted++;
+      Info("ASUMA_LINE post key="+key+" v="+pick+"/"+pool.Count+" ev="+eventName+" prio="+prio+" len="+len.ToString("0.00")+" body="+id+" local="+Local(b)+" t="+now.ToString("0.00"));
+      return playingId;
     }
 
     /// <summary>
@@ -242,7 +241,7 @@ namespace DordaLio {
     /// </summary>
     public static bool Busy(CharacterBody b, int prio) {
       Speaking s; return b && speaking.TryGetValue(b.GetInstanceID(), out s) && Time.time < s.until
-          && (prio<s.prio || (prio==s.prio && prio<2));
+          && (prio<s.prio || (prio==s.prio && prio<Big));
     }
 
     // --- kill lines ---
@@ -331,10 +330,10 @@ namespace DordaLio {
             // at prio 1; other kills speak 7% of the time as chatter.
             Info("ASUMA_LINE kill victim="+(vb?vb.name:"?")+" elite="+(vb&&vb.isElite)+" boss="+(vb&&(vb.isBoss||vb.isChampion))+" t="+Time.time.ToString("0.00"));
             // Tiers: boss kill line > elite kill pool > grunt.
-            if (vb && (vb.isBoss||vb.isChampion)) KillLine(q.me, "KillBoss", 2, 10f, 1f, false);
-            else if (vb && vb.isElite) KillLine(q.me, Has("KillElite")?"KillElite":"Kill", 1, 20f, 0.5f, false);
+            if (vb && (vb.isBoss||vb.isChampion)) KillLine(q.me, "KillBoss", Big, 10f, 1f, false);
+            else if (vb && vb.isElite) KillLine(q.me, Has("KillElite")?"KillElite":"Kill", Move, 20f, 0.5f, false);
             // Post() drops grunt kills under the chatter gap.
-            else KillLine(q.me, "Kill", 0, 20f, 0.07f, true);
+            else KillLine(q.me, "Kill", Grunt, 20f, 0.07f, true);
           }
           else if (Time.time>q.until) pending.RemoveAt(i);
         }
@@ -369,7 +368,7 @@ namespace DordaLio {
           // The line comes from a separate object at the body's core position, which is destroyed
           // after six seconds.
           var go=new GameObject("Asuma death voice"); go.transform.position=body.corePosition; go.AddComponent<AkGameObj>();
-          AsumaLines.Say(body,"Death",4, 0,1, go); UnityEngine.Object.Destroy(go,6f);
+          AsumaLines.Say(body,"Death",AsumaLines.Death, 0,1, go); UnityEngine.Object.Destroy(go,6f);
         }
         return;
       }
@@ -379,7 +378,7 @@ namespace DordaLio {
       if (!stageSaid && Time.time-born>1.6f) {
         // After 1.6 s it waits for a line at priority 1 or higher to finish, but from 4.6 s it
         // tries anyway; stageSaid is set first, so a refusal is never retried.
-        if (!AsumaLines.Busy(body,1) || Time.time-born>4.6f) { stageSaid=true; AsumaLines.Say(body,"Stage"); }
+        if (!AsumaLines.Busy(body,AsumaLines.Move) || Time.time-born>4.6f) { stageSaid=true; AsumaLines.Say(body,"Stage"); }
       }
       float hp=body.healthComponent.combinedHealthFraction;
       // Example: health drops to 0.25 at 100 s while a prio 2 line plays; lowSeen becomes 100 and
@@ -388,7 +387,7 @@ namespace DordaLio {
         // Low-health lines are at least 45 seconds apart.
         if (Time.time-lowAt>45f) {
           if (lowSeen<0) lowSeen=Time.time;
-          if (AsumaLines.Busy(body,1) && Time.time-lowSeen<=3f) return;  // hold for a beat
+          if (AsumaLines.Busy(body,AsumaLines.Move) && Time.time-lowSeen<=3f) return;  // hold for a beat
           lowArmed=false; lowAt=Time.time; lowSeen=-1f;
           AsumaLines.Say(body,"LowHp");
           return;
