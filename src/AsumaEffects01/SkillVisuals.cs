@@ -325,7 +325,7 @@ namespace AsumaEffects01
                     new Color(0.44f, 0.42f, 0.39f, life * 0.78f), -1, camera);
             }
 
-            float fireAge = age - 0.80f;
+            float fireAge = age - AsumaVfx.AshIgnition;
             foreach (Puff p in fire)
             {
                 float life = fireAge - p.phase * 0.055f;

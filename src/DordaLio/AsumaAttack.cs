@@ -43,7 +43,7 @@ namespace DordaLio
             role = characterMotor && !characterMotor.isGrounded ? airRole : groundRole;
             // Every timing in the subclasses is divided by speed in the same way, so contact
             // points scale with the motion.
-            duration = (Media.Duration(role, fallbackDuration) / speed);
+            duration = Media.Duration(role, fallbackDuration) / speed;
             // The visual is played .15 s beyond the state's duration, and the aim timer holds .5 s
             // past it.
             visual?.Play(role, speed, duration + .15f, true, .06f);
@@ -242,9 +242,9 @@ namespace DordaLio
             if (!expelled && fixedAge >= .28f)
             {
                 expelled = true; mouth = visual ? visual.SampleMouth(aim, fixedAge) : characterBody.corePosition + Vector3.up * .55f;
-                // Only the server spawns the volume. The last argument is .8 minus the current
-                // age, about .52 s when the tick lands on time.
-                if (NetworkServer.active) AshVolume.Spawn(characterBody, mouth, aim, .8f - fixedAge);
+                // Only the server spawns the volume. The last argument is AshIgnition (.8) minus the
+                // current age, about .52 s when the tick lands on time.
+                if (NetworkServer.active) AshVolume.Spawn(characterBody, mouth, aim, AsumaEffects01.AsumaVfx.AshIgnition - fixedAge);
                 Media.Event(characterBody, "AshExhale");
             }
             // The knives are hidden only between .03 s and .3 s.
@@ -327,7 +327,7 @@ namespace DordaLio
                 {
                     Ray aim = GetAimRay();
                     Stopwatch probe = Playtest.Probing ? Stopwatch.StartNew() : null;
-                    double sampleMs = 0, spawnMs = 0, fxMs = 0, effectMs = 0;
+                    double sampleMs = 0, spawnMs = 0, fxMs = 0, audioMs = 0;
                     Vector3 waveRight = visual ? visual.SampleReleaseRight(aim.direction, fixedAge * speed) : characterBody.transform.right;
                     if (probe != null) sampleMs = probe.Elapsed.TotalMilliseconds;
                     // Only the server spawns the wave, .7 units ahead of the core along the aim.
@@ -341,10 +341,10 @@ namespace DordaLio
                     if (probe != null) fxMs = probe.Elapsed.TotalMilliseconds;
                     Media.Event(characterBody, "WaveRelease");
                     visual?.PulseBlades(.2f, true);
-                    Media.Event(characterBody, "WaveVoice"); if (probe != null) effectMs = probe.Elapsed.TotalMilliseconds;
+                    Media.Event(characterBody, "WaveVoice"); if (probe != null) audioMs = probe.Elapsed.TotalMilliseconds;
                     // Each logged span is the difference between two consecutive checkpoints of
                     // the same stopwatch.
-                    if (probe != null) Plugin.Instance.Log.LogInfo("ASUMA_PROBE wave sample=" + sampleMs.ToString("F2") + " spawn=" + (spawnMs - sampleMs).ToString("F2") + " fx=" + (fxMs - spawnMs).ToString("F2") + " audio=" + (effectMs - fxMs).ToString("F2"));
+                    if (probe != null) Plugin.Instance.Log.LogInfo("ASUMA_PROBE wave sample=" + sampleMs.ToString("F2") + " spawn=" + (spawnMs - sampleMs).ToString("F2") + " fx=" + (fxMs - spawnMs).ToString("F2") + " audio=" + (audioMs - fxMs).ToString("F2"));
                 }
             }
             if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();

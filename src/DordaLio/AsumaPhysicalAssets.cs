@@ -56,11 +56,11 @@ namespace DordaLio
         /// Prefix on skeleton transform names; Spawn strips it so the rest can be matched against
         /// Names.
         /// </summary>
-        const string P = "2asm00t0 ";
+        const string BonePrefix = "2asm00t0 ";
 
         // Each segment's child bone defines its collider length. Hands, feet and
         // the head have none and get a sphere instead.
-        static string End(string n)
+        static string ChildBone(string n)
         {
             // For example, "l upperarm" maps to "l forearm" and "r calf" to "r foot"; head, hands,
             // feet and any other name fall through to null.
@@ -148,11 +148,11 @@ namespace DordaLio
                         UnityEngine.Object.DestroyImmediate(t.gameObject);
                 // Any renderer left that is not a worn skinned mesh is removed, even when it sits
                 // on a kept bone.
-                foreach (var vfx in clone.GetComponentsInChildren<Renderer>(true))
+                foreach (var renderer in clone.GetComponentsInChildren<Renderer>(true))
                 {
-                    var skinned = vfx as SkinnedMeshRenderer;
+                    var skinned = renderer as SkinnedMeshRenderer;
                     if (skinned == null || !worn.Contains(skinned))
-                        UnityEngine.Object.DestroyImmediate(vfx);
+                        UnityEngine.Object.DestroyImmediate(renderer);
                 }
                 // Particle systems that survived pruning are removed together with their game
                 // objects.
@@ -164,7 +164,7 @@ namespace DordaLio
 
                 var nodes = new Dictionary<string, Transform>();
                 foreach (var t in clone.GetComponentsInChildren<Transform>(true))
-                    if (t.name.StartsWith(P) && !nodes.ContainsKey(t.name.Substring(P.Length))) nodes[t.name.Substring(P.Length)] = t;
+                    if (t.name.StartsWith(BonePrefix) && !nodes.ContainsKey(t.name.Substring(BonePrefix.Length))) nodes[t.name.Substring(BonePrefix.Length)] = t;
                 var missing = Names.Where(x => !nodes.ContainsKey(x)).ToArray();
                 // All 15 bones are required; a missing bone throws into the catch path, which
                 // destroys the clone.
@@ -186,7 +186,7 @@ namespace DordaLio
                     // Let the rigidbody fall asleep once it settles.
                     r.sleepThreshold = 0.08f;
                     bodies[name] = r;
-                    var childName = End(name);
+                    var childName = ChildBone(name);
 
                     // A local collider between this bone and its child gives the
                     // natural segment length.
@@ -333,8 +333,8 @@ namespace DordaLio
         /// position tracking.
         /// </summary>
         public static bool ForceRemote;
-        RoR2.CharacterBody body;
-        RoR2.CharacterMotor motor;
+        CharacterBody body;
+        CharacterMotor motor;
         Vector3 lastPosition, raw, smooth;
         bool primed;
         /// <summary>
@@ -360,14 +360,14 @@ namespace DordaLio
         /// Returns the existing component or adds one, so all callers for a body share one tracker;
         /// Spawn may add it only at death.
         /// </summary>
-        public static AsumaRemoteMotion For(RoR2.CharacterBody b)
+        public static AsumaRemoteMotion For(CharacterBody b)
         {
             if (!b) return null;
             var m = b.GetComponent<AsumaRemoteMotion>();
             return m ? m : b.gameObject.AddComponent<AsumaRemoteMotion>();
         }
 
-        void Awake() { body = GetComponent<RoR2.CharacterBody>(); motor = GetComponent<RoR2.CharacterMotor>(); }
+        void Awake() { body = GetComponent<CharacterBody>(); motor = GetComponent<CharacterMotor>(); }
         public bool Owner
         {
             get

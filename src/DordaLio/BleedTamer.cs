@@ -77,8 +77,8 @@ namespace DordaLio
                 System.Reflection.FieldInfo[] typeFields = typeof(CharacterBody).GetFields(
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                 List<System.Reflection.FieldInfo> list = new List<System.Reflection.FieldInfo>();
-                foreach (System.Reflection.FieldInfo f2 in typeFields)
-                    if (f2.FieldType == typeof(TemporaryVisualEffect) && f2.Name.IndexOf("bleed", System.StringComparison.OrdinalIgnoreCase) >= 0) list.Add(f2);
+                foreach (System.Reflection.FieldInfo field in typeFields)
+                    if (field.FieldType == typeof(TemporaryVisualEffect) && field.Name.IndexOf("bleed", System.StringComparison.OrdinalIgnoreCase) >= 0) list.Add(field);
                 bleedFields = list.ToArray();
             }
 

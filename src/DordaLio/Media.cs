@@ -182,9 +182,9 @@ namespace DordaLio
 		public static MediaContract Contract = new MediaContract();
 		static readonly Dictionary<string, Sprite> iconCache = new Dictionary<string, Sprite>();
 		static readonly HashSet<string> missing = new HashSet<string>();
-		static readonly Dictionary<string, RoR2.NetworkSoundEventDef> networkSounds = new Dictionary<string, RoR2.NetworkSoundEventDef>();
+		static readonly Dictionary<string, NetworkSoundEventDef> networkSounds = new Dictionary<string, NetworkSoundEventDef>();
 		public static string Assets => Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location), "Assets");
-		public static IEnumerable<RoR2.NetworkSoundEventDef> NetworkSounds => networkSounds.Values;
+		public static IEnumerable<NetworkSoundEventDef> NetworkSounds => networkSounds.Values;
 
 		public static T Read<T>(string path)
 		{
@@ -212,7 +212,7 @@ namespace DordaLio
 			// survivor becomes one network sound def keyed by role.
 			foreach (var binding in (Contract.events ?? new EventBinding[0]).Concat((VoiceVariants.Contract.shared ?? new VoiceBinding[0]).Select(b => b.ActorEvent())).GroupBy(b => b.role).Select(g => g.Last()))
 			{
-				var sound = ScriptableObject.CreateInstance<RoR2.NetworkSoundEventDef>();
+				var sound = ScriptableObject.CreateInstance<NetworkSoundEventDef>();
 				sound.name = "AsumaSound" + binding.role;
 				sound.eventName = binding.eventName; sound.akId = AkSoundEngine.GetIDFromString(binding.eventName);
 				networkSounds[binding.role] = sound;
@@ -296,7 +296,7 @@ namespace DordaLio
 		{
 			// Server-only broadcast through EffectManager using the defs built in Load; roles
 			// missing from the table are ignored without a warning.
-			if (NetworkServer.active && networkSounds.TryGetValue(role, out var sound)) RoR2.EffectManager.SimpleSoundEffect(sound.index, position, true);
+			if (NetworkServer.active && networkSounds.TryGetValue(role, out var sound)) EffectManager.SimpleSoundEffect(sound.index, position, true);
 		}
 		public static GameObject SpawnVfx(string role, Vector3 position, Vector3 direction, float radius, float lifetime)
 		{

@@ -40,7 +40,7 @@ namespace DordaLio
         public const string Id = "garvedex.AsumaSarutobi";
         public const string Version = "0.7.2";
         public static Plugin Instance;
-        public ManualLogSource Log => base.Logger;
+        public ManualLogSource Log => Logger;
         /// <summary>
         /// These are null until Build runs inside Awake, and the provider reads them directly.
         /// </summary>
@@ -109,7 +109,7 @@ namespace DordaLio
             // Media.Icon may return null; the null-conditional then leaves the portrait unset
             // instead of throwing.
             b.portraitIcon = Media.Icon("portrait")?.texture;
-            Body.GetComponent<RoR2.CharacterMotor>().airControl = .8f;
+            Body.GetComponent<CharacterMotor>().airControl = .8f;
             Body.AddComponent<Awakening>();
             Body.AddComponent<WallRun>();
             Body.AddComponent<AsumaRemoteMotion>();
@@ -185,7 +185,7 @@ namespace DordaLio
                 pack.effectDefs.Add(Effects.ToArray());
                 // Copying into a list first lets this accept whatever enumerable
                 // Media.NetworkSounds is.
-                pack.networkSoundEventDefs.Add(new System.Collections.Generic.List<NetworkSoundEventDef>(Media.NetworkSounds).ToArray());
+                pack.networkSoundEventDefs.Add(new List<NetworkSoundEventDef>(Media.NetworkSounds).ToArray());
                 pack.networkedObjectPrefabs.Add(NetworkPrefabs.ToArray());
                 // Every custom entity state is listed here so the game can resolve these types by
                 // index when states are serialized over the network.
@@ -296,7 +296,7 @@ namespace DordaLio
             bool special = false)
         {
             var d = special
-                ? (SkillDef)ScriptableObject.CreateInstance<AwakeningSkillDef>()
+                ? ScriptableObject.CreateInstance<AwakeningSkillDef>()
                 : ScriptableObject.CreateInstance<SkillDef>();
             d.skillName = "Asuma" + key; d.name = d.skillName;
             d.skillNameToken = "ASUMA_" + key.ToUpperInvariant();
@@ -359,7 +359,7 @@ namespace DordaLio
         /// Uses the server's fixed time when that network manager is present, so host and clients
         /// compare the synced EndAt against the same clock.
         /// </summary>
-        public static float Now => NetworkManager.singleton is RoR2.Networking.NetworkManagerSystem system ? system.serverFixedTime : Time.fixedTime;
+        public static float Now => NetworkManager.singleton is NetworkManagerSystem system ? system.serverFixedTime : Time.fixedTime;
         public static bool Active(CharacterBody b) => b && b.GetComponent<Awakening>() && b.GetComponent<Awakening>().IsActive;
         public float Remaining => Mathf.Max(0, EndAt - Now);
         public int NextWaveVariant { get; private set; }
@@ -474,7 +474,7 @@ namespace DordaLio
         /// awakening was running, the saved recharge is 0, so the next body starts the cooldown
         /// from the beginning.
         /// </summary>
-        void OnDisable() { bool was = EndAt>0f; End("disabled"); if (NetworkServer.active && body && body.master && special) { var carry = body.master.GetComponent<AwakeningCarry>() ?? body.master.gameObject.AddComponent<AwakeningCarry>(); carry.stock = special.stock; carry.recharge = was ? 0 : special.rechargeStopwatch; carry.pending = true; } }
+        void OnDisable() { bool wasActive = EndAt>0f; End("disabled"); if (NetworkServer.active && body && body.master && special) { var carry = body.master.GetComponent<AwakeningCarry>() ?? body.master.gameObject.AddComponent<AwakeningCarry>(); carry.stock = special.stock; carry.recharge = wasActive ? 0 : special.rechargeStopwatch; carry.pending = true; } }
         /// <summary>
         /// Writes EndAt on every sync, whether or not it is the initial one; it is the only synced
         /// state.

@@ -528,11 +528,10 @@ namespace DordaLio
         /// </summary>
         public string AirPhase => air.ToString();
         string AwakePrefix => Awakening.Active(body) ? "Awake_" : "";
-        string prefix0 => AwakePrefix;
         /// <summary>
         /// Searches only active children, by exact name, on every call.
         /// </summary>
-        Transform Bone0(string name) => GetComponentsInChildren<Transform>(false)
+        Transform ActiveChild(string name) => GetComponentsInChildren<Transform>(false)
             .FirstOrDefault(t => t.name == name);
         /// <summary>
         /// Unlike Play, this always cross-fades and sets the start time, even for the current role.
@@ -695,10 +694,10 @@ namespace DordaLio
             }
             if (active && blades != null)
             {
-                var w = body ? body.GetComponent<Awakening>() : null;
+                var awakening = body ? body.GetComponent<Awakening>() : null;
                 // Without an Awakening component, 99 s are assumed, so no warning shows. With 1.5
                 // s left, the warning is Lerp(.45, 1, .5) = 0.725.
-                float left = w ? w.Remaining : 99f;
+                float left = awakening ? awakening.Remaining : 99f;
                 // warn during the last three seconds; stream while sprinting
                 foreach (var b in blades) if (b)
                     { b.SetWarning(left < 3f ? Mathf.Lerp(.45f, 1f, 1f - left / 3f) : 0f); b.SetStream(body.isSprinting); }
@@ -782,7 +781,7 @@ namespace DordaLio
                 if (wall.ViewStanding)
                 {
                     // standing on a planted wall = the soft landing held mid-gait, NOT a freeze.
-                    var soft = Player[Media.Clip(prefix0 + "Land_Soft")];
+                    var soft = Player[Media.Clip(AwakePrefix + "Land_Soft")];
                     // Latches once, so the cross-fade does not restart every frame.
                     if (soft != null && Current != WallCrouch)
                     {
@@ -904,13 +903,12 @@ namespace DordaLio
             {
                 // Looks the feet up again when the cached ones are inactive, as happens after a
                 // form swap.
-                if (footL == null || !footL.gameObject.activeInHierarchy) { footL = Bone0("2asm00t0 l foot"); footR = Bone0("2asm00t0 r foot"); }
+                if (footL == null || !footL.gameObject.activeInHierarchy) { footL = ActiveChild("2asm00t0 l foot"); footR = ActiveChild("2asm00t0 r foot"); }
                 if (footL != null && footR != null)
                 {
-                    // Moves the rig along the wall normal so the feet's midpoint sits AirBlend
-                    // (0.10) off the contact point. Each frame's correction is capped at 1.2
-                    // units.
-                    float gap = Vector3.Dot(localWall.ViewContact + localWall.ViewNormal * AirBlend - (footL.position + footR.position) * .5f, localWall.ViewNormal);
+                    // Moves the rig along the wall normal so the feet's midpoint sits 0.10 off the
+                    // contact point. Each frame's correction is capped at 1.2 units.
+                    float gap = Vector3.Dot(localWall.ViewContact + localWall.ViewNormal * .10f - (footL.position + footR.position) * .5f, localWall.ViewNormal);
                     transform.position += localWall.ViewNormal * Mathf.Clamp(gap, -1.2f, 1.2f);
                     // Measured after the move, so it reports the remaining gap.
                     WallFootGap = Vector3.Dot((footL.position + footR.position) * .5f - localWall.ViewContact, localWall.ViewNormal);

@@ -90,7 +90,7 @@ namespace DordaLio {
     // The row is recorded once for each entry whose family this slot uses.
     if(slot&&slot.skillFamily==e.family){ voiceRows.Add(r);
      // Texts in the row that load the generic slot token get the body's Voices title instead.
-     try { foreach(var text in r.rowPanelTransform.GetComponentsInChildren<RoR2.UI.LanguageTextMeshController>(true)) if(text.token!=null&&text.token.StartsWith("LOADOUT_SKILL")) text.token=e.titleToken; } catch {}
+     try { foreach(var text in r.rowPanelTransform.GetComponentsInChildren<LanguageTextMeshController>(true)) if(text.token!=null&&text.token.StartsWith("LOADOUT_SKILL")) text.token=e.titleToken; } catch {}
     }
    }
    return r;

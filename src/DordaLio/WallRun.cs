@@ -29,7 +29,7 @@ namespace DordaLio
         /// <summary>
         /// Looked up lazily through AsumaRemoteMotion.For on first use of ViewRemote and cached.
         /// </summary>
-        private AsumaRemoteMotion rm;
+        private AsumaRemoteMotion remote;
         /// <summary>
         /// ay is a smoothed vertical acceleration built from successive vertical velocities; vSince
         /// and vLost time continuous contact and its absence.
@@ -51,22 +51,22 @@ namespace DordaLio
         {
             get
             {
-                if (!rm) rm = AsumaRemoteMotion.For(body);
+                if (!remote) remote = AsumaRemoteMotion.For(body);
                 // Returns null both when no motion component exists and when it is not remote, so
                 // the View properties fall back to local state.
-                return rm && rm.Remote ? rm : null;
+                return remote && remote.Remote ? remote : null;
             }
         }
         public bool ViewRunning
-        { get { var m = ViewRemote; return m ? vRun : Running; } }
+        { get { return ViewRemote ? vRun : Running; } }
         public bool ViewStanding
-        { get { var m = ViewRemote; return m ? (vRun && vSpeed < 1.2f) : Standing; } }
+        { get { return ViewRemote ? (vRun && vSpeed < 1.2f) : Standing; } }
         public Vector3 ViewNormal
-        { get { var m = ViewRemote; return m ? vNormal : wallNormal; } }
+        { get { return ViewRemote ? vNormal : wallNormal; } }
         public Vector3 ViewTravel
-        { get { var m = ViewRemote; return m ? vTravel : TravelDirection; } }
+        { get { return ViewRemote ? vTravel : TravelDirection; } }
         public Vector3 ViewContact
-        { get { var m = ViewRemote; return m ? vContact : ContactPoint; } }
+        { get { return ViewRemote ? vContact : ContactPoint; } }
         private void FixedUpdate()
         {
             // Non-remote bodies clear the inferred run every step, so switching to remote starts
@@ -76,10 +76,10 @@ namespace DordaLio
         }
         private void DeriveWall()
         {
-            float pt = Time.fixedDeltaTime; var v = rm.Velocity;
+            float dt = Time.fixedDeltaTime; var v = remote.Velocity;
             // Low-pass filter: with a 0.02 s step the blend factor is 1 - exp(-0.24), about 0.21,
             // so one-step velocity spikes barely move ay.
-            ay = Mathf.Lerp(ay, (v.y - prevVy) / pt, 1f - Mathf.Exp(-pt * 12f));
+            ay = Mathf.Lerp(ay, (v.y - prevVy) / dt, 1f - Mathf.Exp(-dt * 12f));
             prevVy = v.y;
             bool contact = false; RaycastHit h = default;
             // Treated as falling when dropping faster than 3, or when decelerating hard while
@@ -87,8 +87,8 @@ namespace DordaLio
             bool down = v.y < -3f || (ay < -20f && v.y < -0.5f);
             // A run may only begin when vertical acceleration is near zero and at least 0.3 s have
             // passed since the last jump, so a jump's launch is not read as a run.
-            bool takeoff = ay > -12f && ay < 12f && Time.time - rm.LastJumpAt > 0.3f;
-            if (!rm.Grounded && !down && (vRun || takeoff))
+            bool takeoff = ay > -12f && ay < 12f && Time.time - remote.LastJumpAt > 0.3f;
+            if (!remote.Grounded && !down && (vRun || takeoff))
             {
                 Vector3 horizontal = Vector3.ProjectOnPlane(v, Vector3.up);
                 Vector3 visualForward = body.characterDirection
@@ -119,14 +119,14 @@ namespace DordaLio
             }
             if (contact)
             {
-                vSince += pt; vLost = 0f;
+                vSince += dt; vLost = 0f;
                 // During a run the normal eases toward the new hit at 1 - exp(-20 dt), about 0.33
                 // per 0.02 s step; on first contact it snaps.
                 vNormal = vRun ? Vector3.Slerp(vNormal, h.normal,
-                    1f - Mathf.Exp(-pt * 20f)).normalized : h.normal;
+                    1f - Mathf.Exp(-dt * 20f)).normalized : h.normal;
                 vContact = h.point;
             }
-            else { vLost += pt; vSince = 0f; }
+            else { vLost += dt; vSince = 0f; }
             // About 0.08 s of unbroken contact, four or five steps at 0.02 s, is needed before a
             // run is shown; 0.1 s without contact ends it.
             if (!vRun && vSince >= 0.08f) vRun = true;
@@ -256,7 +256,7 @@ namespace DordaLio
                     QueryTriggerInteraction.Ignore)
                     && Mathf.Abs(hit.normal.y) < 0.55f;
             }
-            float bestDistance = float.MaxValue;
+            float bestScore = float.MaxValue;
             bool found = false;
             // Keep grabbing across bends and small wall-to-wall changes.
             for (int i = 0; i < 5; i++)
@@ -269,7 +269,7 @@ namespace DordaLio
                 Vector3 bias = i == 2 ? TravelDirection * 0.6f : i == 3
                     ? -TravelDirection * 0.45f : i == 4 ? surfaceUp * 0.35f
                     : Vector3.zero;
-                Vector3 dir = ((-wallNormal) + bias).normalized;
+                Vector3 dir = (-wallNormal + bias).normalized;
                 if (!Physics.SphereCast(from, 0.22f, dir, out var candidate, 1.35f,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     continue;
@@ -281,8 +281,8 @@ namespace DordaLio
                 // away from the current wall.
                 float score = candidate.distance +
                     (1f - Vector3.Dot(candidate.normal, wallNormal)) * 0.35f;
-                if (score >= bestDistance) continue;
-                bestDistance = score; hit = candidate; found = true;
+                if (score >= bestScore) continue;
+                bestScore = score; hit = candidate; found = true;
             }
             return found;
         }

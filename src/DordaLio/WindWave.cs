@@ -171,11 +171,11 @@ namespace DordaLio
             float travel = motion.magnitude;
             bool terrain = false;
             if (travel > 0f && Physics.SphereCast(previous, TerrainRadius, aim,
-                out var floorHit, travel, LayerIndex.world.mask,
+                out var terrainHit, travel, LayerIndex.world.mask,
                 QueryTriggerInteraction.Ignore))
             {
                 // Stop at the first terrain contact along the swept interval.
-                next = previous + aim * Mathf.Max(0f, floorHit.distance);
+                next = previous + aim * Mathf.Max(0f, terrainHit.distance);
                 terrain = true;
             }
             // Example: a 2-unit step gives ceil(2/0.75) = 3 substeps, and the inclusive loop
