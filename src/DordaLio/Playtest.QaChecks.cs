@@ -207,7 +207,7 @@ public static partial class Playtest
         var camera = cameraObject.AddComponent<Camera>();
         // Uses captureFocus when it is set. Otherwise it aims 1 unit ahead of the core, or 7 units
         // ahead when the distance is over 25.
-        var focus = (Vector3)(captureFocus ?? actor.corePosition + Vector3.forward * (distance > 25 ? 7 : 1));
+        var focus = captureFocus ?? actor.corePosition + Vector3.forward * (distance > 25 ? 7 : 1);
         camera.transform.position = focus + captureAngle * distance;
         camera.transform.LookAt(focus);
         camera.fieldOfView = 48;

@@ -27,7 +27,7 @@ namespace DordaLio
     /// The compatibility attribute makes R2API require this exact mod version on every connected
     /// player, so host and clients register the same body, skills, buffs and networked prefabs.
     /// </summary>
-    [BepInPlugin("garvedex.AsumaSarutobi", "Asuma Sarutobi", "0.7.2")]
+    [BepInPlugin(Id, "Asuma Sarutobi", Version)]
     [BepInDependency(R2API.PrefabAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(R2API.LanguageAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(R2API.SoundAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
@@ -35,7 +35,7 @@ namespace DordaLio
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Must match the GUID in the attribute above; it also becomes the content pack identifier.
+        /// The GUID in the attribute above; it also becomes the content pack identifier.
         /// </summary>
         public const string Id = "garvedex.AsumaSarutobi";
         public const string Version = "0.7.2";

@@ -822,7 +822,7 @@ namespace DordaLio
                         FallEntries++;
                     }
                 }
-                else if (air == Air.Up && vy < 3f) { PlayAir(prefix + "Air_Crest", 0f, AirBlend); air = Air.Crest; falling = true; FallEntries++; }
+                else if (air == Air.Up && vy < CrestVy) { PlayAir(prefix + "Air_Crest", 0f, AirBlend); air = Air.Crest; falling = true; FallEntries++; }
                 // crest latched on the body: nothing plays over it -- except landing
                 return;
             }
