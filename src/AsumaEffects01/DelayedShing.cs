@@ -18,13 +18,13 @@ namespace AsumaEffects01
         private Vector3 right;
         private const float Delay = 0.08f;
 
-        public void Configure(float radius, Vector3 r)
+        public void Configure(float radius, Vector3 cutRight)
         {
             life = 0.24f;
             // The total span is 2.4 times the radius, clamped to 1 to 6 m. Radius 1 gives 2.4 m,
             // and any radius of 2.5 or more gives 6 m.
             size = Mathf.Clamp(radius * 2.4f, 1f, 6f);
-            right = r;
+            right = cutRight;
             glow = FxKit.Line(transform, "shing glow", FxKit.SoftAdd, 2, true);
             line = FxKit.Line(transform, "shing core", FxKit.CutCore, 2, true);
             foreach (var l in new[] { glow, line })

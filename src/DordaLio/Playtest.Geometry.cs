@@ -30,18 +30,18 @@ public static partial class Playtest{
     // which discards points covered by other geometry.
     bool usable=rough?!(sn.y>-.32f||sn.y<-.5f):!(Mathf.Abs(sn.y)>.28f);if(!usable||!Physics.Raycast(cen+sn*1.2f,-sn,out var h,1.5f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)||h.collider!=mesh)continue;
     // The walk starts at the hit point and climbs along world up projected onto the surface plane.
-    Vector3 p=h.point,n=h.normal;Vector3 up=Vector3.ProjectOnPlane(Vector3.up,n).normalized;float turn=0f,minY=n.y,path=0f,mergeAngle=0f;
+    Vector3 p=h.point,n=h.normal;Vector3 up=Vector3.ProjectOnPlane(Vector3.up,n).normalized;float turn=0f,minY=n.y,path=0f,maxBend=0f;
     // The walk takes up to 26 steps of 0.45 units and stops when a step bends the normal more than
     // about 57 degrees (dot < 0.55) or the normal's y leaves [-0.62, 0.6]. Rotating up with the
-    // normal keeps the walk following the curve. The turn value sums all bends, and mergeAngle
+    // normal keeps the walk following the curve. The turn value sums all bends, and maxBend
     // keeps the largest single bend.
-    for(int s=0;s<26;s++){if(!Physics.SphereCast(p+n*.9f+up*.45f,.1f,-n,out var ah,1.7f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)||Vector3.Dot(n,ah.normal)<.55f||ah.normal.y<-.62f||ah.normal.y>.6f)break;float an=Vector3.Angle(n,ah.normal);mergeAngle=Mathf.Max(mergeAngle,an);up=Quaternion.FromToRotation(n,ah.normal)*up;turn+=an;n=ah.normal;p=ah.point;minY=Mathf.Min(minY,n.y);path+=.45f;}
+    for(int s=0;s<26;s++){if(!Physics.SphereCast(p+n*.9f+up*.45f,.1f,-n,out var ah,1.7f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)||Vector3.Dot(n,ah.normal)<.55f||ah.normal.y<-.62f||ah.normal.y>.6f)break;float an=Vector3.Angle(n,ah.normal);maxBend=Mathf.Max(maxBend,an);up=Quaternion.FromToRotation(n,ah.normal)*up;turn+=an;n=ah.normal;p=ah.point;minY=Mathf.Min(minY,n.y);path+=.45f;}
     checkedN++;
     // In normal mode a passing walk ends more than 4 units from its start and needs at least 12
     // steps (path > 5). Its total turn must fall between 15 and 120 degrees, with no single step
     // above 40. Example score: distance 6, turn 40, minY -0.2, "Ring" in the name gives 6 + 3.2 +
     // 5 + 5 = 19.2. Turn beyond 65 adds nothing.
-    if(rough?(Vector3.Distance(h.point,p)>2f&&path>2.5f&&mergeAngle<35f):(Vector3.Distance(h.point,p)>4f&&path>5f&&turn>15f&&turn<120f&&mergeAngle<40f))cands.Add(new WallCandidate{p=h.point,n=h.normal,score=Vector3.Distance(h.point,p)+Mathf.Min(turn,65f)*.08f-Mathf.Min(0f,minY)*25f+(mesh.name.Contains("Ring")?5:0),minY=minY,turn=turn,name=mesh.name});}}
+    if(rough?(Vector3.Distance(h.point,p)>2f&&path>2.5f&&maxBend<35f):(Vector3.Distance(h.point,p)>4f&&path>5f&&turn>15f&&turn<120f&&maxBend<40f))cands.Add(new WallCandidate{p=h.point,n=h.normal,score=Vector3.Distance(h.point,p)+Mathf.Min(turn,65f)*.08f-Mathf.Min(0f,minY)*25f+(mesh.name.Contains("Ring")?5:0),minY=minY,turn=turn,name=mesh.name});}}
   // The top 30 candidates are written out before the empty check, so the file exists even when the
   // scan finds nothing.
   var best=cands.OrderByDescending(x=>x.score).ToArray();Log("REAL_WALL_SCAN checked="+checkedN+" candidates="+best.Length);File.WriteAllLines(Path.Combine(evidence,"RealWallCandidates.txt"),best.Take(30).Select(x=>x.name+" point="+x.p+" normal="+x.n+" predictedTurn="+x.turn+" minY="+x.minY));if(best.Length==0){Check("real-curved-surface",false,"No usable actual mesh found");yield break;}
