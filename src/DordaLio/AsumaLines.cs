@@ -196,7 +196,7 @@ namespace DordaLio {
       // until.
       Speaking s; if (!speaking.TryGetValue(id,out s)) speaking[id]=s=new Speaking();
       // Never cut a higher-priority line; equal priorities below Big don't cut each other.
-      if (now < s.until && (prio<s.prio || (prio==s.prio && prio<Big))) {
+      if (Busy(b, prio)) {
         // Example: a prio 1 line plays until 5.0; at 4.0 a prio 2 line cuts it, another prio 1
         // line is skipped, and two prio 2 lines may replace each other.
         Skipped++; lastBusy=true;
@@ -236,8 +236,8 @@ namespace DordaLio {
     }
 
     /// <summary>
-    /// Applies the same refusal rule as Post, so callers can ask whether a line at prio would be
-    /// skipped right now.
+    /// The refusal rule Post applies, so callers can ask whether a line at prio would be skipped
+    /// right now.
     /// </summary>
     public static bool Busy(CharacterBody b, int prio) {
       Speaking s; return b && speaking.TryGetValue(b.GetInstanceID(), out s) && Time.time < s.until
